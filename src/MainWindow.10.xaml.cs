@@ -61,7 +61,7 @@ public partial class MainWindow : Window
     /// </summary>
     async Task PrimerInicio()
     {
-        AbrirVista("inicio");
+        AbrirVista("resumen");
         EstadoPuntaje.Text = "Midiendo tu equipo antes de optimizar…";
         // Pauses three seconds before measuring, letting the window finish loading before the
         // reading starts.
@@ -97,12 +97,12 @@ public partial class MainWindow : Window
 
         // Stops when the profile applied nothing, so no "after" measurement is recorded without
         // changes.
-        if (await AplicarPerfilActual(mostrarResultado: false) == 0) return;
+        if (await AplicarPerfilActual(medirDespues: false) == 0) return;
 
         Medicion? despues;
         using (Carga("Midiendo otra vez", "Comparando con la medición de antes…"))
             despues = await MedirPuntaje($"Después de optimizar ({PerfilActual?.Nombre})");
-        AbrirVista("inicio");
+        AbrirVista("resumen");
         if (antes != null && despues != null)
             EstadoPuntaje.Text = $"Tu puntaje pasó de {antes.Total} a {despues.Total}. " +
                                   "Reinicia el equipo: NorvoLio medirá cuánto tarda el inicio y lo comparará.";

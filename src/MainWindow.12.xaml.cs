@@ -12,11 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using KitRendimiento.Networking;
-using KitRendimiento.Sistema;
-using Drawing = System.Drawing;
-using DrawingDrawing2D = System.Drawing.Drawing2D;
-using Forms = System.Windows.Forms;
 using MediaBrush = System.Windows.Media.Brush;
 
 namespace KitRendimiento;

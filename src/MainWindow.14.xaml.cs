@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using KitRendimiento.Paginas;
 using KitRendimiento.Servicios;
 using Microsoft.Win32;
 

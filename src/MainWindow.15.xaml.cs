@@ -41,7 +41,7 @@ public partial class MainWindow : Window
             switch ((sender as Button)?.Tag as string)
             {
                 case "sysmain":
-                    if (!Pedir("¿Activar SysMain? Precarga tus programas en un SSD para que abran más rápido."))
+                    if (!Confirmar("¿Activar SysMain? Precarga tus programas en un SSD para que abran más rápido."))
                         return;
                     // The start type is set before starting, so the service also comes back after
                     // a reboot; the space after "start=" is required by sc.exe.
@@ -51,21 +51,21 @@ public partial class MainWindow : Window
                     break;
 
                 case "trim":
-                    if (!Pedir("¿Activar TRIM para los SSD? Es el valor de fábrica de Windows."))
+                    if (!Confirmar("¿Activar TRIM para los SSD? Es el valor de fábrica de Windows."))
                         return;
                     await Comando("fsutil", "behavior set DisableDeleteNotify 0");
                     EstadoDiagnostico.Text = "TRIM activado.";
                     break;
 
                 case "defrag":
-                    if (!Pedir("¿Activar la optimización semanal de unidades? Windows hace TRIM en los SSD y desfragmenta los discos mecánicos."))
+                    if (!Confirmar("¿Activar la optimización semanal de unidades? Windows hace TRIM en los SSD y desfragmenta los discos mecánicos."))
                         return;
                     await Comando("schtasks", "/change /tn \"\\Microsoft\\Windows\\Defrag\\ScheduledDefrag\" /enable");
                     EstadoDiagnostico.Text = "Optimización semanal activada.";
                     break;
 
                 case "hibernacion":
-                    if (!Pedir("¿Apagar la hibernación? Libera el espacio de hiberfil.sys y también apaga el inicio rápido. Se vuelve a activar con «powercfg /h on»."))
+                    if (!Confirmar("¿Apagar la hibernación? Libera el espacio de hiberfil.sys y también apaga el inicio rápido. Se vuelve a activar con «powercfg /h on»."))
                         return;
                     await Comando("powercfg", "/h off");
                     EstadoDiagnostico.Text = "Hibernación apagada.";
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
                     break;
 
                 case "sfc":
-                    if (!Pedir("Se abrirá una ventana que revisa y repara los archivos de Windows (DISM y SFC). Tarda entre 10 y 30 minutos; puedes seguir usando el equipo. No la cierres hasta que termine."))
+                    if (!Confirmar("Se abrirá una ventana que revisa y repara los archivos de Windows (DISM y SFC). Tarda entre 10 y 30 minutos; puedes seguir usando el equipo. No la cierres hasta que termine."))
                         return;
                     // Runs elevated through the shell in a visible window kept open by /k. DISM
                     // runs before sfc so sfc can repair from a repaired image; the "&" separators
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
 
                 case string c when c.StartsWith("url:"):
                     string direccion = c[4..];
-                    if (Pedir($"Se abrirá la página oficial en tu navegador:\n{direccion}"))
+                    if (Confirmar($"Se abrirá la página oficial en tu navegador:\n{direccion}"))
                         AbrirSistema(direccion);
                     return;
 
@@ -195,8 +195,10 @@ public partial class MainWindow : Window
         await EjecutarOptimizacion(() =>
         {
             // Captured in the closure so it can be checked once the background work has finished.
-            resultado = Registro.RestaurarLote(fila.Lote);
-            return "Guardando cambios";
+            resultado = HistorialAjustes.Deshacer(fila.Lote.Id);
+            var restaurados = resultado.Cambios.Count(c => c.Estado == "Restaurado");
+            return string.Join(" ", new[] { $"{restaurados} ajustes restaurados." }
+                .Concat(resultado.Cambios.Where(c => c.Error != null).Select(c => c.Nombre + ": " + c.Error)));
         }, "Guardando cambios");
 
         // Asks for a reboot only when at least one restored change is marked "reiniciar".

@@ -128,12 +128,12 @@ public partial class MainWindow : Window
 
         var guardado = BateriaBluetooth.UltimoTexto(p);
         InfoBateriaBluetooth.Text = guardado is { } lectura
-            ? lectura.Texto + " · " + Hace(lectura.Hora)
+            ? lectura.Texto + " · " + Hace(lectura.Cuando)
             : p.Bateria is { } nivelWindows
                 ? $"Batería {nivelWindows} % · Windows"
                 : "Leyendo batería…";
         // A saved reading within BateriaVigente is shown as is and no new query is started.
-        if (guardado is { } reciente && DateTime.Now - reciente.Hora <= BateriaVigente) return;
+        if (guardado is { } reciente && DateTime.Now - reciente.Cuando <= BateriaVigente) return;
 
         ConsultarCuandoTermine(p);
     }
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         {
             // Reads whose saved text is younger than BateriaVigente are skipped, so only stale or
             // missing readings are queried.
-            if (BateriaBluetooth.UltimoTexto(p) is { } texto && DateTime.Now - texto.Hora < BateriaVigente)
+            if (BateriaBluetooth.UltimoTexto(p) is { } texto && DateTime.Now - texto.Cuando < BateriaVigente)
                 continue;
             // Waits up to 100 × 100 ms = 10 s for the current query to clear. If it is still busy,
             // the whole background pass is abandoned rather than skipping this device.

@@ -189,8 +189,8 @@ public partial class MainWindow : Window
         {
             var host = Config.Actual.DestinosJuego.GetValueOrDefault(juego.Id);
             EstadoRutaJuego.Text = "Midiendo…";
-            var router = await ServidoresJuego.Muestras(puerta, 10);
-            var lineas = new List<string> { Ruta($"Tu router ({puerta})", router) };
+            (double? promedio, double variacion, double perdida) router = await ServidoresJuego.Muestras(puerta, 10);
+            var lineas = new List<string> { DescribirPing($"Tu router ({puerta})", router) };
             (double? promedio, double variacion, double perdida) destino;
 
             if (ServidoresJuego.EsValve(juego))
@@ -203,17 +203,17 @@ public partial class MainWindow : Window
                 // The first Valve entry is measured, taking MejoresValve to return the closest
                 // first as the message above says.
                 destino = await ServidoresJuego.Muestras(mejores[0].Ip, 10);
-                lineas.Add(Ruta($"Estabilidad hacia {mejores[0].Nombre}", destino));
+                lineas.Add(DescribirPing($"Estabilidad hacia {mejores[0].Nombre}", destino));
             }
             else if (!string.IsNullOrWhiteSpace(host))
             {
                 destino = await ServidoresJuego.Muestras(host, 10);
-                lineas.Add(Ruta($"{juego.Nombre} ({host})", destino));
+                lineas.Add(DescribirPing($"{juego.Nombre} ({host})", destino));
             }
             else
             {
                 destino = await ServidoresJuego.Muestras("1.1.1.1", 10);
-                lineas.Add(Ruta("Internet (Cloudflare)", destino));
+                lineas.Add(DescribirPing("Internet (Cloudflare)", destino));
                 lineas.Add($"{juego.Nombre} no publica servidores que respondan al ping: se compara tu router con internet.");
             }
             // The router is checked first with tighter limits (over 2% loss or over 8 ms jitter)

@@ -126,7 +126,7 @@ public partial class MainWindow : Window
 
         // Only the first value, the RAM usage percentage, is used. At 75 or more a free-memory
         // action is offered.
-        var (memoria, _) = Servicios.Memoria.Estado();
+        var (memoria, _, _) = Servicios.Memoria.Estado();
         if (memoria >= 75)
             lista.Add(new Hallazgo($"La RAM está al {memoria:0} %. Con poca memoria libre aparecen tirones.", "liberar-memoria", "Liberar memoria"));
 
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
             case "liberar-memoria":
                 b.IsEnabled = false;
                 // Errors are ignored, and the button is enabled again either way.
-                try { await Task.Run(Servicios.Memoria.Liberar); } catch { }
+                try { await Task.Run(Servicios.Memoria.LiberarAhora); } catch { }
                 b.IsEnabled = true; break;
             case "preparar": await PrepararWindows(); break;
         }
@@ -242,7 +242,7 @@ public partial class MainWindow : Window
         if (_equipoJuego?.Nivel <= 1) ids.Add("efectos");
         // On battery the energy setting is left out of the batch.
         if (_equipoJuego?.EnBateria == true) ids.Remove("energia");
-        await AplicarLote("Preparar para jugar", ajustes.Where(f => ids.Contains(f.Ajuste.Id)).ToArray(), desdePerfil: true);
+        await AplicarLote("Preparar para jugar", ajustes.Where(f => ids.Contains(f.Ajuste.Id)).ToArray());
         // Copies the result text that AplicarLote leaves in EstadoOptimizacion.
         EstadoEquipoJuego.Text = EstadoOptimizacion.Text;
     }

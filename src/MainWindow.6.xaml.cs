@@ -75,8 +75,8 @@ namespace KitRendimiento
             // optimised run is shown by itself.
             var despues = antes == null ? historial.LastOrDefault(x => x.Optimizado) :
                 historial.LastOrDefault(x => x.Optimizado && x.Fecha > antes.Fecha);
-            AntesFluidez.Text = us(antes);
-            DespuesFluidez.Text = us(despues);
+            AntesFluidez.Text = DescribirFluidez(antes);
+            DespuesFluidez.Text = DescribirFluidez(despues);
             // The note appears only when both sides exist and their scenes differ by ordinal
             // comparison. It warns that the two numbers were taken in different places.
             NotaComparacionJuego.Visibility = antes != null && despues != null &&

@@ -91,7 +91,7 @@ public partial class MainWindow
         // at GPU.
         var uno = _ultimaFps is { UnoPorCiento: > 0 } f ? $"1 % bajo {f.UnoPorCiento:0} · " : "";
         _ventanaContador.Mostrar(fps,
-            $"{uno}GPU {Dato(_vm.GpuCarga)} {Dato(_vm.GpuTemp)} · CPU {Dato(_vm.CpuCarga)} {Dato(_vm.CpuTemp)}");
+            $"{uno}GPU {ValorTile(_vm.GpuCarga)} {ValorTile(_vm.GpuTemp)} · CPU {ValorTile(_vm.CpuCarga)} {ValorTile(_vm.CpuTemp)}");
     }
 #pragma warning disable CA1031 // Mostrar un mensaje no debe cerrar la aplicación.
 

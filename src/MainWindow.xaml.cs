@@ -58,9 +58,7 @@ public partial class MainWindow : Window
     bool _cargandoTareas;
     Task? _cargaTareasInicio;
     bool _leyendoPerifericos;
-    Periferico? _periferico;
     Task? _lecturaBaterias;
-    bool _midiendoPuntaje;
     CancellationTokenSource? _buscandoDuplicados;
     bool _leyendo;
     bool _leyendoRed;
@@ -145,10 +143,10 @@ public partial class MainWindow : Window
             // The WifiAsync notice sets the target to 0 and any other notice sets it to 2. The
             // wording in the sentence below depends on the same choice, so the two must change
             // together.
-            var destino = aviso.Clave == nameof(AudioVuelo.WifiAsync) ? 0 : 2;
+            var destino = aviso.Clave.EndsWith(":" + nameof(AudioVuelo.WifiAsync)) ? 0 : 2;
             var lote = Optimizacion.AplicarEnergiaWifi(ajuste.Instancia, original, destino, reiniciar: true);
             var sentido = destino == 0 ? "priorizar" : "restaurar el ahorro de";
-            return new ResultadoAccionInicio("Ajuste de WiFi", aviso.Clave, $"{aviso.Titulo}: {aviso.Detalle}", "La instrucción de energía se envió al adaptador activo.", "Cambio pendiente hasta reiniciar.", $"Se guardó el valor original y se marcó {sentido} la energía del adaptador «{ajuste.Adaptador}».", lote);
+            return new ResultadoAccionInicio(aviso.Texto, "Ajuste de WiFi", "La instrucción de energía se envió al adaptador activo.", "Cambio pendiente hasta reiniciar.", $"Se guardó el valor original y se marcó {sentido} la energía del adaptador «{ajuste.Adaptador}».", lote);
         }));
     }
 
@@ -162,8 +160,8 @@ public partial class MainWindow : Window
             // Last takes the most recent record with this id. If there is none it throws, and
             // EjecutarIntervencionInicio reports the error.
             var registro = HistorialAjustes.Leer().Last(l => l.Id == id);
-            Optimizacion.RestaurarAjustes(registro);
-            return new ResultadoAccionInicio("Restauración", ResumenJuego.ClaveWifiInicio, "Se deshizo un ajuste de WiFi", "El adaptador completa su actualización de energía.", "Valor original listo; aplica al reiniciar.", $"Se usó el registro del {registro.Fecha:dd/MM/yyyy HH:mm}.");
+            HistorialAjustes.Deshacer(registro.Id);
+            return new ResultadoAccionInicio("Se deshizo un ajuste de WiFi", "Restauración", "El adaptador completa su actualización de energía.", "Valor original listo; aplica al reiniciar.", $"Se usó el registro del {registro.Fecha:dd/MM/yyyy HH:mm}.");
         }));
     }
 

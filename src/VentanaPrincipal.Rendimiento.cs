@@ -259,7 +259,7 @@ public partial class MainWindow
                 if (fijados > 0) hecho.Add("en los núcleos más rápidos (" + etiqueta + ")");
             }
             // Si la RAM ya marca apuro, descarga lo que se puede.
-            if (Memoria.Estado().Usada >= 70)
+            if (Memoria.Estado().Porcentaje >= 70)
             {
                 Liberacion ram = Memoria.LiberarAhora();
                 // Integer division: 1,572,864 bytes reports as 1 MB.

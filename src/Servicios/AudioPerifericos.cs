@@ -127,7 +127,7 @@ public static class AudioPerifericos
                         sentido == NAudio.CoreAudioApi.DataFlow.Capture
                             ? "Entrada de audio" : "Salida de audio",
                         "Audio de Windows", "", "Disponible", d.ID,
-                        SoftwareMarca: null)
+                        Software: null)
                     { IdPnp = "SWD\\MMDEVAPI\\" + d.ID }, Jack: LeerJack(d), sentido));
 
         // If any output is on an analog jack, output jacks are named as a headset with a

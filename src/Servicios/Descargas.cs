@@ -47,9 +47,6 @@ public static class Descargas
     // cómo se instalan. Las direcciones de descarga directa son permanentes (el link aparece
     // en cada página oficial); si alguna cambia, el programa se instala igual con winget o
     // lleva el enlace para ir a la página oficial.
-    public sealed record ProgramaCatalogo(string Id, string Nombre, string Categoria,
-        string Detalle, string? Winget, string? Detectar,
-        string? Editor, string? Argumentos, string? Pagina, Func<Task<string?>>? Url);
     /// <summary>
     /// Wraps a fixed link so it has the same lazy resolver shape as the entries that scrape a page
     /// or call an API.

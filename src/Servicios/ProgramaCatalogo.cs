@@ -9,7 +9,7 @@ public record ProgramaCatalogo(
     string Id, string Nombre, string Categoria, string Descripcion,
     string? Winget, string Detectar, string? Editor = null, string? Argumentos = null,
     // página para descarga manual, y URL de descarga resuelta en vivo
-    string? Pagina = null, Func<Task<string>>? Url = null);
+    string? Pagina = null, Func<Task<string?>>? Url = null);
 
 /// <summary>Una fila del catálogo.</summary>
 public class FilaPrograma : INotifyPropertyChanged

@@ -6,15 +6,12 @@ global using System.ComponentModel;
 global using System.Diagnostics;
 global using System.IO;
 global using System.Linq;
-global using System.Management;
 global using System.Runtime.InteropServices;
 global using System.Text;
 global using System.Text.Json.Serialization;
 global using System.Threading;
 global using System.Threading.Tasks;
 global using Microsoft.Win32;
-global using KitRendimiento.Modelos;
-global using static KitRendimiento.Interop;
 
 namespace KitRendimiento.Servicios;
 

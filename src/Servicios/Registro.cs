@@ -29,10 +29,10 @@ namespace KitRendimiento.Servicios
 
         /// <summary>
         /// Encendido solo si el usuario envía diagnóstico, fuera de las pruebas de captura y sin
-        /// NEXCORE_CARPETA definida.
+        /// NORVOLIO_CARPETA definida (la misma variable que mueve la carpeta de datos en Config).
         /// </summary>
         public static bool Activo => Config.Actual.EnviarDiagnostico && App.Captura is null
-            && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NEXCORE_CARPETA"));
+            && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NORVOLIO_CARPETA"));
 
         public static void Iniciar()
         {

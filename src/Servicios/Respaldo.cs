@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
-using static KitRendimiento.Config;
+using static KitRendimiento.Servicios.Config;
 
 namespace KitRendimiento.Servicios;
 
