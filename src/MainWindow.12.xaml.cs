@@ -367,12 +367,13 @@ public partial class MainWindow : Window
     internal TextBlock DetalleCarga = new();
 
     /// <summary>
-    /// Builds nothing itself. It makes Raiz the window's content and subscribes every handler once.
+    /// Places the controls through Disenar, makes Raiz the window's content and subscribes every handler once.
     /// Calling it a second time would subscribe each handler again, and every click would then run
     /// twice.
     /// </summary>
     public void InitializeComponent()
     {
+        Disenar();
         Content = Raiz;
 
         Nav.SelectionChanged += Nav_SelectionChanged;
