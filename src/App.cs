@@ -73,11 +73,11 @@ public class App : Application
     {
         var r = Resources;
         void Pincel(string clave, string hex) => r[clave] = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
-        Pincel("Fondo", "#10182A"); Pincel("Panel", "#1A2438"); Pincel("Texto", "#E8EDF5");
-        Pincel("Tenue", "#8A97AD"); Pincel("Pista", "#2A3650");
-        Pincel("Rojo", "#E5484D"); Pincel("Naranja", "#F5A524"); Pincel("Verde", "#30A46C"); Pincel("Azul", "#3E8EF7");
-        Pincel("EstadoErrorFondo", "#3A1D24"); Pincel("EstadoAtencionFondo", "#3A2F1A"); Pincel("EstadoCorrectoFondo", "#17322A");
-        Pincel("AzulGrafico", "#4C9AFF"); Pincel("VerdeGrafico", "#3DD68C"); Pincel("Celeste", "#5BC8F5");
+        Pincel("Fondo", "#F4F6FA"); Pincel("Panel", "#FFFFFF"); Pincel("Texto", "#1B2333");
+        Pincel("Tenue", "#5B6475"); Pincel("Pista", "#E3E8F0");
+        Pincel("Rojo", "#D93036"); Pincel("Naranja", "#D9822B"); Pincel("Verde", "#218358"); Pincel("Azul", "#2F6FDB");
+        Pincel("EstadoErrorFondo", "#FDECEC"); Pincel("EstadoAtencionFondo", "#FFF4E0"); Pincel("EstadoCorrectoFondo", "#E6F6EE");
+        Pincel("AzulGrafico", "#3B82F6"); Pincel("VerdeGrafico", "#22A06B"); Pincel("Celeste", "#0EA5C6");
 
         r["H1"] = Estilo<TextBlock>((TextBlock.FontSizeProperty, 24.0), (TextBlock.FontWeightProperty, FontWeights.SemiBold));
         r["H2"] = Estilo<TextBlock>((TextBlock.FontSizeProperty, 17.0), (TextBlock.FontWeightProperty, FontWeights.SemiBold));
