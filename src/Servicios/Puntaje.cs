@@ -111,7 +111,7 @@ public static class Puntaje
         return new Medicion(DateTime.Now, momento, Total(partes), partes, arranque?.Ultimo.Total);
     }
 
-    private static int Total(List<ParteDePuntaje> partes)
+    internal static int Total(List<ParteDePuntaje> partes)
     {
         var max = partes.Sum(p => p.Maximo);
         // The total is a percentage of the maximums actually counted. For example, 60 points out

@@ -31,8 +31,14 @@ namespace KitRendimiento.Servicios
         /// Encendido solo si el usuario envía diagnóstico, fuera de las pruebas de captura y sin
         /// NORVOLIO_CARPETA definida (la misma variable que mueve la carpeta de datos en Config).
         /// </summary>
-        public static bool Activo => Config.Actual.EnviarDiagnostico && App.Captura is null
-            && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NORVOLIO_CARPETA"));
+        public static bool Activo => Config.Actual.EnviarDiagnostico
+            && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NORVOLIO_CARPETA")) && SinCaptura();
+
+        /// <summary>
+        /// Aparte de Activo: así, con la carpeta de datos movida, decidir no toca la interfaz (App),
+        /// que no existe donde el programa corre sin ventana, como en las pruebas.
+        /// </summary>
+        static bool SinCaptura() => App.Captura is null;
 
         public static void Iniciar()
         {
