@@ -47,6 +47,7 @@ public class App : Application
         app.CargarRecursos();
         var ventana = new MainWindow
         {
+            Title = "Kit de rendimiento",
             Background = (Brush)app.Resources["Fondo"],
             Foreground = (Brush)app.Resources["Texto"],
         };
