@@ -363,8 +363,10 @@ public partial class MainWindow : Window
         PantallaCarga.Visibility = Visibility.Collapsed;
     }
 
-    // Los ajustes que tocan servicios se quedan fuera del Debloat.
-    private static bool IncluirEnDebloat(Ajuste ajuste) => ajuste.Servicios.Length == 0;
+    // Debloat lista su grupo y los de su lista básica (p2p también es de Optimización); los que
+    // tocan servicios se quedan fuera.
+    private static bool IncluirEnDebloat(Ajuste ajuste) => ajuste.Servicios.Length == 0
+        && (ajuste.Grupo == "debloat" || DebloatBasico.Contains(ajuste.Id));
 
     /// <summary>Abrir la página dispara una sola lectura: salir y volver no
     /// la repite salvo que se fuerce.</summary>

@@ -87,6 +87,27 @@ public static class Memoria
     }
 
     /// <summary>
+    /// Saca de la RAM lo que cada proceso no está usando (vuelve a cargarlo si lo necesita) y, como
+    /// administrador, vacía la lista en espera. Mide la memoria disponible antes y después.
+    /// </summary>
+    public static Liberacion LiberarAhora()
+    {
+        var (_, total, antes) = Estado();
+        int procesos = 0;
+        foreach (var proceso in System.Diagnostics.Process.GetProcesses())
+        {
+            using var _ = proceso;
+            // Los procesos del sistema y de otras cuentas no se dejan abrir; se saltan.
+            try { if (EmptyWorkingSet(proceso.Handle)) procesos++; }
+            catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+        }
+        // Vaciar la lista en espera pide este privilegio, que solo tiene un administrador.
+        bool enEspera = ActivarPrivilegio("SeProfileSingleProcessPrivilege") && VaciarEnEspera();
+        var (_, _, despues) = Estado();
+        return new Liberacion(antes, despues, total, procesos, enEspera);
+    }
+
+    /// <summary>
     /// Lists at most 30 windowed user programs, largest working set first; an empty array when none
     /// qualify.
     /// </summary>
