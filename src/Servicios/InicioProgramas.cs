@@ -91,6 +91,32 @@ public static partial class Inicio
             categoria, paraTodos, origen, programas);
     }
 
+    /// <summary>
+    /// Tareas de inicio de las apps de la Tienda: cada una es una subclave
+    /// &lt;familia&gt;\&lt;TaskId&gt; con su DWORD State (0 y 1 apagada, 2 encendida, 3 y 4 impuestas
+    /// por directiva), la misma que Cambiar escribe.
+    /// </summary>
+    private static void LeerPaquetes(List<ProgramaInicio> programas)
+    {
+        using var raiz = Registry.CurrentUser.OpenSubKey(Paquetes);
+        if (raiz == null) return;
+        PackageManager? gestor = null;
+        foreach (var familia in raiz.GetSubKeyNames())
+        {
+            using var paquete = raiz.OpenSubKey(familia);
+            foreach (var tarea in paquete?.GetSubKeyNames() ?? [])
+            {
+                using var clave = paquete!.OpenSubKey(tarea);
+                // Other subkeys of the package hold no State and are not startup tasks.
+                if (clave?.GetValue("State") is not int estado) continue;
+                gestor ??= new PackageManager();
+                var (titulo, archivo) = DatosPaquete(gestor, familia, tarea);
+                programas.Add(new ProgramaInicio(familia + @"\" + tarea, "Apps de la Tienda", estado is 2 or 4, false,
+                    "Paquete", titulo, "", archivo) { PorDirectiva = estado is 3 or 4 });
+            }
+        }
+    }
+
     private static (string Nombre, string Descripcion) DatosPaquete(
         PackageManager gestor, string familia, string tarea)
     {

@@ -62,6 +62,45 @@ public static partial class TareasInicio
         finally { Marshal.FinalReleaseComObject(servicio); }
     }
 
+    /// <summary>
+    /// Lee las tareas de una carpeta del Programador y de sus subcarpetas. Suelta cada objeto COM
+    /// al terminar con él, también la carpeta recibida.
+    /// </summary>
+    private static void Visitar(dynamic carpeta, List<TareaInicio> tareas)
+    {
+        try
+        {
+            // 1 = TASK_ENUM_HIDDEN: hidden tasks can start with Windows too. The collections are
+            // 1-based.
+            dynamic lista = carpeta.GetTasks(1);
+            try
+            {
+                for (int i = 1; i <= (int)lista.Count; i++)
+                {
+                    dynamic tarea = lista[i];
+                    // A task Windows won't let this user read is skipped; the rest are still listed.
+                    try { if (LeerTarea(tarea) is TareaInicio leida) tareas.Add(leida); }
+                    catch (Exception e) when (e is COMException or UnauthorizedAccessException or System.Xml.XmlException) { }
+                    finally { Marshal.FinalReleaseComObject(tarea); }
+                }
+            }
+            finally { Marshal.FinalReleaseComObject(lista); }
+
+            dynamic subcarpetas = carpeta.GetFolders(0);
+            try
+            {
+                for (int i = 1; i <= (int)subcarpetas.Count; i++)
+                {
+                    // Visitar releases the subfolder itself.
+                    try { Visitar(subcarpetas[i], tareas); }
+                    catch (Exception e) when (e is COMException or UnauthorizedAccessException) { }
+                }
+            }
+            finally { Marshal.FinalReleaseComObject(subcarpetas); }
+        }
+        finally { Marshal.FinalReleaseComObject(carpeta); }
+    }
+
     private static dynamic Conectar()
     {
         Type? tipo = Type.GetTypeFromProgID("Schedule.Service", throwOnError: true);

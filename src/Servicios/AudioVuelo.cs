@@ -1,0 +1,48 @@
+namespace KitRendimiento.Servicios;
+
+/// <summary>
+/// Revisión del WiFi que se corta: junta los cortes de las últimas 24 h con el ahorro de energía
+/// del adaptador activo y propone el ajuste que la ventana aplica desde el aviso.
+/// </summary>
+public static class AudioVuelo
+{
+    /// <summary>Desde cuántos cortes en 24 h el WiFi merece un aviso.</summary>
+    const int CortesMolestos = 3;
+
+    /// <summary>
+    /// Aviso del WiFi, o null si no se corta. Cuando propone priorizar la tarjeta su clave es el
+    /// nombre de este método: así la ventana sabe hacia dónde mover la energía del adaptador.
+    /// </summary>
+    public static Task<Aviso?> WifiAsync(bool esAdmin) => Task.Run(() =>
+    {
+        Red.Cortes(1, out var cortes);
+        if (cortes < CortesMolestos || Optimizacion.AjusteWifiInicio() is not { } adaptador) return null;
+        var destino = Destino(cortes, Optimizacion.LeerEnergiaWifi(adaptador.Instancia),
+            Respaldo.Cargar().ContainsKey("redahorro"));
+        // The change itself needs administrator rights; without them the notice leads to the list
+        // of disconnections instead.
+        var accion = esAdmin ? "wifi-energia" : "red-cortes";
+        return destino switch
+        {
+            0 => new Aviso("Atención",
+                $"El WiFi se cortó {cortes} veces en las últimas 24 h y Windows puede apagar la tarjeta para ahorrar energía.",
+                accion, esAdmin ? "Priorizar el WiFi" : "Ver cortes", nameof(WifiAsync)),
+            2 => new Aviso("Info",
+                $"El WiFi se sigue cortando ({cortes} veces en 24 h) aunque la tarjeta ya no ahorra energía: el ahorro no era la causa y puedes devolverlo.",
+                accion, esAdmin ? "Restaurar el ahorro" : "Ver cortes", "wifi-ahorro"),
+            _ => (Aviso?)null,
+        };
+    });
+
+    /// <summary>
+    /// Hacia dónde conviene llevar la energía del adaptador (0 sin ahorro, 2 con ahorro), o null
+    /// si no hay nada que proponer. Con cortes frecuentes y el ahorro activo (o sin valor, que es
+    /// lo de fábrica) se prioriza la tarjeta; si el ahorro ya lo quitó el programa y los cortes
+    /// siguen, se propone devolverlo.
+    /// </summary>
+    public static int? Destino(int cortes24h, int? energia, bool quitadoPorElPrograma)
+        => cortes24h < CortesMolestos ? null
+         : energia != 0 ? 0
+         : quitadoPorElPrograma ? 2
+         : null;
+}
