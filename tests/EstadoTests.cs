@@ -24,10 +24,10 @@ public class EstadoTests
     }
 
     [Theory]
-    [InlineData(5, 2, false, 0)]        // Windows puede apagar la tarjeta: priorizarla
-    [InlineData(5, 0, true, 2)]         // el programa quitó el ahorro y los cortes siguen: devolverlo
-    [InlineData(5, 0, false, null)]     // el ahorro lo quitó otro: nada que deshacer
-    [InlineData(2, 2, false, null)]     // pocos cortes: sin aviso
+    [InlineData(5, null, false, 0)]     // Windows puede apagar la tarjeta: priorizarla
+    [InlineData(5, 0x18, true, 2)]      // el programa quitó el ahorro y los cortes siguen: devolverlo
+    [InlineData(5, 0x10, false, null)]  // el ahorro lo quitó otro: nada que deshacer
+    [InlineData(2, null, false, null)]  // pocos cortes: sin aviso
     public void AvisoDelWifiEligeHaciaDondeLlevarLaEnergia(int cortes, int? energia, bool quitadoPorElPrograma, int? destino)
         => Assert.Equal(destino, AudioVuelo.Destino(cortes, energia, quitadoPorElPrograma));
 

@@ -36,13 +36,14 @@ public static class AudioVuelo
 
     /// <summary>
     /// Hacia dónde conviene llevar la energía del adaptador (0 sin ahorro, 2 con ahorro), o null
-    /// si no hay nada que proponer. Con cortes frecuentes y el ahorro activo (o sin valor, que es
-    /// lo de fábrica) se prioriza la tarjeta; si el ahorro ya lo quitó el programa y los cortes
-    /// siguen, se propone devolverlo.
+    /// si no hay nada que proponer. <paramref name="energia"/> es el valor de energía del
+    /// adaptador: el ahorro está activo si no tiene ninguno de los bits que lo apagan (sin valor es
+    /// lo de fábrica). Con cortes frecuentes y el ahorro activo se prioriza la tarjeta; si el ahorro
+    /// ya lo quitó el programa y los cortes siguen, se propone devolverlo.
     /// </summary>
     public static int? Destino(int cortes24h, int? energia, bool quitadoPorElPrograma)
         => cortes24h < CortesMolestos ? null
-         : energia != 0 ? 0
+         : ((energia ?? 0) & Optimizacion.SinAhorro) == 0 ? 0
          : quitadoPorElPrograma ? 2
          : null;
 }
