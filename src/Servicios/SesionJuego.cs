@@ -100,6 +100,84 @@ public sealed class SesionJuego
         }
     }
 
+    /// <summary>
+    /// Una pasada de la sesión: suma al juego los procesos nuevos con los nombres de
+    /// <paramref name="nombresJuego"/>, le repone <see cref="PrioridadJuego"/> si se la quitaron, frena
+    /// los trabajadores de Windows (con <see cref="FrenarWindows"/>) y los programas que pasan de
+    /// <see cref="UmbralCpu"/> % de procesador entre dos pasadas (con <see cref="FrenarProgramas"/>), y
+    /// olvida los procesos que ya cerraron. Este programa nunca se frena.
+    /// </summary>
+    public void Vigilar(string[]? nombresJuego)
+    {
+        int propio = Environment.ProcessId;
+        if (nombresJuego is { Length: > 0 })
+        {
+            List<int> nuevos = [];
+            foreach (string nombre in nombresJuego.Distinct(StringComparer.OrdinalIgnoreCase))
+                foreach (Process p in Process.GetProcessesByName(nombre))
+                    using (p) if (!_juego.Contains(p.Id)) nuevos.Add(p.Id);
+            if (nuevos.Count > 0) AgregarJuego(nuevos);
+        }
+
+        foreach (int pid in _juego.ToArray())
+        {
+            try
+            {
+                using Process p = Process.GetProcessById(pid);
+                if (PrioridadJuego is { } clase && p.PriorityClass != clase)
+                {
+                    p.PriorityClass = clase;
+                    PrioridadRepuesta++;
+                }
+            }
+            catch (ArgumentException) { _juego.Remove(pid); }   // el proceso ya cerró
+            catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+        }
+
+        foreach ((int pid, Frenado f) in _frenados.ToArray())
+        {
+            try
+            {
+                using Process p = Process.GetProcessById(pid);
+                if (p.StartTime != f.Inicio) _frenados.Remove(pid);   // otro proceso heredó el número
+            }
+            catch (ArgumentException) { _frenados.Remove(pid); }
+            catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+        }
+
+        // El uso de procesador es el tiempo consumido entre dos pasadas, sobre todos los hilos del equipo.
+        DateTime ahora = DateTime.UtcNow;
+        double segundos = (ahora - _medidoEn).TotalSeconds * Environment.ProcessorCount;
+        bool hayAnterior = _medidoEn != default && ahora > _medidoEn;
+        int sesion = Process.GetCurrentProcess().SessionId;
+        Dictionary<int, TimeSpan> medidos = [];
+        foreach (Process p in Process.GetProcesses())
+        {
+            using (p)
+            {
+                try
+                {
+                    if (p.Id == propio || _juego.Contains(p.Id) || _frenados.ContainsKey(p.Id)) continue;
+                    if (TrabajadoresWindows.Contains(p.ProcessName))
+                    {
+                        if (FrenarWindows) Frenar(p);
+                        continue;
+                    }
+                    if (!FrenarProgramas || p.SessionId != sesion || EsIntocable(p.ProcessName)) continue;
+                    TimeSpan cpu = p.TotalProcessorTime;
+                    medidos[p.Id] = cpu;
+                    if (hayAnterior && _cpuAnterior.TryGetValue(p.Id, out TimeSpan antes)
+                        && (cpu - antes).TotalSeconds / segundos * 100 > UmbralCpu)
+                        Frenar(p);
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException) { }
+            }
+        }
+        _cpuAnterior.Clear();
+        foreach ((int pid, TimeSpan cpu) in medidos) _cpuAnterior[pid] = cpu;
+        _medidoEn = ahora;
+    }
+
     public static bool EsIntocable(string nombre) => Intocables.Contains(nombre) || PrefijosIntocables.Any(p => nombre.StartsWith(p, StringComparison.OrdinalIgnoreCase));
 
     private void Frenar(Process p)
@@ -378,7 +456,7 @@ public sealed class SesionJuego
             {
                 try
                 {
-                    if (proceso.SessionId != sesion || proceso.MainWindowHandle == IntPtr.Zero || EsIntocable(proceso.ProcessName)) continue;
+                    if (proceso.Id == Environment.ProcessId || proceso.SessionId != sesion || proceso.MainWindowHandle == IntPtr.Zero || EsIntocable(proceso.ProcessName)) continue;
                     string? ruta = RutaProceso.De(proceso);
                     // Anything under the Windows folder counts as part of the system and is never
                     // offered for closing.
@@ -437,7 +515,7 @@ public sealed class SesionJuego
 
             Process[] Procesos() => [.. Process.GetProcessesByName(nombre).Where(p =>
             {
-                try { return string.Equals(RutaProceso.De(p), ruta, StringComparison.OrdinalIgnoreCase); }
+                try { return p.Id != Environment.ProcessId && string.Equals(RutaProceso.De(p), ruta, StringComparison.OrdinalIgnoreCase); }
                 catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { return false; }
             })];
         }
