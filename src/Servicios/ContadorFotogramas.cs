@@ -19,7 +19,7 @@ public record LecturaFps(double Fps, double UnoPorCiento);
 /// Vulkan y OpenGL con un solo método, y no puede afectar a un juego protegido.
 /// </summary>
 public sealed class ContadorFotogramas : IDisposable {
-    const string Huella = "B2A706BC6AD475749E3B7E3409263AA1E6906D45BDCF993F6DBC0F660188F1AF";
+    internal const string Huella = "B2A706BC6AD475749E3B7E3409263AA1E6906D45BDCF993F6DBC0F660188F1AF";
     readonly Process _motor;
     readonly Queue<(DateTime cuando, double milisegundos)> _ventana = new();
     readonly object _candado = new();

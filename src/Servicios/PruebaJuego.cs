@@ -21,7 +21,6 @@ public static class PruebaJuego
 {
     // El archivo y la huella son los que ContadorFotogramas.Iniciar exige para arrancar el motor.
     private const string Archivo = "PresentMon-2.6.0-x64.exe";
-    private const string Huella = "B2A706BC6AD475749E3B7E3409263AA1E6906D45BDCF993F6DBC0F660188F1AF";
     private const string Enlace = "https://github.com/GameTechDev/PresentMon/releases/download/v2.6.0/" + Archivo;
     private const int Segundos = 30;
 
@@ -57,7 +56,7 @@ public static class PruebaJuego
     {
         if (!File.Exists(archivo)) return false;
         using FileStream datos = File.OpenRead(archivo);
-        return Convert.ToHexString(SHA256.HashData(datos)).Equals(Huella, StringComparison.Ordinal);
+        return Convert.ToHexString(SHA256.HashData(datos)).Equals(ContadorFotogramas.Huella, StringComparison.Ordinal);
     }
 
     /// <summary>
