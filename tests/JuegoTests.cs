@@ -65,6 +65,11 @@ public class JuegoTests
         finally { Directory.Delete(carpeta, true); }
     }
 
+    [Fact]
+    public void LaSesionDeJuegoNuncaFrenaNiCierraAlPrograma()
+        // El ejecutable toma el nombre del ensamblado del programa.
+        => Assert.True(SesionJuego.EsIntocable(typeof(Config).Assembly.GetName().Name!));
+
     [Theory]
     [InlineData("oficina", true)]
     [InlineData("gamer", false)]

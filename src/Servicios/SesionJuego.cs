@@ -26,8 +26,8 @@ public sealed class SesionJuego
         "dwm", "audiodg", "explorer", "sihost", "ctfmon", "fontdrvhost", "ShellExperienceHost",
         "StartMenuExperienceHost", "SearchHost", "TextInputHost", "RuntimeBroker", "conhost",
         "MsMpEng", "NisSrv", "SecurityHealthService", "Memory Compression",
-        // NexCore en sí mismo.
-        "NexCore",
+        // El programa en sí mismo (su ejecutable toma el nombre del proyecto).
+        "KitRendimiento",
         // Grabación y transmisión: frenarlas tira los fotogramas.
         "obs64", "obs32", "obs", "Streamlabs OBS", "XSplit.Core",
         // Voz y mensajería: cortarlas a mitad de partida es peor que no ganar los megas que liberan.
@@ -105,11 +105,10 @@ public sealed class SesionJuego
     /// <paramref name="nombresJuego"/>, le repone <see cref="PrioridadJuego"/> si se la quitaron, frena
     /// los trabajadores de Windows (con <see cref="FrenarWindows"/>) y los programas que pasan de
     /// <see cref="UmbralCpu"/> % de procesador entre dos pasadas (con <see cref="FrenarProgramas"/>), y
-    /// olvida los procesos que ya cerraron. Este programa nunca se frena.
+    /// olvida los procesos que ya cerraron. Este programa es intocable: nunca se frena.
     /// </summary>
     public void Vigilar(string[]? nombresJuego)
     {
-        int propio = Environment.ProcessId;
         if (nombresJuego is { Length: > 0 })
         {
             List<int> nuevos = [];
@@ -157,7 +156,7 @@ public sealed class SesionJuego
             {
                 try
                 {
-                    if (p.Id == propio || _juego.Contains(p.Id) || _frenados.ContainsKey(p.Id)) continue;
+                    if (_juego.Contains(p.Id) || _frenados.ContainsKey(p.Id)) continue;
                     if (TrabajadoresWindows.Contains(p.ProcessName))
                     {
                         if (FrenarWindows) Frenar(p);
@@ -456,7 +455,7 @@ public sealed class SesionJuego
             {
                 try
                 {
-                    if (proceso.Id == Environment.ProcessId || proceso.SessionId != sesion || proceso.MainWindowHandle == IntPtr.Zero || EsIntocable(proceso.ProcessName)) continue;
+                    if (proceso.SessionId != sesion || proceso.MainWindowHandle == IntPtr.Zero || EsIntocable(proceso.ProcessName)) continue;
                     string? ruta = RutaProceso.De(proceso);
                     // Anything under the Windows folder counts as part of the system and is never
                     // offered for closing.
@@ -515,7 +514,7 @@ public sealed class SesionJuego
 
             Process[] Procesos() => [.. Process.GetProcessesByName(nombre).Where(p =>
             {
-                try { return p.Id != Environment.ProcessId && string.Equals(RutaProceso.De(p), ruta, StringComparison.OrdinalIgnoreCase); }
+                try { return string.Equals(RutaProceso.De(p), ruta, StringComparison.OrdinalIgnoreCase); }
                 catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { return false; }
             })];
         }
