@@ -129,7 +129,7 @@ public partial class MainWindow
         estado.VerticalAlignment = VerticalAlignment.Center;
         var franja = new Border { Padding = new Thickness(12, 8, 12, 8), CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 6, 0, 8), Child = Pila(Orientation.Horizontal, icono, estado) };
         franja.SetBinding(Border.BackgroundProperty, "FondoEstadoEquipo");
-        Moldes.Boton(CoheteInicio, "Limpieza rápida", true);
+        Rotular(CoheteInicio, "Limpieza rápida", principal: true);
         CoheteInicio.RenderTransform = VueloCoheteInicio;
         Moldes.Texto(EstadoCoheteInicio, "Suave").Visibility = Visibility.Collapsed;
 
@@ -172,7 +172,7 @@ public partial class MainWindow
             new Viewbox { Stretch = Stretch.Fill, Height = 140, Child = grafico }));
 
         // Puntaje del equipo, mejoras y atajos.
-        Moldes.Boton(MedirPuntajeBoton, "Medir mi equipo");
+        Rotular(MedirPuntajeBoton, "Medir mi equipo");
         ValorPuntaje.Style = (Style)FindResource("H1");
         ValorPuntaje.FontSize = 40;
         Moldes.Texto(NivelPuntaje).FontWeight = FontWeights.SemiBold;
@@ -181,7 +181,7 @@ public partial class MainWindow
         PartesPuntaje.ItemTemplate = Plantilla(PiezaPila(Orientation.Vertical,
             PiezaPila(Orientation.Horizontal, PiezaTexto("Nombre", true), Moldes.Pieza("Puntos", "{0:0.#}"), Moldes.Pieza("Maximo", "de {0}")),
             Moldes.Pieza("Detalle", estilo: "Suave")));
-        Moldes.Boton(BotonAplicarMejorasInicio, "Aplicar las mejoras de mi perfil", true);
+        Rotular(BotonAplicarMejorasInicio, "Aplicar las mejoras de mi perfil", principal: true);
         foreach (var (boton, texto, vista) in new[]
         {
             (BotonAbrirVistaInicio1, "Programas que abren con Windows", "optimizar-inicio"),
@@ -189,7 +189,7 @@ public partial class MainWindow
             (BotonAbrirVistaInicio3, "Preparar para jugar", "optimizar-juegos"),
             (BotonAbrirVistaInicio4, "Conexión para jugar", "red-juegos"),
         })
-            Moldes.Boton(boton, texto).Tag = vista;
+            Rotular(boton, texto).Tag = vista;
         var puntaje = Moldes.Tarjeta(Pila(
             Rotulo("Puntaje del equipo", "H2"), MedirPuntajeBoton, ValorPuntaje, NivelPuntaje, ComparacionPuntaje,
             EstadoPuntaje, PartesPuntaje, BotonAplicarMejorasInicio));
@@ -211,7 +211,7 @@ public partial class MainWindow
                 PiezaBoton("AccionRevision", RevisarAviso_Click, "RevisionVisible"),
                 PiezaBoton("=Ver cortes", VerCortesAviso_Click, "VerCortes"))));
         var avisos = Moldes.Lista("Avisos", Plantilla(fila));
-        Moldes.Boton(DeshacerIntervencionInicio, "Deshacer");
+        Rotular(DeshacerIntervencionInicio, "Deshacer");
         DeshacerIntervencionInicio.VerticalAlignment = VerticalAlignment.Top;
         DockPanel.SetDock(DeshacerIntervencionInicio, Dock.Right);
         TituloIntervencionInicio.Style = (Style)FindResource("H2");
@@ -277,8 +277,8 @@ public partial class MainWindow
         foto.SetBinding(Image.SourceProperty, "Foto");
         var descripcion = Moldes.Suave(Enlazado("DescripcionFoto"));
         descripcion.MaxWidth = 220;
-        Moldes.Boton(BotonCopiarInformeEquipo, "Copiar informe");
-        Moldes.Boton(ElegirFoto, "Cambiar foto");
+        Rotular(BotonCopiarInformeEquipo, "Copiar informe");
+        Rotular(ElegirFoto, "Cambiar foto");
         Moldes.Texto(Copiado, "Suave");
         var resumen = Pila(
             Moldes.Par("Procesador", "Procesador"), Moldes.Par("Tarjeta de video", "Graficos"),
@@ -332,9 +332,9 @@ public partial class MainWindow
         var unidades = new ComboBox { Width = 120, Margin = new Thickness(0, 4, 8, 4) };
         unidades.SetBinding(ItemsControl.ItemsSourceProperty, "Disco.Unidades");
         unidades.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedItemProperty, new Binding("Disco.Unidad") { Mode = BindingMode.TwoWay });
-        Moldes.Boton(BotonMedirDisco, "Medir velocidad", true);
+        Rotular(BotonMedirDisco, "Medir velocidad", principal: true);
         BotonMedirDisco.SetBinding(IsEnabledProperty, "Disco.NoMidiendo");
-        Moldes.Boton(BotonDetenerDisco, "Detener");
+        Rotular(BotonDetenerDisco, "Detener");
         BotonDetenerDisco.SetBinding(IsEnabledProperty, "Disco.Midiendo");
         var veredicto = Enlazado("Disco.Veredicto");
         veredicto.FontWeight = FontWeights.SemiBold;
@@ -361,15 +361,15 @@ public partial class MainWindow
 
         // 0: internet y DNS.
         Moldes.Texto(EstadoDestino, "Suave");
-        Moldes.Boton(BotonMedirInternet, "Medir velocidad de internet", true);
+        Rotular(BotonMedirInternet, "Medir velocidad de internet", principal: true);
         BotonMedirInternet.SetBinding(IsEnabledProperty, "Red.NoMidiendo");
         var avance = new ProgressBar { Maximum = 100, Height = 6, Margin = new Thickness(0, 4, 0, 4) };
         avance.SetBinding(System.Windows.Controls.Primitives.RangeBase.ValueProperty, new Binding("Red.PorcentajeVelocidad") { Mode = BindingMode.OneWay });
         Moldes.Texto(DnsActual);
         ListaDns.ItemTemplate = Moldes.Datos();
         Moldes.Texto(EstadoDns, "Suave");
-        Moldes.Boton(BotonDnsRapido, "Usar el DNS más rápido");
-        Moldes.Boton(BotonDnsVolver, "Volver al DNS de antes");
+        Rotular(BotonDnsRapido, "Usar el DNS más rápido");
+        Rotular(BotonDnsVolver, "Volver al DNS de antes");
         var internet = Pila(
             Rotulo("Conexión", "H2"), Enlazado("Red.Conexion"), Moldes.Lista("Red.Wifi", Moldes.Datos()),
             Rotulo("Respuesta de internet", "H2"), Moldes.Lista("Red.Destinos", destino), EstadoDestino,
@@ -379,7 +379,7 @@ public partial class MainWindow
             Rotulo("DNS", "H2"), DnsActual, ListaDns, EstadoDns, Pila(Orientation.Horizontal, BotonDnsRapido, BotonDnsVolver));
 
         // 1: dispositivos de la red local.
-        Moldes.Boton(BuscarDispositivos, "Buscar dispositivos", true);
+        Rotular(BuscarDispositivos, "Buscar dispositivos", principal: true);
         Moldes.Texto(EstadoDispositivos, "Suave");
         ListaDispositivos.ItemTemplate = Plantilla(PiezaPila(Orientation.Vertical,
             PiezaPila(Orientation.Horizontal, PiezaTexto("Nombre", true), PiezaTexto("IP")),
@@ -408,16 +408,16 @@ public partial class MainWindow
         RegionesLol.Orientation = Orientation.Horizontal;
         RegionesLol.Children.Add(Moldes.Suave(new TextBlock { Text = "Región:", VerticalAlignment = VerticalAlignment.Center }, 0, 8));
         RegionesLol.Children.Add(SeleccionarRegionLol);
-        Moldes.Boton(BotonAbrirEstadoRegion, "Ver estado del servicio");
-        Moldes.Boton(BotonCompararRutaJuego, "Comparar router y servidor");
+        Rotular(BotonAbrirEstadoRegion, "Ver estado del servicio");
+        Rotular(BotonCompararRutaJuego, "Comparar router y servidor");
         Moldes.Texto(EstadoServicioJuego);
         Moldes.Texto(EstadoRutaJuego);
         DestinoServidorJuego.Width = 260;
         DestinoServidorJuego.Margin = new Thickness(0, 4, 8, 4);
         DestinoServidorJuego.VerticalContentAlignment = VerticalAlignment.Center;
-        Moldes.Boton(BotonGuardarServidorJuego, "Guardar servidor");
+        Rotular(BotonGuardarServidorJuego, "Guardar servidor");
         Moldes.Texto(EstadoServidorJuego, "Suave");
-        Moldes.Boton(BotonAbrirVistaRed, "Optimizar Windows para este juego").Tag = "optimizar-juegos";
+        Rotular(BotonAbrirVistaRed, "Optimizar Windows para este juego").Tag = "optimizar-juegos";
         var juegos = Pila(
             JuegosEnEjecucion, SeleccionarJuego, RegionesLol,
             Pila(Orientation.Horizontal, BotonAbrirEstadoRegion, BotonCompararRutaJuego), EstadoServicioJuego, EstadoRutaJuego,
@@ -440,7 +440,7 @@ public partial class MainWindow
         ListaControlesVentilador.ItemTemplate = Plantilla(PiezaPila(Orientation.Horizontal,
             PiezaTexto("Equipo", true), PiezaTexto("Nombre"), Moldes.Fijo("En refuerzo", "EnRefuerzo"),
             PiezaBoton("=Reforzar 30 s", ReforzarVentilador_Click)));
-        Moldes.Boton(RestaurarVentilador, "Volver al modo automático");
+        Rotular(RestaurarVentilador, "Volver al modo automático");
         RestaurarVentilador.Visibility = Visibility.Collapsed;
         Moldes.Texto(AccionVentiladores, "Suave");
         VistaVentiladores.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
@@ -454,19 +454,19 @@ public partial class MainWindow
         NombreSaludo.Width = 260;
         NombreSaludo.Margin = new Thickness(0, 4, 8, 4);
         NombreSaludo.VerticalContentAlignment = VerticalAlignment.Center;
-        Moldes.Boton(BotonGuardarSaludo, "Guardar");
+        Rotular(BotonGuardarSaludo, "Guardar");
         Moldes.Texto(EstadoSaludo, "Suave");
         ModoLigero.Content = "Modo ligero: lee los sensores cada 2 segundos en vez de cada segundo";
         ModoLigero.Margin = new Thickness(0, 4, 0, 4);
         EnviarDiagnostico.Content = "Enviar estadísticas de uso anónimas para mejorar el programa";
         EnviarDiagnostico.Margin = new Thickness(0, 4, 0, 4);
         Moldes.Texto(EstadoActualizacion, "Suave");
-        Moldes.Boton(BotonBuscarActualizacion, "Buscar actualización");
-        Moldes.Boton(AbrirNuevaVersion, "Abrir la versión nueva", true);
+        Rotular(BotonBuscarActualizacion, "Buscar actualización");
+        Rotular(AbrirNuevaVersion, "Abrir la versión nueva", principal: true);
         AbrirNuevaVersion.Visibility = Visibility.Collapsed;
-        Moldes.Boton(BotonCambiarPerfilAjustes, "Cambiar perfil");
+        Rotular(BotonCambiarPerfilAjustes, "Cambiar perfil");
         Moldes.Texto(PerfilEnAjustes);
-        Moldes.Boton(ElegirFotoAjustes, "Elegir foto");
+        Rotular(ElegirFotoAjustes, "Elegir foto");
         Moldes.Texto(EstadoAjustesFoto, "Suave");
         VistaAjustes.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         VistaAjustes.Content = Pila(
@@ -482,16 +482,6 @@ public partial class MainWindow
     /// <summary>Piezas de estas vistas que no están en MainWindow.Piezas.cs.</summary>
     static class Moldes
     {
-        /// <summary>Da texto y estilo a un botón con nombre (el principal, azul).</summary>
-        public static Button Boton(Button boton, string texto, bool principal = false)
-        {
-            boton.Content = texto;
-            boton.SetResourceReference(FrameworkElement.StyleProperty, principal ? "Boton" : "BotonSecundario");
-            boton.Margin = new Thickness(0, 4, 8, 4);
-            boton.HorizontalAlignment = HorizontalAlignment.Left;
-            return boton;
-        }
-
         /// <summary>Texto con nombre que el código llena: con ajuste de línea y, si se da, un estilo.</summary>
         public static TextBlock Texto(TextBlock texto, string? estilo = null)
         {

@@ -472,15 +472,6 @@ public partial class MainWindow
 
     // ---------------------------------------------------------------- Piezas de estas vistas
 
-    /// <summary>Texto fijo de un botón o casilla y, si se da, el Tag que lee su manejador.</summary>
-    void Rotular(ContentControl control, string texto, string? tag = null, bool principal = false)
-    {
-        control.Content = texto;
-        if (tag is not null) control.Tag = tag;
-        control.Margin = new Thickness(0, 4, 8, 4);
-        if (control is Button) control.Style = (Style)FindResource(principal ? "Boton" : "BotonSecundario");
-    }
-
     /// <summary>Textos de estado que ocupan varias líneas.</summary>
     static void Envolver(params TextBlock[] textos)
     {

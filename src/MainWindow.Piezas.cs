@@ -26,6 +26,18 @@ public partial class MainWindow
     TextBlock Rotulo(string texto, string estilo = "Suave")
         => new() { Text = texto, Style = (Style)FindResource(estilo), Margin = new Thickness(0, 10, 0, 4) };
 
+    /// <summary>Texto fijo de un botón o casilla con nombre, su estilo (el principal, azul) y, si se
+    /// da, el Tag que lee su manejador.</summary>
+    static T Rotular<T>(T control, string texto, string? tag = null, bool principal = false) where T : ContentControl
+    {
+        control.Content = texto;
+        if (tag is not null) control.Tag = tag;
+        control.Margin = new Thickness(0, 4, 8, 4);
+        control.HorizontalAlignment = HorizontalAlignment.Left;
+        if (control is Button) control.SetResourceReference(StyleProperty, principal ? "Boton" : "BotonSecundario");
+        return control;
+    }
+
     /// <summary>Texto enlazado a una propiedad del DataContext.</summary>
     static TextBlock Enlazado(string ruta)
     {
