@@ -31,15 +31,9 @@ public sealed class ContadorFotogramas : IDisposable {
 
     ContadorFotogramas(Process motor, int pid) { _motor = motor; Pid = pid; }
 
-    /// <summary>Arranca el motor de medida. Null si no hay permisos de administrador, el ejecutable no está en disco o su huella no coincide.</summary>
-    public static ContadorFotogramas? Iniciar(int pid) {
-        var exe = Path.Combine(Config.Carpeta, "PresentMon-2.6.0-x64.exe");
-        if (!App.EsAdmin) return null;
-        if (!File.Exists(exe)) return null;
-        // The file is hashed as it sits on disk right before launching, and any mismatch returns
-        // null.
-        using (var stream = File.OpenRead(exe))
-            if (!Convert.ToHexString(SHA256.HashData(stream)).Equals(Huella, StringComparison.Ordinal)) return null;
+    /// <summary>Cómo se lanza PresentMon para seguir al proceso <paramref name="pid"/>, con su
+    /// salida CSV por la consola. La prueba de fluidez lo lanza igual, con otra sesión.</summary>
+    internal static ProcessStartInfo Arranque(string exe, int pid, string sesion) {
         var inicio = new ProcessStartInfo(exe) {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true,
@@ -49,8 +43,20 @@ public sealed class ContadorFotogramas : IDisposable {
         // --stop_existing_session ends one left open by an earlier run.
         foreach (var defecto in new[] { "--process_id", pid.ToString(CultureInfo.InvariantCulture), "--output_stdout",
             "--no_console_stats", "--terminate_on_proc_exit", "--stop_existing_session",
-            "--session_name", "NorvoLio-contador", "--v1_metrics" }) inicio.ArgumentList.Add(defecto);
-        var motor = Process.Start(inicio);
+            "--session_name", sesion, "--v1_metrics" }) inicio.ArgumentList.Add(defecto);
+        return inicio;
+    }
+
+    /// <summary>Arranca el motor de medida. Null si no hay permisos de administrador, el ejecutable no está en disco o su huella no coincide.</summary>
+    public static ContadorFotogramas? Iniciar(int pid) {
+        var exe = Path.Combine(Config.Carpeta, "PresentMon-2.6.0-x64.exe");
+        if (!App.EsAdmin) return null;
+        if (!File.Exists(exe)) return null;
+        // The file is hashed as it sits on disk right before launching, and any mismatch returns
+        // null.
+        using (var stream = File.OpenRead(exe))
+            if (!Convert.ToHexString(SHA256.HashData(stream)).Equals(Huella, StringComparison.Ordinal)) return null;
+        var motor = Process.Start(Arranque(exe, pid, "NorvoLio-contador"));
         if (motor is null) return null;
         var contador = new ContadorFotogramas(motor, pid);
         // La consola debe vaciarse aunque no nos importe — si no, se llena y el motor se queda mudo.

@@ -95,17 +95,8 @@ public static class PruebaJuego
         }
         catch (ArgumentException) { throw new InvalidOperationException("El juego se cerró antes de medir."); }
 
-        ProcessStartInfo inicio = new(Ruta)
-        {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true,
-            WorkingDirectory = Environment.SystemDirectory,
-        };
-        // Los mismos argumentos que el contador, con otra sesión para no cerrar la suya.
-        foreach (string argumento in new[] { "--process_id", pid.ToString(CultureInfo.InvariantCulture), "--output_stdout",
-            "--no_console_stats", "--terminate_on_proc_exit", "--stop_existing_session",
-            "--session_name", "KitRendimiento-prueba", "--v1_metrics" }) inicio.ArgumentList.Add(argumento);
-        using Process motor = Process.Start(inicio) ?? throw new InvalidOperationException("PresentMon no arrancó.");
+        // Como el contador, con otra sesión para no cerrar la suya.
+        using Process motor = Process.Start(ContadorFotogramas.Arranque(Ruta, pid, "KitRendimiento-prueba")) ?? throw new InvalidOperationException("PresentMon no arrancó.");
         motor.ErrorDataReceived += (_, _) => { };
         motor.BeginErrorReadLine();
 
