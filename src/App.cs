@@ -38,10 +38,10 @@ public class App : Application
             }
 
         var app = new App { ShutdownMode = ShutdownMode.OnMainWindowClose };
-        app.DispatcherUnhandledException += (_, e) => Registro.Error("interfaz", e.Exception);
+        app.DispatcherUnhandledException += (_, e) => Fallo("interfaz", e.Exception);
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
-            if (e.ExceptionObject is Exception ex) Registro.Error("proceso", ex);
+            if (e.ExceptionObject is Exception ex) Fallo("proceso", ex);
         };
         TaskScheduler.UnobservedTaskException += (_, e) => Registro.Error("tarea", e.Exception);
         app.CargarRecursos();
@@ -52,6 +52,19 @@ public class App : Application
             Foreground = (Brush)app.Resources["Texto"],
         };
         app.Run(ventana);
+    }
+
+    static Exception? _fallo;
+
+    /// <summary>
+    /// Una excepción sin atender cierra el proceso: se anota una vez (la de la interfaz llega también
+    /// al dominio) y la cola se envía antes de que termine.
+    /// </summary>
+    static void Fallo(string donde, Exception ex)
+    {
+        if (ReferenceEquals(Interlocked.Exchange(ref _fallo, ex), ex)) return;
+        Registro.Error(donde, ex);
+        Registro.Cerrar();
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ public class DestinoPing : Notif
     /// <summary>Muestras que se guardan: un minuto a una por segundo.</summary>
     public const int MaximoMuestras = 60;
 
-    // null es una muestra sin respuesta dentro del plazo.
+    // Tiempos en ms, del más viejo al más nuevo; null es una muestra sin respuesta dentro del plazo.
     private readonly Queue<long?> _muestras = new();
 
     public DestinoPing(string nombre, string host, bool puedeQuitar)
@@ -23,8 +23,6 @@ public class DestinoPing : Notif
     /// <summary>Los destinos guardados se pueden quitar; los de juegos no.</summary>
     public bool PuedeQuitar { get; }
 
-    /// <summary>Tiempos en ms, del más viejo al más nuevo; null donde no hubo respuesta.</summary>
-    public IReadOnlyCollection<long?> Muestras => _muestras;
     public int CantidadMuestras => _muestras.Count;
 
     /// <summary>Porcentaje de muestras sin respuesta; 0 mientras no hay muestras.</summary>

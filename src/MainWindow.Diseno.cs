@@ -279,6 +279,8 @@ public partial class MainWindow
         descripcion.MaxWidth = 220;
         Rotular(BotonCopiarInformeEquipo, "Copiar informe");
         Rotular(ElegirFoto, "Cambiar foto");
+        // Las fotos se guardan con el modelo del PC: Iniciar las habilita cuando ya lo leyó.
+        ElegirFoto.IsEnabled = false;
         Moldes.Texto(Copiado, "Suave");
         var resumen = Pila(
             Moldes.Par("Procesador", "Procesador"), Moldes.Par("Tarjeta de video", "Graficos"),
@@ -467,6 +469,7 @@ public partial class MainWindow
         Rotular(BotonCambiarPerfilAjustes, "Cambiar perfil");
         Moldes.Texto(PerfilEnAjustes);
         Rotular(ElegirFotoAjustes, "Elegir foto");
+        ElegirFotoAjustes.IsEnabled = false;
         Moldes.Texto(EstadoAjustesFoto, "Suave");
         VistaAjustes.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         VistaAjustes.Content = Pila(
@@ -482,11 +485,12 @@ public partial class MainWindow
     /// <summary>Piezas de estas vistas que no están en MainWindow.Piezas.cs.</summary>
     static class Moldes
     {
-        /// <summary>Texto con nombre que el código llena: con ajuste de línea y, si se da, un estilo.</summary>
-        public static TextBlock Texto(TextBlock texto, string? estilo = null)
+        /// <summary>Texto con nombre que el código llena: con ajuste de línea, margen arriba y abajo y,
+        /// si se da, un estilo.</summary>
+        public static TextBlock Texto(TextBlock texto, string? estilo = null, double margen = 2)
         {
             texto.TextWrapping = TextWrapping.Wrap;
-            texto.Margin = new Thickness(0, 2, 0, 2);
+            texto.Margin = new Thickness(0, margen, 0, margen);
             if (estilo is not null) texto.SetResourceReference(FrameworkElement.StyleProperty, estilo);
             return texto;
         }

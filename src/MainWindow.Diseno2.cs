@@ -32,7 +32,8 @@ public partial class MainWindow
         Rotular(AplicarRecomendados, "Aplicar recomendados", principal: true);
         Rotular(CambiarPerfil, "Cambiar perfil");
         NombrePerfil.Style = (Style)FindResource("H2");
-        Envolver(DetallePerfil, ConsejosPerfil, TextoModoAutoPerfil, EstadoModoAutoPerfil, RecomendacionJuego, EstadoOptimizacion);
+        foreach (var texto in new[] { DetallePerfil, ConsejosPerfil, TextoModoAutoPerfil, EstadoModoAutoPerfil, RecomendacionJuego,
+            EstadoOptimizacion }) Moldes.Texto(texto, margen: 4);
         DetallePerfil.Style = (Style)FindResource("Suave");
         ModoAutoPerfil.Content = TextoModoAutoPerfil;
         PanelModoAutoPerfil.Children.Add(ModoAutoPerfil);
@@ -45,7 +46,7 @@ public partial class MainWindow
         // 0 · Perfil y ajustes
         PanelProgramasPerfil.Header = "Aplicaciones de tu perfil";
         Rotular(ActualizarProgramasPerfil, "Actualizar");
-        Envolver(EstadoProgramasPerfil);
+        Moldes.Texto(EstadoProgramasPerfil, margen: 4);
         PanelProgramasPerfil.Content = Pila(ActualizarProgramasPerfil, EstadoProgramasPerfil, ListaProgramasPerfil);
         ListaProgramasPerfil.ItemTemplate = Plantilla(PiezaFila(Dock.Right,
             PiezaBoton("=Revisar", AbrirHerramientaPerfil_Click),
@@ -62,7 +63,7 @@ public partial class MainWindow
         var perfilYAjustes = Pila(PanelProgramasPerfil, Rotulo("Ajustes de Windows", "H2"), ListaAjustes);
 
         // 1 · Inicio de Windows
-        Envolver(EstadoInicio, ResumenArranque, EstadoTareasInicio);
+        foreach (var texto in new[] { EstadoInicio, ResumenArranque, EstadoTareasInicio }) Moldes.Texto(texto, margen: 4);
         ListaRetrasos.ItemTemplate = Plantilla(PiezaFila(Dock.Right,
             PiezaBoton("=Quitar del inicio", DesactivarInicio, "VerQuitar"),
             PiezaTexto("Texto", true), PiezaTexto("Consejo")));
@@ -89,9 +90,9 @@ public partial class MainWindow
 
         // 2 · Juegos
         NivelEquipoJuego.Style = (Style)FindResource("H2");
-        Envolver(ResumenEquipoJuego, ObjetivoJuego, TextoOpcionNucleos, TextoOpcionPausar, ResumenCerrarAlJugar,
+        foreach (var texto in new[] { ResumenEquipoJuego, ObjetivoJuego, TextoOpcionNucleos, TextoOpcionPausar, ResumenCerrarAlJugar,
             EstadoEquipoJuego, EstadoInventarioJuegos, ConsejosJuego, EstadoJuegoOptimizado, AntesFluidez, DespuesFluidez,
-            NotaComparacionJuego, EstadoFluidez);
+            NotaComparacionJuego, EstadoFluidez }) Moldes.Texto(texto, margen: 4);
         // Recomendar resuelve el hallazgo y vuelve a analizar, así la lista deja de mostrarlo.
         var hallazgo = PiezaBoton("Etiqueta", Recomendar, "Visible");
         hallazgo.SetBinding(TagProperty, new Binding("Accion"));
@@ -133,7 +134,7 @@ public partial class MainWindow
             PanelComparacionJuego, EstadoFluidez);
 
         // 3 · Historial
-        Envolver(EstadoHistorial);
+        Moldes.Texto(EstadoHistorial, margen: 4);
         ListaHistorial.ItemTemplate = Plantilla(PiezaFila(Dock.Right,
             PiezaBoton("=Deshacer", RestaurarLoteDebloat, "PuedeDeshacer", visibleEsBool: true),
             PiezaTexto("Lote.Nombre", true), PiezaTexto("Fecha"), PiezaTexto("Detalle")));
@@ -157,7 +158,7 @@ public partial class MainWindow
         Rotular(BuscarDriversBoton, "Buscar drivers", principal: true);
         Rotular(BotonActualizacionesOpcionales, "Actualizaciones opcionales de Windows");
         Rotular(BotonAbrirCarpetaDescargas, "Abrir la carpeta de descargas");
-        Envolver(EstadoDrivers, InfoInstalador, EstadoProgramas);
+        foreach (var texto in new[] { EstadoDrivers, InfoInstalador, EstadoProgramas }) Moldes.Texto(texto, margen: 4);
         ListaDrivers.ItemTemplate = Plantilla(PiezaFila(Dock.Right,
             PiezaPila(Orientation.Horizontal,
                 PiezaBoton("=Descargar e instalar", DescargarDriver_Click, "VerDescarga"),
@@ -203,7 +204,7 @@ public partial class MainWindow
         Rotular(CopiarDiagnostico, "Copiar el resultado");
         // Copiar queda apagado hasta que un análisis dé resultados (AnalizarWindows).
         CopiarDiagnostico.IsEnabled = false;
-        Envolver(EstadoDiagnostico);
+        Moldes.Texto(EstadoDiagnostico, margen: 4);
         var arreglo = PiezaBoton("Etiqueta", Diagnosticar, "Visible");
         arreglo.SetBinding(TagProperty, new Binding("Accion"));
         ListaDiagnostico.ItemTemplate = Plantilla(PiezaFila(Dock.Right, arreglo,
@@ -214,7 +215,7 @@ public partial class MainWindow
         HerramientaDiagnostico.Children.Add(new ScrollViewer { Content = ListaDiagnostico, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 
         // Debloat
-        Envolver(EstadoDebloat);
+        Moldes.Texto(EstadoDebloat, margen: 4);
         Rotular(BotonDesactivarDebloat, "Aplicar lo marcado", principal: true);
         Rotular(BotonDesactivarDebloatAvanzado, "Aplicar lo marcado", "avanzado", principal: true);
         Rotular(BotonQuitarApps, "Quitar las apps marcadas", principal: true);
@@ -246,7 +247,7 @@ public partial class MainWindow
         Rotular(PrevisualizarLimpieza, "Analizar");
         Rotular(EjecutarLimpieza, "Limpiar lo marcado", principal: true);
         Rotular(BotonAbrirAlmacenamientoWindows, "Almacenamiento de Windows");
-        Envolver(EstadoLimpieza);
+        Moldes.Texto(EstadoLimpieza, margen: 4);
         Rotular(VerResultadoLimpiezaInicio, "Ver el resultado en Inicio");
         VerResultadoLimpiezaInicio.HorizontalAlignment = HorizontalAlignment.Left;
         VerResultadoLimpiezaInicio.Visibility = Visibility.Collapsed;
@@ -256,7 +257,7 @@ public partial class MainWindow
 
         Rotular(BuscarDuplicados, "Elegir carpeta y analizar");
         BuscarDuplicados.HorizontalAlignment = HorizontalAlignment.Left;
-        Envolver(EstadoDuplicados, EstadoUsoProgramas);
+        foreach (var texto in new[] { EstadoDuplicados, EstadoUsoProgramas }) Moldes.Texto(texto, margen: 4);
         var copias = new FrameworkElementFactory(typeof(ItemsControl));
         copias.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("Archivos"));
         copias.SetValue(ItemsControl.ItemTemplateProperty, Plantilla(PiezaFila(Dock.Right,
@@ -278,7 +279,7 @@ public partial class MainWindow
 
         // Memoria, informe y accesos a otras vistas
         Rotular(BotonLiberarMemoria, "Liberar memoria", principal: true);
-        Envolver(EstadoMemoriaHerramientas, EstadoInformeHerramientas);
+        foreach (var texto in new[] { EstadoMemoriaHerramientas, EstadoInformeHerramientas }) Moldes.Texto(texto, margen: 4);
         Llenar(HerramientaMemoria, Rotulo("Libera la RAM que los programas reservan y no usan."), BotonLiberarMemoria, EstadoMemoriaHerramientas);
         Rotular(BotonCopiarInformeHerramientas, "Copiar el informe del equipo", principal: true);
         Llenar(HerramientaInforme, Rotulo("Copia un resumen del equipo para pegarlo donde te pidan ayuda."), BotonCopiarInformeHerramientas, EstadoInformeHerramientas);
@@ -321,7 +322,7 @@ public partial class MainWindow
     {
         // Lista de dispositivos
         Rotular(ActualizarPerifericos, "Actualizar");
-        Envolver(EstadoPerifericos);
+        Moldes.Texto(EstadoPerifericos, margen: 4);
         PrepararListaConFilas(ListaPerifericos);
         var insignia = new FrameworkElementFactory(typeof(Border));
         insignia.SetBinding(Border.BackgroundProperty, new Binding("ColorMarca"));
@@ -358,7 +359,7 @@ public partial class MainWindow
         IlustracionPeriferico.Width = IlustracionPeriferico.Height = 56;
         InsigniaPeriferico.Child = new Grid { Children = { IconoPeriferico, IlustracionPeriferico } };
         NombrePeriferico.Style = (Style)FindResource("H2");
-        Envolver(NombrePeriferico, DetallePeriferico, InfoBateriaBluetooth);
+        foreach (var texto in new[] { NombrePeriferico, DetallePeriferico, InfoBateriaBluetooth }) Moldes.Texto(texto, margen: 4);
         MarcaPeriferico.Child = MarcaPerifericoTexto;
         MarcaPeriferico.CornerRadius = new CornerRadius(4);
         MarcaPeriferico.Padding = new Thickness(6, 1, 6, 1);
@@ -394,10 +395,10 @@ public partial class MainWindow
             RepeticionTeclado, Rotulo("Escribe aquí para probar"), PruebaTeclado);
         Rotular(ProbarControl, "Probar el control");
         ProbarControl.HorizontalAlignment = HorizontalAlignment.Left;
-        Envolver(EstadoPruebaControl);
+        Moldes.Texto(EstadoPruebaControl, margen: 4);
         Llenar(PanelControl, ProbarControl, EstadoPruebaControl);
 
-        Envolver(InfoAudio, ConsejoAudio, EstadoAudio);
+        foreach (var texto in new[] { InfoAudio, ConsejoAudio, EstadoAudio }) Moldes.Texto(texto, margen: 4);
         Rango(VolumenAudio, 0, 100);
         Rotular(BotonAplicarVolumenAudio, "Aplicar nivel");
         Llenar(AudioVolumen, new TextBlock { Text = "Nivel", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) },
@@ -411,17 +412,18 @@ public partial class MainWindow
         Rotular(BotonCanalAudio1, "Izquierdo", "1");
         Rotular(BotonCanalAudio2, "Derecho", "2");
         Rotular(BotonCanalAudio3, "Ambos", "3");
-        Llenar(CanalesAudio, BotonCanalAudio1, BotonCanalAudio2, BotonCanalAudio3);
+        // Ambos queda fuera de CanalesAudio: una salida mono apaga solo izquierdo y derecho.
+        Llenar(CanalesAudio, BotonCanalAudio1, BotonCanalAudio2);
         // Ganancia en dB de cada banda del tono de prueba.
         Rango(GravesAudio, -12, 12);
         Rango(MediosAudio, -12, 12);
         Rango(AgudosAudio, -12, 12);
-        Llenar(AudioSalida, Rotulo("Tono de prueba"), CanalesAudio, Rotulo("Graves"), GravesAudio, Rotulo("Medios"), MediosAudio,
+        Llenar(AudioSalida, Rotulo("Tono de prueba"), Pila(Orientation.Horizontal, CanalesAudio, BotonCanalAudio3), Rotulo("Graves"), GravesAudio, Rotulo("Medios"), MediosAudio,
             Rotulo("Agudos"), AgudosAudio);
         Llenar(AccionesAudio, AudioEntrada, AudioSalida);
         Llenar(PanelAudio, InfoAudio, ConsejoAudio, AudioVolumen, AccionesAudio, EstadoAudio);
 
-        Envolver(TextoOtros, EstadoAjustesPerifericos);
+        foreach (var texto in new[] { TextoOtros, EstadoAjustesPerifericos }) Moldes.Texto(texto, margen: 4);
         Llenar(PanelOtros, TextoOtros, BotonesOtros);
         Rotular(BotonAplicarPerifericos, "Aplicar", principal: true);
         Rotular(BotonPerifericosParaJugar, "Valores para jugar");
@@ -431,7 +433,7 @@ public partial class MainWindow
             panel.Visibility = Visibility.Collapsed;
 
         // 1 · Marca
-        Envolver(FuncionesMarca, EstadoLogitech, LucesMarca);
+        foreach (var texto in new[] { FuncionesMarca, EstadoLogitech, LucesMarca }) Moldes.Texto(texto, margen: 4);
         Rotular(BotonSoftwareMarca, "Software de la marca");
         Rotular(BotonPaginaMarca, "Página oficial");
         BotonSoftwareMarca.Visibility = BotonPaginaMarca.Visibility = Visibility.Collapsed;
@@ -471,16 +473,6 @@ public partial class MainWindow
     }
 
     // ---------------------------------------------------------------- Piezas de estas vistas
-
-    /// <summary>Textos de estado que ocupan varias líneas.</summary>
-    static void Envolver(params TextBlock[] textos)
-    {
-        foreach (var texto in textos)
-        {
-            texto.TextWrapping = TextWrapping.Wrap;
-            texto.Margin = new Thickness(0, 4, 0, 4);
-        }
-    }
 
     /// <summary>Pone los elementos dentro de un panel que ya existe.</summary>
     static void Llenar(Panel panel, params UIElement[] hijos)

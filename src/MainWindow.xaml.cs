@@ -160,7 +160,8 @@ public partial class MainWindow : Window
             // Last takes the most recent record with this id. If there is none it throws, and
             // EjecutarIntervencionInicio reports the error.
             var registro = HistorialAjustes.Leer().Last(l => l.Id == id);
-            HistorialAjustes.Deshacer(registro.Id);
+            var cambio = HistorialAjustes.Deshacer(registro.Id).Cambios[0];
+            if (cambio.Estado != "Restaurado") throw new InvalidOperationException(cambio.Error ?? "No hay un valor anterior guardado para «" + cambio.Nombre + "».");
             return new ResultadoAccionInicio("Se deshizo un ajuste de WiFi", "Restauración", "El adaptador completa su actualización de energía.", "Valor original listo; aplica al reiniciar.", $"Se usó el registro del {registro.Fecha:dd/MM/yyyy HH:mm}.");
         }));
     }

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using KitRendimiento.Servicios;
 
 namespace KitRendimiento.Tests;
 
@@ -8,6 +9,6 @@ static class Carpeta
 {
     [ModuleInitializer]
     internal static void Preparar()
-        => Environment.SetEnvironmentVariable("NORVOLIO_CARPETA",
+        => Environment.SetEnvironmentVariable(Config.VariableCarpeta,
             Path.Combine(Path.GetTempPath(), "kit-pruebas-" + Guid.NewGuid().ToString("N")));
 }

@@ -24,12 +24,13 @@ public class EstadoTests
     }
 
     [Theory]
-    [InlineData(5, null, false, 0)]     // Windows puede apagar la tarjeta: priorizarla
-    [InlineData(5, 0x18, true, 2)]      // el programa quitó el ahorro y los cortes siguen: devolverlo
-    [InlineData(5, 0x10, false, null)]  // el ahorro lo quitó otro: nada que deshacer
-    [InlineData(2, null, false, null)]  // pocos cortes: sin aviso
-    public void AvisoDelWifiEligeHaciaDondeLlevarLaEnergia(int cortes, int? energia, bool quitadoPorElPrograma, int? destino)
-        => Assert.Equal(destino, AudioVuelo.Destino(cortes, energia, quitadoPorElPrograma));
+    [InlineData(5, null, null, 0)]      // Windows puede apagar la tarjeta: priorizarla
+    [InlineData(5, 0x18, 3, 2)]         // el programa quitó el ahorro y los cortes siguen: devolverlo
+    [InlineData(5, 0x18, 0, null)]      // los cortes fueron antes de que el cambio rija: esperar
+    [InlineData(5, 0x10, null, null)]   // el ahorro lo quitó otro: nada que deshacer
+    [InlineData(2, null, null, null)]   // pocos cortes: sin aviso
+    public void AvisoDelWifiEligeHaciaDondeLlevarLaEnergia(int cortes, int? energia, int? cortesDesdeElCambio, int? destino)
+        => Assert.Equal(destino, AudioVuelo.Destino(cortes, energia, cortesDesdeElCambio));
 
     [Theory]
     [InlineData(4, 100, "Error")]

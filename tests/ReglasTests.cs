@@ -26,6 +26,7 @@ public class ReglasTests
         Assert.Equal((1.5).ToString("0.#") + " GB", Formato.Bytes(1536L * 1024 * 1024));
         Assert.Equal("0 s", Formato.Duracion(0));
         Assert.Equal("1 min 35 s", Formato.Duracion(95));
+        Assert.Equal("2 min 0 s", Formato.Duracion(119.7));
         Assert.Equal("2 días 3 h", Formato.Duracion(new TimeSpan(2, 3, 10, 0)));
         Assert.Equal("1 h 5 min", Formato.Duracion(TimeSpan.FromMinutes(65)));
         Assert.Equal("0 min", Formato.Duracion(TimeSpan.Zero));

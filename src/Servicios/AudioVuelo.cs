@@ -17,8 +17,18 @@ public static class AudioVuelo
     {
         Red.Cortes(1, out var cortes);
         if (cortes < CortesMolestos || Optimizacion.AjusteWifiInicio() is not { } adaptador) return null;
-        var destino = Destino(cortes, Optimizacion.LeerEnergiaWifi(adaptador.Instancia),
-            Respaldo.Cargar().ContainsKey("redahorro"));
+        // Para devolver el ahorro solo cuentan los cortes desde que el cambio rige: después de la
+        // fecha del ajuste y del último arranque de Windows.
+        int? despues = null;
+        if (Respaldo.Cargar().TryGetValue("redahorro", out var respaldo))
+        {
+            var desde = DateTime.Now - TimeSpan.FromMilliseconds(Environment.TickCount64);
+            var lote = HistorialAjustes.Leer().FirstOrDefault(l => l.Id == respaldo.FirstOrDefault()?.Lote);
+            if (lote?.Fecha.LocalDateTime is { } fecha && fecha > desde) desde = fecha;
+            Red.Cortes(1, out var n, desde);
+            despues = n;
+        }
+        var destino = Destino(cortes, Optimizacion.LeerEnergiaWifi(adaptador.Instancia), despues);
         // The change itself needs administrator rights; without them the notice leads to the list
         // of disconnections instead.
         var accion = esAdmin ? "wifi-energia" : "red-cortes";
@@ -39,11 +49,12 @@ public static class AudioVuelo
     /// si no hay nada que proponer. <paramref name="energia"/> es el valor de energía del
     /// adaptador: el ahorro está activo si no tiene ninguno de los bits que lo apagan (sin valor es
     /// lo de fábrica). Con cortes frecuentes y el ahorro activo se prioriza la tarjeta; si el ahorro
-    /// ya lo quitó el programa y los cortes siguen, se propone devolverlo.
+    /// ya lo quitó el programa y los cortes siguen desde que el cambio rige
+    /// (<paramref name="cortesDesdeElCambio"/>, null si no lo quitó el programa), se propone devolverlo.
     /// </summary>
-    public static int? Destino(int cortes24h, int? energia, bool quitadoPorElPrograma)
+    public static int? Destino(int cortes24h, int? energia, int? cortesDesdeElCambio)
         => cortes24h < CortesMolestos ? null
          : ((energia ?? 0) & Optimizacion.SinAhorro) == 0 ? 0
-         : quitadoPorElPrograma ? 2
+         : cortesDesdeElCambio >= CortesMolestos ? 2
          : null;
 }

@@ -7,12 +7,15 @@ namespace KitRendimiento.Servicios;
 
 /// <summary>Preferencias persistentes (<c>%APPDATA%\NexCore\config.json</c>).</summary>
 public class Config {
+    /// <summary>Variable de entorno que mueve la carpeta de datos.</summary>
+    public const string VariableCarpeta = "NORVOLIO_CARPETA";
+
     public static string Carpeta { get; } = PrepararCarpeta();
 
     static string PrepararCarpeta() {
         // A non-empty value overrides the location and skips the migration. An empty value counts
         // as unset.
-        var raiz = Environment.GetEnvironmentVariable("NORVOLIO_CARPETA");
+        var raiz = Environment.GetEnvironmentVariable(VariableCarpeta);
         if (raiz is { Length: > 0 }) {
             Directory.CreateDirectory(raiz);
             return raiz;

@@ -13,9 +13,13 @@ public static class Formato
         return i == 0 ? $"{bytes} B" : $"{valor:0.#} {unidades[i]}";
     }
 
-    /// <summary>45.2 da "45.2 s" y 95 da "1 min 35 s".</summary>
+    /// <summary>45.2 da "45.2 s" y 95 da "1 min 35 s": desde un minuto se redondea al segundo antes de separar.</summary>
     public static string Duracion(double segundos)
-        => segundos < 60 ? $"{segundos:0.#} s" : $"{(int)(segundos / 60)} min {segundos % 60:0} s";
+    {
+        if (segundos < 60) return $"{segundos:0.#} s";
+        var enteros = (long)Math.Round(segundos);
+        return $"{enteros / 60} min {enteros % 60} s";
+    }
 
     /// <summary>Tiempos largos, como el encendido: "2 días 3 h", "3 h 20 min", "12 min".</summary>
     public static string Duracion(TimeSpan t)

@@ -250,7 +250,7 @@ public static class Red
         return datos;
     }
 
-    public static List<Dato> Cortes(int dias, out int ultimas24h)
+    public static List<Dato> Cortes(int dias, out int ultimas24h, DateTime? desde = null)
     {
         var registros = new List<Dato>();
         ultimas24h = 0;
@@ -270,8 +270,8 @@ public static class Red
                     var motivo = campos.GetValueOrDefault("Reason", "");
                     var voluntaria = Regex.IsMatch(motivo, @"(usuario|user)", RegexOptions.IgnoreCase);
                     // Every disconnection is listed, but only those not asked for by the user
-                    // within the last 24 hours are counted.
-                    if (!voluntaria && evento.TimeCreated > DateTime.Now.AddHours(-24)) ultimas24h++;
+                    // within the last 24 hours (or since desde, when given) are counted.
+                    if (!voluntaria && evento.TimeCreated > (desde ?? DateTime.Now.AddHours(-24))) ultimas24h++;
                     registros.Add(new($"{evento.TimeCreated:dd-MM HH:mm} · {campos.GetValueOrDefault("SSID", "")}",
                         voluntaria ? motivo + " (normal)" : motivo));
                 }

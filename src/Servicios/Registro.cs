@@ -29,10 +29,10 @@ namespace KitRendimiento.Servicios
 
         /// <summary>
         /// Encendido solo si el usuario envía diagnóstico, fuera de las pruebas de captura y sin
-        /// NORVOLIO_CARPETA definida (la misma variable que mueve la carpeta de datos en Config).
+        /// la variable de entorno que mueve la carpeta de datos (Config.VariableCarpeta).
         /// </summary>
         public static bool Activo => Config.Actual.EnviarDiagnostico
-            && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NORVOLIO_CARPETA")) && SinCaptura();
+            && string.IsNullOrEmpty(Environment.GetEnvironmentVariable(Config.VariableCarpeta)) && SinCaptura();
 
         /// <summary>
         /// Aparte de Activo: así, con la carpeta de datos movida, decidir no toca la interfaz (App),
