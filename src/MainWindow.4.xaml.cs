@@ -229,7 +229,11 @@ public partial class MainWindow : Window
             if ((SeleccionarJuego.SelectedItem as Juego)?.Id == juego.Id)
                 EstadoRutaJuego.Text = string.Join(Environment.NewLine, lineas);
         }
-        catch (Exception x) { EstadoRutaJuego.Text = "No se pudo medir. " + x.Message; }
+        catch (Exception x)
+        {
+            if ((SeleccionarJuego.SelectedItem as Juego)?.Id == juego.Id)
+                EstadoRutaJuego.Text = "No se pudo medir. " + x.Message;
+        }
         finally { boton.IsEnabled = true; }
     }
 

@@ -185,10 +185,9 @@ public partial class MainWindow : Window
             EstadoEquipoJuego.Text = $"Pantalla a {modo.HzMaximo} Hz.";
         else
         {
-            // The revert runs on the UI thread and its result is not checked. The status text
-            // claims the old rate even if Windows rejected it.
-            Pantallas.CambiarHz(modo.Dispositivo, modo.Hz);
-            EstadoEquipoJuego.Text = $"Volvió a {modo.Hz} Hz.";
+            // The revert also runs off the UI thread, and the status tells whether Windows took it.
+            EstadoEquipoJuego.Text = await Task.Run(() => Pantallas.CambiarHz(modo.Dispositivo, modo.Hz))
+                ? $"Volvió a {modo.Hz} Hz." : $"Windows no aceptó volver a {modo.Hz} Hz. Cámbialo en Configuración → Pantalla.";
         }
     }
 

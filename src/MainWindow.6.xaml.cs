@@ -156,8 +156,16 @@ namespace KitRendimiento
 
         private void CambiarDiagnostico_Click(object sender, RoutedEventArgs e)
         {
+            var anterior = Config.Actual.EnviarDiagnostico;
             Config.Actual.EnviarDiagnostico = EnviarDiagnostico.IsChecked == true;
-            try { Config.Actual.Guardar(); } catch (Exception) { }
+            try { Config.Actual.Guardar(); }
+            catch (Exception ex)
+            {
+                Config.Actual.EnviarDiagnostico = anterior;
+                EnviarDiagnostico.IsChecked = anterior;
+                EstadoActualizacion.Text = "No se pudo guardar la preferencia. " + ex.Message;
+                return;
+            }
             if (Config.Actual.EnviarDiagnostico) Registro.Iniciar();
         }
 

@@ -242,11 +242,12 @@ public partial class MainWindow
             try
             {
                 var pedido = new KitRendimiento.Servicios.ProgramaCatalogo(soft.Programa, soft.Programa, "Periféricos", "", soft.Winget, soft.Programa, null, null, soft.Pagina);
-                FuncionesMarca.Text = await KitRendimiento.Servicios.Descargas.Instalar(pedido, new Progress<string>(t => FuncionesMarca.Text = soft.Programa + ": " + t), CancellationToken.None);
+                var resultado = await KitRendimiento.Servicios.Descargas.Instalar(pedido, new Progress<string>(t => FuncionesMarca.Text = soft.Programa + ": " + t), CancellationToken.None);
                 // Redraws the accessory so the brand button switches to "Abrir" once a shortcut
-                // exists.
+                // exists, then shows the installer's result over the description.
                 if (_periferico != null)
                     MostrarPeriferico(_periferico);
+                FuncionesMarca.Text = resultado;
             }
             catch (Exception ex) { FuncionesMarca.Text = "No se pudo instalar " + soft.Programa + ". " + ex.Message; }
             finally { BotonSoftwareMarca.IsEnabled = true; }

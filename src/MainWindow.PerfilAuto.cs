@@ -150,8 +150,8 @@ public partial class MainWindow
             // pausados no se pierden y quedan recuperables.
             var pausa = new PausaJuego();
             Config.Actual.PausaJuego = pausa;
-            // A failed save is ignored; the pause object is still filled and saved again below.
-            try { Config.Actual.Guardar(); } catch { }
+            // Sin ese registro en disco no se pausa nada.
+            try { Config.Actual.Guardar(); } catch { Config.Actual.PausaJuego = null; return; }
             var resumen = new List<string>();
             if (foco.PausarUpdate && App.EsAdmin)
             {

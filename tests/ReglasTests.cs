@@ -83,6 +83,17 @@ public class ReglasTests
     {
         Assert.Equal("cloudflare", DnsRapido.ProveedorDe(IPAddress.Parse("2606:4700:4700::1111"))?.Id);
         Assert.Null(DnsRapido.ProveedorDe(IPAddress.Parse("192.0.2.1")));
+        // El router que da el DNS por IPv4 y por su dirección IPv6 local no lo bloquea; otro DNS privado, sí.
+        var casa = new DnsRapido.Adaptador(new Cable(), "id", "Ethernet", 1, "192.168.1.1", false,
+            [IPAddress.Parse("192.168.1.1"), IPAddress.Parse("fd00::1")]);
+        Assert.Null(DnsRapido.Bloqueo(casa));
+        Assert.NotNull(DnsRapido.Bloqueo(casa with { Servidores = [IPAddress.Parse("192.168.1.5")] }));
+    }
+
+    class Cable : System.Net.NetworkInformation.NetworkInterface
+    {
+        public override System.Net.NetworkInformation.NetworkInterfaceType NetworkInterfaceType =>
+            System.Net.NetworkInformation.NetworkInterfaceType.Ethernet;
     }
 
     [Fact]

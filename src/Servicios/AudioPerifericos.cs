@@ -130,9 +130,9 @@ public static class AudioPerifericos
                         Software: null)
                     { IdPnp = "SWD\\MMDEVAPI\\" + d.ID }, Jack: LeerJack(d), sentido));
 
-        // If any output is on an analog jack, output jacks are named as a headset with a
+        // If any input is on an analog jack, output jacks are named as a headset with a
         // microphone; otherwise they are plain headphones.
-        bool hayAudifonos = lista.Any(x => x.sentido == NAudio.CoreAudioApi.DataFlow.Render
+        bool hayAudifonos = lista.Any(x => x.sentido == NAudio.CoreAudioApi.DataFlow.Capture
             && x.jack is { EsJack: true });
         foreach (var (p, jack, sentido) in lista)
         {

@@ -53,9 +53,10 @@ public sealed class ContadorFotogramas : IDisposable {
         if (!App.EsAdmin) return null;
         if (!File.Exists(exe)) return null;
         // The file is hashed as it sits on disk right before launching, and any mismatch returns
-        // null.
-        using (var stream = File.OpenRead(exe))
-            if (!Convert.ToHexString(SHA256.HashData(stream)).Equals(Huella, StringComparison.Ordinal)) return null;
+        // null. It stays open, shared for reading only, until the method returns, so nobody can
+        // replace it between the hash and the launch.
+        using var stream = File.OpenRead(exe);
+        if (!Convert.ToHexString(SHA256.HashData(stream)).Equals(Huella, StringComparison.Ordinal)) return null;
         var motor = Process.Start(Arranque(exe, pid, "NorvoLio-contador"));
         if (motor is null) return null;
         var contador = new ContadorFotogramas(motor, pid);

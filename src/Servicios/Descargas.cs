@@ -235,17 +235,17 @@ public static class Descargas
 
     private static async Task<(int Codigo, string Salida)> Ejecutar(string exe, string args, CancellationToken cancelar)
     {
-        // Standard error is redirected but never read, so heavy error output could block the child
-        // process.
         using var p = Process.Start(new ProcessStartInfo(exe, args)
         {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true
         }) ?? throw new InvalidOperationException("No se pudo iniciar " + exe + ".");
-        // Standard output is read while the process runs. Waiting for exit first can deadlock once
-        // winget fills the pipe buffer.
+        // Both outputs are read while the process runs. Waiting for exit first can deadlock once
+        // winget fills a pipe buffer. Cancelling ends winget and what it started.
         var salida = p.StandardOutput.ReadToEndAsync(cancelar);
-        await p.WaitForExitAsync(cancelar);
+        _ = p.StandardError.ReadToEndAsync(cancelar);
+        try { await p.WaitForExitAsync(cancelar); }
+        catch (OperationCanceledException) { p.Kill(true); throw; }
         return (p.ExitCode, await salida);
     }
 
@@ -381,7 +381,7 @@ public static class Descargas
             // after this call returns zero.
             if (WinVerifyTrust(IntPtr.Zero, ref accion, ref data) != 0) return null;
         }
-        finally { Marshal.FreeHGlobal(pInfo); }
+        finally { Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pInfo); Marshal.FreeHGlobal(pInfo); }
         // The certificate is read again from the file after verification succeeds, so the name
         // returned always belongs to a file that just passed WinVerifyTrust.
         using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(archivo));

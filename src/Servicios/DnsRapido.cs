@@ -74,6 +74,9 @@ public static class DnsRapido
     /// fc00::/7: the first byte is 0xfc or 0xfd.
     /// </summary>
     private static bool EsUla(IPAddress a) => a.AddressFamily == AddressFamily.InterNetworkV6 && (a.GetAddressBytes()[0] & 0xfe) == 0xfc;
+    /// <summary>La puerta de enlace IPv4, o una dirección local única (fc00::/7) cuando el router ya da el DNS por IPv4: el mismo router la anuncia por IPv6.</summary>
+    private static bool EsDelRouter(Adaptador a, IPAddress s) =>
+        s.ToString() == a.Puerta || EsUla(s) && a.Servidores.Any(v => v.ToString() == a.Puerta);
     private static bool EsPrivada(IPAddress a)
     {
         if (a.AddressFamily == AddressFamily.InterNetworkV6) return EsUla(a);
@@ -102,9 +105,9 @@ public static class DnsRapido
             if (!string.IsNullOrWhiteSpace(IPGlobalProperties.GetIPGlobalProperties().DomainName)) return "el equipo pertenece a una empresa (dominio) y usa su propio DNS";
         }
         catch (NetworkInformationException) { }
-        // A private DNS that is not the gateway suggests a local resolver. The router acting as
+        // A private DNS that is not the router suggests a local resolver. The router acting as
         // DNS does not block the change.
-        if (a.Servidores.Any(s => EsPrivada(s) && s.ToString() != a.Puerta)) return "la red usa un DNS propio (por ejemplo Pi-hole o el de la oficina)";
+        if (a.Servidores.Any(s => EsPrivada(s) && !EsDelRouter(a, s))) return "la red usa un DNS propio (por ejemplo Pi-hole o el de la oficina)";
         return null;
     }
 
@@ -119,7 +122,7 @@ public static class DnsRapido
         foreach (IPAddress ip in a.Servidores.Where(s => s.AddressFamily == AddressFamily.InterNetwork || a.TieneV6).DistinctBy(s => s.ToString()).Take(3))
         {
             var p = ProveedorDe(ip);
-            string nombre = p?.Nombre ?? (ip.ToString() == a.Puerta ? "Tu router" : "Tu proveedor de internet");
+            string nombre = p?.Nombre ?? (EsDelRouter(a, ip) ? "Tu router" : "Tu proveedor de internet");
             candidatos.Add((nombre, ip, true, p?.Id));
         }
         // Providers already in use are not measured twice. Each remaining provider is measured

@@ -108,8 +108,8 @@ public static class Perifericos
                 var error => $"Windows informa un problema ({error})"
             };
             // Any node with a VID/PID that is not Bluetooth counts as USB/HID, including HID
-            // children of USB devices.
-            var conexion = id.StartsWith("BTH", StringComparison.OrdinalIgnoreCase) ? "Bluetooth" : id.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase) || vidPid.Success ? "USB/HID" : "";
+            // children of USB devices. Bluetooth HID children write their ids as "_VID&".
+            var conexion = id.StartsWith("BTH", StringComparison.OrdinalIgnoreCase) || id.Contains("_VID&", StringComparison.OrdinalIgnoreCase) ? "Bluetooth" : id.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase) || vidPid.Success ? "USB/HID" : "";
             var detalle = string.Join(" · ", new[] { marcaTexto.Length == 0 ? fabricanteCampo : marcaTexto, conexion, vidPid.Success ? "VID " + fabricante + " · PID " + producto : "" }
                 .Where(x => !string.IsNullOrWhiteSpace(x)));
             // AJUSTES-022: un control se muestra con el nombre identificado.

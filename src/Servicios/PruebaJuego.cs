@@ -86,6 +86,8 @@ public static class PruebaJuego
     /// <summary>Lee 30 s de fotogramas del proceso <paramref name="pid"/> y los resume. Windows y administrador.</summary>
     public static async Task<ResultadoFluidez> Medir(int pid)
     {
+        // Abierto solo para lectura desde la huella hasta el final: nadie lo reemplaza antes de que arranque.
+        using FileStream? bloqueo = File.Exists(Ruta) ? File.OpenRead(Ruta) : null;
         if (!TieneMotor) throw new InvalidOperationException("Falta PresentMon para medir.");
         string escena;
         try

@@ -158,8 +158,8 @@ public static class Red
         datos.Add(new("Red", ssid));
         var banda = Dato("Banda", "Band");
         var canal = Buscar(@"^(Canal|Channel)$");
-        // The trim drops the separator when only one of band or channel is present.
-        if (banda != null || canal != null) datos.Add(new("Banda y canal", $"{banda} · canal {canal}".Trim(' ', '·')));
+        // Only the parts that are present are joined, so one alone has no separator.
+        if (banda != null || canal != null) datos.Add(new("Banda y canal", string.Join(" · ", new[] { banda, canal is null ? null : "canal " + canal }.Where(x => x != null))));
 
         var senal = Buscar(@"^(Se.al|Signal)$");
         var rssi = Dato("Rssi");

@@ -366,7 +366,7 @@ public sealed class SesionJuego
         if (tamanos.Length < 2 || tamanos.Contains(0)) return null;
         NucleoLogico[] conCache = [.. todos.Where(n => cache[n.Indice] == tamanos.Max())];
         // Dividing by 1048576 turns bytes into MB; 33554432 bytes shows as 32 MB.
-        return ([.. conCache.Select(n => n.Id)], $"{conCache.Length} hilos con {tamanos.Max() / 1048576} MB de caché");
+        return conCache.Length >= 8 ? ([.. conCache.Select(n => n.Id)], $"{conCache.Length} hilos con {tamanos.Max() / 1048576} MB de caché") : null;
     }
 
     /// <summary>Fija los hilos que el proceso <paramref name="pid"/> usa por defecto. PROCESS_SET_LIMITED_INFORMATION (0x2000) basta y no exige privilegios extra.</summary>
@@ -387,7 +387,7 @@ public sealed class SesionJuego
         using RegistryKey clave = Registry.LocalMachine.CreateSubKey(ClaveUpdate, true)!;
         // A pause that already runs more than four hours ahead is kept as it is and nothing is
         // saved, so resuming will not shorten a pause the user set.
-        bool yaPausado = DateTime.TryParse(clave.GetValue("PauseUpdatesExpiryTime") as string, null,
+        bool yaPausado = DateTime.TryParse(clave.GetValue("PauseUpdatesExpiryTime") as string, System.Globalization.CultureInfo.InvariantCulture,
                                            System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTime expiry)
                          && expiry > DateTime.UtcNow.AddHours(4);
         if (!yaPausado)
@@ -395,8 +395,8 @@ public sealed class SesionJuego
             // The previous values are saved before writing; a null means the value did not exist
             // and is deleted again on resume.
             foreach (string valor in ValoresPausa) estado.ValoresUpdate[valor] = clave.GetValue(valor) as string;
-            string ahora = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-            string fin = DateTime.UtcNow.AddHours(4).ToString("yyyy-MM-ddTHH:mm:ssZ");
+            string ahora = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
+            string fin = DateTime.UtcNow.AddHours(4).ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
             foreach (string valor in ValoresPausa)
                 clave.SetValue(valor, valor.Contains("Start") ? ahora : fin, RegistryValueKind.String);
             hecho.Add("Windows Update en pausa");
