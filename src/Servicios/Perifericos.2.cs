@@ -29,9 +29,9 @@ public static class Perifericos
             "SELECT Name, Manufacturer, PNPClass, PNPDeviceID, CompatibleID, HardwareID, ConfigManagerErrorCode " +
             "FROM Win32_PnPEntity WHERE Present = TRUE");
         using var coleccion = busqueda.Get();
-        // AJUSTES-034: identidad Bluetooth y batería de cada nodo, antes del filtro por clase.
+        // Identidad Bluetooth y batería de cada nodo, antes del filtro por clase.
         var nodos = new Dictionary<string, IdentidadInalambrica>(StringComparer.OrdinalIgnoreCase);
-        // AJUSTES-035: modelo Apple (vendor 004C) de cada nodo Bluetooth.
+        // Modelo Apple (vendor 004C) de cada nodo Bluetooth.
         var modelosApple = new Dictionary<string, ushort>(StringComparer.OrdinalIgnoreCase);
         var encontrados = new List<Periferico>();
         // Each ManagementObject is disposed at the end of its own iteration, including iterations
@@ -44,10 +44,10 @@ public static class Perifericos
             var id = o["PNPDeviceID"] as string ?? "";
             var clase = o["PNPClass"] as string ?? "";
             var nombre = o["Name"] as string ?? "";
-            // AJUSTES-034: se lee antes de decidir si el nodo interesa.
+            // Se lee antes de decidir si el nodo interesa.
             if (id.StartsWith("BTH", StringComparison.OrdinalIgnoreCase) || clase is "AudioEndpoint" or "Mouse" or "Keyboard" or "HIDClass" or "Bluetooth")
                 nodos[id] = Inalambricos.Leer(id);
-            // AJUSTES-035: un HardwareID Bluetooth con vendor Apple deja su PID como modelo del nodo.
+            // Un HardwareID Bluetooth con vendor Apple deja su PID como modelo del nodo.
             if (id.StartsWith("BTH", StringComparison.OrdinalIgnoreCase))
                 if (o["HardwareID"] is not string[] enlaces) { }
                 else if (enlaces.Select(h => Regex.Match(h, @"VID&(?:0001)?004C_PID&([0-9A-F]{4})(?:$|[_\\])", RegexOptions.IgnoreCase))
@@ -64,7 +64,7 @@ public static class Perifericos
             var fabricante = vidPid.Groups[1].Value.ToUpperInvariant();
             var producto = vidPid.Groups[2].Value.ToUpperInvariant();
             var errorConfiguracion = o["ConfigManagerErrorCode"] as uint?;
-            // AJUSTES-022: los controles se identifican por VID/PID o por nombre, aunque Windows no los anuncie como tales.
+            // Los controles se identifican por VID/PID o por nombre, aunque Windows no los anuncie como tales.
             var controlGeneral = IdentificarControl(nombre, fabricante, producto);
             // An empty type means the node is not a peripheral of interest and is skipped below.
             var tipo = clase switch
@@ -72,7 +72,7 @@ public static class Perifericos
                 "Camera" or "Image" when !nombre.Contains("scanner", StringComparison.OrdinalIgnoreCase) => "Cámara",
                 "Mouse" => "Mouse",
                 "Keyboard" => "Teclado",
-                // AJUSTES-015: de la clase Bluetooth solo cuenta el emparejamiento DEV_ del dispositivo físico.
+                // De la clase Bluetooth solo cuenta el emparejamiento DEV_ del dispositivo físico.
                 "Bluetooth" when Regex.IsMatch(id, @"^BTH(?:ENUM|LE)\\DEV_[0-9a-f]{12}", RegexOptions.IgnoreCase) => "Bluetooth",
                 "XboxComposite" or "XnaComposite" or "XnaCompositeClass" => "Control",
                 _ => controlGeneral is not null && (clase is "HIDClass" or "Bluetooth" || clase.Contains("Xbox", StringComparison.OrdinalIgnoreCase)) ? "Control" :
@@ -80,16 +80,16 @@ public static class Perifericos
                       errorConfiguracion == 28 && vidPid.Success && id.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase) ? "USB sin controlador" : ""
             };
             if (tipo.Length == 0) continue;
-            // AJUSTES-019: se omiten los nodos 046D:C231 y 046D:C232.
+            // Se omiten los nodos 046D:C231 y 046D:C232.
             if (fabricante == "046D" && producto is "C231" or "C232") continue;
-            // AJUSTES-021: los CONVERTEDDEVICE duplican el teclado real.
+            // Los CONVERTEDDEVICE duplican el teclado real.
             if (tipo == "Teclado" && id.StartsWith(@"HID\CONVERTEDDEVICE", StringComparison.OrdinalIgnoreCase)) continue;
             var fabricanteCampo = o["Manufacturer"] as string ?? "";
             // Only HID nodes with a VID/PID read their HID strings; the VID:PID key is passed
             // along with the PnP id.
             if (vidPid.Success && id.StartsWith(@"HID\", StringComparison.OrdinalIgnoreCase))
             {
-                // AJUSTES-019: si Windows da un nombre o fabricante genérico, se usan los textos HID del dispositivo y de la interfaz.
+                // Si Windows da un nombre o fabricante genérico, se usan los textos HID del dispositivo y de la interfaz.
                 var (raiz, iface) = TextosHid.Leer(id, $"{fabricante}:{producto}");
                 if (iface.Length > 0 && EsGenerico(nombre))
                     nombre = Regex.Replace(iface, @"\s+(Gaming\s+)?(Mouse|Keyboard|Teclado)$", "", RegexOptions.IgnoreCase) is { Length: > 0 } sinTipo ? sinTipo : iface;
@@ -112,12 +112,12 @@ public static class Perifericos
             var conexion = id.StartsWith("BTH", StringComparison.OrdinalIgnoreCase) || id.Contains("_VID&", StringComparison.OrdinalIgnoreCase) ? "Bluetooth" : id.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase) || vidPid.Success ? "USB/HID" : "";
             var detalle = string.Join(" · ", new[] { marcaTexto.Length == 0 ? fabricanteCampo : marcaTexto, conexion, vidPid.Success ? "VID " + fabricante + " · PID " + producto : "" }
                 .Where(x => !string.IsNullOrWhiteSpace(x)));
-            // AJUSTES-022: un control se muestra con el nombre identificado.
+            // Un control se muestra con el nombre identificado.
             var nombreVisible = tipo == "Control" ? controlGeneral ?? nombre :
                 marcaTexto.Length > 0 && !nombre.Contains(marcaTexto, StringComparison.OrdinalIgnoreCase) ? $"{nombre} ({marcaTexto})" : nombre;
             // Un mouse sin conexión USB ni Bluetooth es el panel táctil o el mouse integrado.
             if (tipo == "Mouse" && conexion.Length == 0) nombreVisible = "Panel táctil o mouse integrado";
-            // AJUSTES-025: el teclado PS/2 es el integrado del equipo.
+            // El teclado PS/2 es el integrado del equipo.
             if (tipo == "Teclado" && nombre.Contains("PS/2", StringComparison.OrdinalIgnoreCase))
                 nombreVisible = "Teclado integrado";
             // The key is VID:PID when it is known, otherwise the PnP id; grouping and
@@ -125,7 +125,7 @@ public static class Perifericos
             encontrados.Add(new Periferico(nombreVisible, tipo, detalle, marcaTexto, estadoWindows,
                 vidPid.Success ? $"{fabricante}:{producto}" : id, marca) { IdPnp = id });
         }
-        // AJUSTES-031: de las interfaces de un mismo VID:PID queda la &MI_00; si no la hay, la que no es interfaz,
+        // De las interfaces de un mismo VID:PID queda la &MI_00; si no la hay, la que no es interfaz,
         // después el mouse y, en último caso, la primera.
         foreach (var grupo in encontrados.Where(x => x.Clave.Contains(':') && x.Tipo is "Mouse" or "Teclado").GroupBy(x => x.Clave).ToArray())
         {
@@ -139,9 +139,9 @@ public static class Perifericos
             // key are removed one by one.
             encontrados.RemoveAll(x => grupo.Contains(x) && x != principal);
         }
-        // AJUSTES-003/009/018: los dispositivos de audio se incorporan desde su propio catálogo.
+        // Los dispositivos de audio se incorporan desde su propio catálogo.
         try { encontrados.AddRange(AudioPerifericos.Dispositivos()); } catch (COMException) { }
-        // AJUSTES-034/035: radio, batería y modelo Apple se reparten entre los nodos del mismo contenedor o de la misma dirección Bluetooth.
+        // Radio, batería y modelo Apple se reparten entre los nodos del mismo contenedor o de la misma dirección Bluetooth.
         IdentidadInalambrica[] radios = [.. nodos.Values.Where(x => x.Bluetooth != null)];
         // Only nodes that report a battery value take part in battery sharing across related
         // nodes.
