@@ -4,7 +4,6 @@ using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Servicio = KitRendimiento.Servicios.Optimizacion;
 
 namespace KitRendimiento;
 
@@ -56,7 +55,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private static Ajuste AjusteDns() => Servicio.Catalogo().First(a => a.Id == "dnsrapido");
+    private static Ajuste AjusteDns() => Optimizacion.Catalogo().First(a => a.Id == "dnsrapido");
 
     private async void VolverDns_Click(object sender, RoutedEventArgs e)
     {
@@ -68,7 +67,7 @@ public partial class MainWindow : Window
         BotonDnsVolver.IsEnabled = false;
         try
         {
-            await Task.Run(() => Servicio.Deshacer(AjusteDns()));
+            await Task.Run(() => Optimizacion.Deshacer(AjusteDns()));
             EstadoDns.Text = "Volviste al DNS de antes.";
             ListaDns.ItemsSource = null;
         }

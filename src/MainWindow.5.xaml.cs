@@ -12,7 +12,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using KitRendimiento.Servicios;
-using IoPath = System.IO.Path;
 
 namespace KitRendimiento;
 

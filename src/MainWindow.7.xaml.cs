@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using PartidaJuego = KitRendimiento.Servicios.SesionJuego;
 
 namespace KitRendimiento;
 
@@ -103,7 +102,7 @@ public partial class MainWindow
         var pausa = Config.Actual.PausaJuego;
         if (pausa is null) return;
         // Los programas que el perfil tenía frenados no necesitan administrador.
-        PartidaJuego.Soltar(pausa.Frenados);
+        SesionJuego.Soltar(pausa.Frenados);
         if (pausa.ValoresUpdate.Count > 0 || pausa.Servicios.Count > 0)
         {
             // Reactiva lo pausado. Para ello hay que ser administrador; si esta
@@ -112,11 +111,11 @@ public partial class MainWindow
             // administrador, en vez de perderse en falso y dejar Windows
             // pausado para siempre.
             if (!App.EsAdmin) return;
-            PartidaJuego.ReanudarWindows(pausa);
+            SesionJuego.ReanudarWindows(pausa);
         }
         // Programs are reopened only after Windows has been resumed, or when nothing needed
         // administrator.
-        PartidaJuego.ReabrirProgramas(pausa);
+        SesionJuego.ReabrirProgramas(pausa);
         // The pause is cleared only once everything has been returned, so a failed save brings it
         // back on the next start.
         Config.Actual.PausaJuego = null;

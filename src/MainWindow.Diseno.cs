@@ -2,8 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using Forma = System.Windows.Shapes.Path;
-using Figura = System.Windows.Shapes.Shape;
+using Path = System.Windows.Shapes.Path;
+using Shape = System.Windows.Shapes.Shape;
 
 namespace KitRendimiento;
 
@@ -75,14 +75,14 @@ public partial class MainWindow
 
         // Encima de todo: la pantalla de carga que abre Carga y la sombra del diálogo de perfil.
         var aro = new System.Windows.Shapes.Ellipse { Width = 48, Height = 48, StrokeThickness = 5 };
-        aro.SetResourceReference(Figura.StrokeProperty, "Pista");
-        var giro = new Forma
+        aro.SetResourceReference(Shape.StrokeProperty, "Pista");
+        var giro = new Path
         {
             Width = 48, Height = 48, StrokeThickness = 5,
             Data = Geometry.Parse("M24,2.5 A21.5,21.5 0 0 1 45.5,24"),
             RenderTransform = GiroCarga, RenderTransformOrigin = new Point(0.5, 0.5),
         };
-        giro.SetResourceReference(Figura.StrokeProperty, "Azul");
+        giro.SetResourceReference(Shape.StrokeProperty, "Azul");
         TituloCarga.Style = (Style)FindResource("H2");
         TituloCarga.TextAlignment = TextAlignment.Center;
         TituloCarga.Margin = new Thickness(0, 16, 0, 4);
@@ -120,9 +120,9 @@ public partial class MainWindow
         // Saludo y estado del equipo, con la limpieza rápida.
         var saludo = Enlazado("Saludo");
         saludo.Style = (Style)FindResource("H1");
-        var icono = new Forma { Width = 20, Height = 20, Stretch = Stretch.Uniform, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
-        icono.SetBinding(Forma.DataProperty, "IconoEstadoEquipo");
-        icono.SetBinding(Figura.FillProperty, "EstadoColor");
+        var icono = new Path { Width = 20, Height = 20, Stretch = Stretch.Uniform, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
+        icono.SetBinding(Path.DataProperty, "IconoEstadoEquipo");
+        icono.SetBinding(Shape.FillProperty, "EstadoColor");
         var estado = Enlazado("EstadoEquipo");
         estado.SetBinding(TextBlock.ForegroundProperty, "EstadoColor");
         estado.FontWeight = FontWeights.SemiBold;
@@ -150,12 +150,12 @@ public partial class MainWindow
         var leyenda = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         foreach (var (ruta, nombre, color) in new[] { ("HistorialCpu", "CPU", "AzulGrafico"), ("HistorialGpu", "GPU", "VerdeGrafico"), ("HistorialRam", "RAM", "Celeste") })
         {
-            var area = new Forma { Opacity = 0.15 };
-            area.SetResourceReference(Figura.FillProperty, color);
-            area.SetBinding(Forma.DataProperty, ruta + ".Area");
-            var linea = new Forma { StrokeThickness = 1.5 };
-            linea.SetResourceReference(Figura.StrokeProperty, color);
-            linea.SetBinding(Forma.DataProperty, ruta + ".Trazo");
+            var area = new Path { Opacity = 0.15 };
+            area.SetResourceReference(Shape.FillProperty, color);
+            area.SetBinding(Path.DataProperty, ruta + ".Area");
+            var linea = new Path { StrokeThickness = 1.5 };
+            linea.SetResourceReference(Shape.StrokeProperty, color);
+            linea.SetBinding(Path.DataProperty, ruta + ".Trazo");
             grafico.Children.Add(area);
             grafico.Children.Add(linea);
             var marca = new TextBlock { Text = "■ " + nombre, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 14, 0) };
@@ -300,9 +300,9 @@ public partial class MainWindow
     {
         VerTodasLecturas.Content = "Mostrar también las lecturas secundarias de la tarjeta de video";
         VerTodasLecturas.Margin = new Thickness(0, 0, 0, 8);
-        var icono = new FrameworkElementFactory(typeof(Forma));
+        var icono = new FrameworkElementFactory(typeof(Path));
         icono.SetResourceReference(FrameworkElement.StyleProperty, "Icono");
-        icono.SetBinding(Forma.DataProperty, new Binding("Icono"));
+        icono.SetBinding(Path.DataProperty, new Binding("Icono"));
         icono.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 8, 0));
         var sensor = PiezaPila(Orientation.Horizontal,
             Moldes.Pieza("Nombre", ancho: 280), Moldes.Pieza("Tipo", ancho: 120, estilo: "Suave"),

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using PartidaJuego = KitRendimiento.Servicios.SesionJuego;
 
 namespace KitRendimiento;
 
@@ -157,7 +156,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    resumen.AddRange(await Task.Run(() => PartidaJuego.PausarWindows(pausa)));
+                    resumen.AddRange(await Task.Run(() => SesionJuego.PausarWindows(pausa)));
                 }
                 catch (Exception e) when (e is UnauthorizedAccessException or System.Security.SecurityException)
                 {
@@ -167,7 +166,7 @@ public partial class MainWindow
             // Saved again so the Windows Update values and services recorded while pausing survive
             // a crash.
             try { Config.Actual.Guardar(); } catch { }
-            _sesionPerfil = new PartidaJuego(foco.Pids)
+            _sesionPerfil = new SesionJuego(foco.Pids)
             {
                 FrenarWindows = App.EsAdmin,
                 PrioridadJuego = perfil == "basico" ? null : ProcessPriorityClass.AboveNormal

@@ -8,7 +8,6 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Windows;
-using LibreSensor = LibreHardwareMonitor.Hardware;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
