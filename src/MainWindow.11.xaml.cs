@@ -56,20 +56,20 @@ public partial class MainWindow : Window
         {
             // With sensors not ready, an empty list still lets the view, the warnings and the game
             // checks update.
-            var sensor = _sensoresListos ? await Task.Run(_sensores.Leer) : new List<Servicios.Lectura>();
-            _vm.Aplicar(sensor, _pawnIO);
+            var lecturas = _sensoresListos ? await Task.Run(_sensores.Leer) : new List<Servicios.Lectura>();
+            _vm.Aplicar(lecturas, _pawnIO);
             ActualizarControlesVentiladores();
             if (DateTime.Now >= _proximosAvisos)
             {
                 // The next time is set before awaiting, so a slow or failing diagnosis is retried
                 // only after 30 s. Ticks in between reuse the cached _avisosDiagnostico.
                 _proximosAvisos = DateTime.Now.AddSeconds(30);
-                _avisosDiagnostico = await Diagnosticar(sensor);
+                _avisosDiagnostico = await Diagnosticar(lecturas);
             }
 
             // Errors rank 0, "Atención" 1 and everything else 2. OrderBy is stable, so warnings
             // keep their source order within a level.
-            var avisos = Servicios.Estado.Termicas(sensor).Concat(_avisosDiagnostico).Concat(AvisosJuegos())
+            var avisos = Servicios.Estado.Termicas(lecturas).Concat(_avisosDiagnostico).Concat(AvisosJuegos())
                 .OrderBy(a => a.Nivel == "Error" ? 0 : a.Nivel == "Atención" ? 1 : 2)
                 .ToList();
             // "Bien" entries are shown only when nothing needs attention; one Error or Atención

@@ -377,8 +377,8 @@ public partial class MainWindow : Window
         if (adaptador == null) { DnsActual.Text = "Sin conexión a internet."; BotonDnsRapido.IsEnabled = false; return; }
         // An unknown server that equals the gateway is labelled router, any other unknown one
         // proveedor; Distinct removes a server repeated in the list.
-        var conocidos = adaptador.Servidores.Select(s => (DnsRapido.ProveedorDe(s)?.Nombre ?? (s.ToString() == adaptador.Puerta ? "router" : "proveedor")) + " " + s).Distinct();
-        DnsActual.Text = $"Usas: {string.Join(" · ", conocidos)} ({adaptador.Nombre})";
+        var servidores = adaptador.Servidores.Select(s => (DnsRapido.ProveedorDe(s)?.Nombre ?? (s.ToString() == adaptador.Puerta ? "router" : "proveedor")) + " " + s).Distinct();
+        DnsActual.Text = $"Usas: {string.Join(" · ", servidores)} ({adaptador.Nombre})";
         var motivo = DnsRapido.Bloqueo(adaptador);
         // The fast-DNS button is enabled only when Bloqueo gives no reason; a reason is shown in
         // EstadoDns.

@@ -36,10 +36,9 @@ public partial class MainWindow : Window
         }
 
         var lista = string.Join("\n", candidatos.Select(a => "• " + a.Nombre));
-        var ok = MessageBox.Show(this,
+        if (MessageBox.Show(this,
             "Se guardará un respaldo de cada cambio. Podrás restaurar estas mejoras desde Inicio.\n\n" + lista,
-            "Aplicar mejoras", MessageBoxButton.OKCancel, MessageBoxImage.Question);
-        if (ok != MessageBoxResult.OK)
+            "Aplicar mejoras", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
             return 0;
         var config = Config.Actual;
         var anteriores = config.AjustesDesdeInicio;
@@ -205,9 +204,8 @@ public partial class MainWindow : Window
     {
         if (sender is not Button boton || boton.DataContext is not TareaInicio tarea || !tarea.PuedeCambiar || _cargandoTareas)
             return;
-        var accion = tarea.Activa ? "Desactivar" : "Activar";
         if (MessageBox.Show(this,
-            $"¿{accion} «{tarea.Nombre}»? El cambio afecta todos sus desencadenadores. Puedes volver a cambiarlo desde aquí.",
+            $"¿{tarea.Accion} «{tarea.Nombre}»? El cambio afecta todos sus desencadenadores. Puedes volver a cambiarlo desde aquí.",
             "Tarea programada", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
         // The flag is raised before the await so a second click cannot toggle the same task while
@@ -253,26 +251,26 @@ public partial class MainWindow : Window
         };
         foreach (var perfil in Optimizacion.Perfiles)
         {
-            var fila = new StackPanel { Margin = new Thickness(2), MaxWidth = 350 };
-            fila.Children.Add(new TextBlock { Text = perfil.Nombre, FontWeight = FontWeights.SemiBold });
-            fila.Children.Add(new TextBlock { Text = perfil.Descripcion, TextWrapping = TextWrapping.Wrap });
+            var textos = new StackPanel { Margin = new Thickness(2), MaxWidth = 350 };
+            textos.Children.Add(new TextBlock { Text = perfil.Nombre, FontWeight = FontWeights.SemiBold });
+            textos.Children.Add(new TextBlock { Text = perfil.Descripcion, TextWrapping = TextWrapping.Wrap });
             var icono = perfil.Id switch
             {
                 "gamer" => "IconoOptimizar", "teletrabajo" => "IconoWifi",
                 "creador" => "IconoCamara", "oficina" => "IconoHerramientas",
                 "stream" => "IconoCamara", "basico" => "IconoRayo", _ => "IconoEquipo"
             };
-            var fila2 = new DockPanel();
-            var i = new System.Windows.Shapes.Path
+            var contenido = new DockPanel();
+            var trazo = new System.Windows.Shapes.Path
             {
                 Data = (System.Windows.Media.Geometry)FindResource(icono),
                 Style = (Style)FindResource("Icono"), Margin = new Thickness(0, 0, 12, 0)
             };
-            fila2.Children.Add(i);
-            fila2.Children.Add(fila);
+            contenido.Children.Add(trazo);
+            contenido.Children.Add(textos);
             var boton = new Button
             {
-                Content = fila2,
+                Content = contenido,
                 Margin = new Thickness(0, 0, 0, 8),
                 HorizontalContentAlignment = HorizontalAlignment.Left,
                 Style = (Style)FindResource("BotonSecundario")

@@ -396,12 +396,12 @@ public partial class MainWindow
 
         // 3: juegos.
         Moldes.Texto(JuegosEnEjecucion);
-        var juego = new FrameworkElementFactory(typeof(Image));
-        juego.SetBinding(Image.SourceProperty, new Binding("ArchivoIcono") { Converter = new IconoDeArchivo() });
-        juego.SetValue(FrameworkElement.WidthProperty, 16.0);
-        juego.SetValue(FrameworkElement.HeightProperty, 16.0);
-        juego.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 6, 0));
-        SeleccionarJuego.ItemTemplate = Plantilla(PiezaPila(Orientation.Horizontal, juego, PiezaTexto("Etiqueta")));
+        var iconoJuego = new FrameworkElementFactory(typeof(Image));
+        iconoJuego.SetBinding(Image.SourceProperty, new Binding("ArchivoIcono") { Converter = new IconoDeArchivo() });
+        iconoJuego.SetValue(FrameworkElement.WidthProperty, 16.0);
+        iconoJuego.SetValue(FrameworkElement.HeightProperty, 16.0);
+        iconoJuego.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 6, 0));
+        SeleccionarJuego.ItemTemplate = Plantilla(PiezaPila(Orientation.Horizontal, iconoJuego, PiezaTexto("Etiqueta")));
         SeleccionarJuego.Width = 340;
         SeleccionarJuego.HorizontalAlignment = HorizontalAlignment.Left;
         SeleccionarRegionLol.DisplayMemberPath = "Nombre";

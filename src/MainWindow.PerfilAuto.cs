@@ -71,18 +71,18 @@ public partial class MainWindow
         PanelModoAutoPerfil.Visibility = FocoPerfil.TienePerfil(perfil)
             ? Visibility.Visible : Visibility.Collapsed;
         ModoAutoPerfil.IsChecked = Config.Actual.ModoAutoPerfil;
-        var total = App.EsAdmin || perfil == "basico"
+        var notaAdmin = App.EsAdmin || perfil == "basico"
             ? string.Empty : " Como administrador también pausa Windows Update.";
         TextoModoAutoPerfil.Text = perfil switch
         {
             "stream" =>
-                "Stream automático: al abrir OBS le da prioridad y frena lo de fondo." + total,
+                "Stream automático: al abrir OBS le da prioridad y frena lo de fondo." + notaAdmin,
             "teletrabajo" or "oficina" =>
                 "Llamadas automáticas: cuando una app usa el micrófono (Teams, Zoom, Meet), le da " +
-                "prioridad y frena lo de fondo." + total,
+                "prioridad y frena lo de fondo." + notaAdmin,
             "basico" =>
                 "Liviano automático: si la RAM, el procesador o el disco se saturan, frena lo de " +
-                "fondo para que la ventana que usas siga fluida." + total,
+                "fondo para que la ventana que usas siga fluida." + notaAdmin,
             _ => string.Empty,
         };
     }
@@ -95,7 +95,7 @@ public partial class MainWindow
         if (Config.Actual.ModoAutoPerfil == encendido) return;
         Config.Actual.ModoAutoPerfil = encendido;
         try { Config.Actual.Guardar(); }
-        catch (Exception e2) { EstadoModoAutoPerfil.Text = "No se pudo guardar. " + e2.Message; return; }
+        catch (Exception ex) { EstadoModoAutoPerfil.Text = "No se pudo guardar. " + ex.Message; return; }
         EstadoModoAutoPerfil.Text = encendido
             ? "Activado. Se aplica solo cuando hace falta."
             : "Desactivado.";
@@ -122,7 +122,7 @@ public partial class MainWindow
 
         // If the CPU text does not parse, cpu stays 0.
         _ = double.TryParse(_vm.CpuCarga.Valor, out var cpu);
-        var ramOcupada = Memoria.Estado().Item1;
+        var ramOcupada = Memoria.Estado().Porcentaje;
 
         // La lectura de procesos y discos puede tardar segundos: va fuera.
         var foco = await Task.Run(() => FocoPerfil.Leer(perfil, cpu, ramOcupada));

@@ -36,9 +36,9 @@ namespace KitRendimiento
         public Tile Ram { get; } = new Tile("Uso de RAM");
         public Tile DiscoUso { get; } = new Tile("Espacio usado");
         public Tile GpuConsumo { get; } = new Tile("Consumo GPU");
-        private readonly Tile Consumo = new Tile("Consumo CPU");
+        private readonly Tile CpuConsumo = new Tile("Consumo CPU");
 
-        private readonly Queue<(DateTime Ahora, float? Cpu, float? Gpu, float? Ram)> _hist = new();
+        private readonly Queue<(DateTime Hora, float? Cpu, float? Gpu, float? Ram)> _hist = new();
         private readonly Dictionary<string, GrupoSensores> _grupos = new();
         private readonly Dictionary<string, SensorFila> _filas = new();
         // La ocupación del disco no cambia cada segundo: se lee cada medio minuto.
@@ -126,7 +126,7 @@ namespace KitRendimiento
         {
             // The GPU load, disk space and GPU power tiles are not in this list, so they are left
             // out of the report's sensor lines.
-            foreach (var t in new[] { CpuTemp, GpuTemp, DiscoTemp, CpuCarga, Ram, Consumo }) Tiles.Add(t);
+            foreach (var t in new[] { CpuTemp, GpuTemp, DiscoTemp, CpuCarga, Ram, CpuConsumo }) Tiles.Add(t);
         }
 
         private string DatoEquipo(string seccion, string clave) =>
@@ -228,9 +228,9 @@ namespace KitRendimiento
         {
             // The package or hottest-core sensor is preferred; otherwise the highest CPU
             // temperature of any sensor is used.
-            var proc = Primero(l, x => x.HwTipo == "Cpu" && x.Tipo == "Temperature" && (x.Nombre is "CPU Package" or "Core Max")) ?? Max(l, x => x.HwTipo == "Cpu" && x.Tipo == "Temperature");
+            var tempCpu = Primero(l, x => x.HwTipo == "Cpu" && x.Tipo == "Temperature" && (x.Nombre is "CPU Package" or "Core Max")) ?? Max(l, x => x.HwTipo == "Cpu" && x.Tipo == "Temperature");
             var nombreCpu = l.FirstOrDefault(x => x.HwTipo == "Cpu")?.Hw ?? "";
-            if (proc is { } pv) { CpuTemp.Valor = $"{pv:0}"; CpuTemp.Unidad = "°C"; CpuTemp.Porcentaje(pv); CpuTemp.Color = ColorTemp(pv, 80, 92, "AzulGrafico"); CpuTemp.Sub = nombreCpu; }
+            if (tempCpu is { } pv) { CpuTemp.Valor = $"{pv:0}"; CpuTemp.Unidad = "°C"; CpuTemp.Porcentaje(pv); CpuTemp.Color = ColorTemp(pv, 80, 92, "AzulGrafico"); CpuTemp.Sub = nombreCpu; }
             else { CpuTemp.Valor = "—"; CpuTemp.Unidad = ""; CpuTemp.Porcentaje(0); CpuTemp.Sub = pawnIO ? "Este procesador no entrega su temperatura" : "Falta el driver PawnIO"; }
 
             // A dedicated NVIDIA or AMD card is chosen before an integrated Intel one.
@@ -266,8 +266,8 @@ namespace KitRendimiento
             var consumoGpu = gpuHw != null ? Max(l, x => x.Hw == gpuHw && x.Tipo == "Power") : null;
             GpuConsumo.Valor = consumoGpu is { } gw ? $"{gw:0}" : "—"; GpuConsumo.Unidad = consumoGpu != null ? "W" : "";
             // The bar treats 65 W as full scale, so 32.5 W fills it to 50 %.
-            if (consumo is { } cw) { Consumo.Valor = $"{cw:0}"; Consumo.Unidad = "W"; Consumo.Porcentaje(cw / 65f * 100f); Consumo.Color = Aviso.Pincel("Azul"); Consumo.Sub = consumoGpu is { } gp ? $"Tarjeta de video: {gp:0} W" : ""; }
-            else { Consumo.Valor = "—"; Consumo.Unidad = ""; Consumo.Porcentaje(0); Consumo.Sub = pawnIO ? (consumoGpu is { } gp ? $"Tarjeta de video: {gp:0} W" : "Sin lectura") : "Falta el driver PawnIO"; }
+            if (consumo is { } cw) { CpuConsumo.Valor = $"{cw:0}"; CpuConsumo.Unidad = "W"; CpuConsumo.Porcentaje(cw / 65f * 100f); CpuConsumo.Color = Aviso.Pincel("Azul"); CpuConsumo.Sub = consumoGpu is { } gp ? $"Tarjeta de video: {gp:0} W" : ""; }
+            else { CpuConsumo.Valor = "—"; CpuConsumo.Unidad = ""; CpuConsumo.Porcentaje(0); CpuConsumo.Sub = pawnIO ? (consumoGpu is { } gp ? $"Tarjeta de video: {gp:0} W" : "Sin lectura") : "Falta el driver PawnIO"; }
 
             // CPU load and RAM tiles are only set above when a value exists; here they are reset
             // so a lost sensor does not leave the last value showing.
@@ -319,7 +319,7 @@ namespace KitRendimiento
         {
             var ahora = DateTime.UtcNow;
             _hist.Enqueue((ahora, cpu, gpu, ram));
-            while (_hist.TryPeek(out var m) && m.Ahora < ahora.AddMinutes(-5)) _hist.Dequeue();
+            while (_hist.TryPeek(out var m) && m.Hora < ahora.AddMinutes(-5)) _hist.Dequeue();
             DibujarHistorial(ahora);
         }
 
@@ -329,13 +329,13 @@ namespace KitRendimiento
             var desde = ahora.AddSeconds(-segundos);
             // Each sample's age within the period is scaled to a 0–400 x range: with a 300 s
             // period, a sample 150 s after the window start lands at x = 200.
-            var muestras = _hist.Where(m => m.Ahora >= desde).Select(m => ((m.Ahora - desde).TotalSeconds / segundos * 400, m.Cpu, m.Gpu, m.Ram)).ToArray();
+            var muestras = _hist.Where(m => m.Hora >= desde).Select(m => (X: (m.Hora - desde).TotalSeconds / segundos * 400, m.Cpu, m.Gpu, m.Ram)).ToArray();
             // A gap wider than 2.5 s of samples breaks the line; with 300 s that is 2.5 / 300 *
             // 400 ≈ 3.3 units, with 60 s about 16.7 units.
             var salto = 2.5 / segundos * 400;
-            HistorialCpu = Linea(muestras.Select(m => (m.Item1, m.Cpu)), salto);
-            HistorialGpu = Linea(muestras.Select(m => (m.Item1, m.Gpu)), salto);
-            HistorialRam = Linea(muestras.Select(m => (m.Item1, m.Ram)), salto);
+            HistorialCpu = Linea(muestras.Select(m => (m.X, m.Cpu)), salto);
+            HistorialGpu = Linea(muestras.Select(m => (m.X, m.Gpu)), salto);
+            HistorialRam = Linea(muestras.Select(m => (m.X, m.Ram)), salto);
         }
 
         private static SerieRendimiento Linea(IEnumerable<(double X, float? Y)> muestras, double salto)

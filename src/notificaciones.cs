@@ -271,8 +271,8 @@ public class NavegadorInterno : Window
     {
         var partes = host.ToLowerInvariant().Split('.');
         var cuantas = partes.Length >= 3 && new[] { "com", "co", "net", "org" }.Contains(partes[^2]) && partes[^1].Length == 2 ? 3 : 2;
-        var fabricante = string.Join('.', partes.TakeLast(cuantas));
-        string[] adicionales = fabricante switch
+        var dominio = string.Join('.', partes.TakeLast(cuantas));
+        string[] adicionales = dominio switch
         {
             "logitechg.com" => ["logi.com", "logitech.com"],
             "razer.com" => ["razerzone.com"],
@@ -286,7 +286,7 @@ public class NavegadorInterno : Window
         };
         // The entry domain always goes first, and Distinct removes the repeats that some vendor
         // lists include, such as intel.com.
-        return adicionales.Prepend(fabricante).Distinct().ToArray();
+        return adicionales.Prepend(dominio).Distinct().ToArray();
     }
 
     /// <summary>Un host pertenece a un dominio si es ese mismo o un

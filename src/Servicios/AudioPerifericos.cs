@@ -67,7 +67,7 @@ public static class AudioPerifericos
                 && CampoJack?.GetValue(ksJack) is IDescripcionJack descripciones
                 && descripciones.GetJackCount(out uint n) == 0 && n > 0
                 && descripciones.GetJackDescription(0, out var jack) == 0)
-                return new Jack((int)jack.Tipo, (int)jack.Ubicacion, (int)jack.Puerto,
+                return new Jack(jack.Tipo, jack.Ubicacion, jack.Puerto,
                     jack.Conectado != 0);
         }
         catch (Exception ex) when (ex is COMException or InvalidCastException
@@ -287,11 +287,11 @@ public static class AudioPerifericos
                 double t = _posicion * (2 * Math.PI / 48000);
                 // The envelope ramps over 1200 frames, which is 25 ms at 48 kHz: at frame 600 the
                 // gain is 0.5, and it falls the same way over the last 1200 frames.
-                double sobre = Math.Clamp(Math.Min(_posicion, Duracion - _posicion) / 1200.0,
+                double envolvente = Math.Clamp(Math.Min(_posicion, Duracion - _posicion) / 1200.0,
                     0, 1);
                 // The three sines each peak at 1, so the sum stays within ±0.12 before the
                 // filters; that leaves headroom for shelf and peak boosts without clipping.
-                float v = (float)(0.04 * sobre * (
+                float v = (float)(0.04 * envolvente * (
                     Math.Sin(t * 130) + Math.Sin(t * 1050) + Math.Sin(t * 4600)));
                 foreach (var banda in _bandas) v = banda.Transform(v);
                 // Bit 1 of the channel mask feeds the left channel and bit 2 the right, so 3 plays

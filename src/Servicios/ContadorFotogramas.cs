@@ -41,9 +41,9 @@ public sealed class ContadorFotogramas : IDisposable {
         };
         // Each argument is passed separately. Reusing a fixed session name with
         // --stop_existing_session ends one left open by an earlier run.
-        foreach (var defecto in new[] { "--process_id", pid.ToString(CultureInfo.InvariantCulture), "--output_stdout",
+        foreach (var argumento in new[] { "--process_id", pid.ToString(CultureInfo.InvariantCulture), "--output_stdout",
             "--no_console_stats", "--terminate_on_proc_exit", "--stop_existing_session",
-            "--session_name", sesion, "--v1_metrics" }) inicio.ArgumentList.Add(defecto);
+            "--session_name", sesion, "--v1_metrics" }) inicio.ArgumentList.Add(argumento);
         return inicio;
     }
 
@@ -108,11 +108,11 @@ public sealed class ContadorFotogramas : IDisposable {
             // which is 75 fps, not the 83.3 a mean of rates would give.
             var fps = medidas.Length == 0 ? 0 : 1000.0 / medidas.Average();
             // El 1%: la media del 1% más lento (al menos una medida); este sí delata los tirones deprisa.
-            var unoPorCiento = _ventana.Select(x => x.milisegundos).OrderByDescending(x => x).ToArray();
+            var ordenadas = _ventana.Select(x => x.milisegundos).OrderByDescending(x => x).ToArray();
             // For example, 250 frames in the window gives the 2 slowest averaged. Under 200
             // frames, only the single slowest counts.
-            var quitadas = Math.Max(1, unoPorCiento.Length / 100);
-            var peores = unoPorCiento.Take(quitadas).ToArray();
+            var cuantas = Math.Max(1, ordenadas.Length / 100);
+            var peores = ordenadas.Take(cuantas).ToArray();
             return new LecturaFps(fps, peores.Length == 0 ? 0d : 1000.0 / peores.Average());
         }
     }

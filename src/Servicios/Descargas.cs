@@ -460,7 +460,7 @@ public static class Descargas
         }
 
         // Placa madre y modelo del equipo → página de soporte del fabricante.
-        string fabricante = "", modelo = "", plataMarca = "", plataModelo = "";
+        string fabricante = "", modelo = "", placaMarca = "", placaModelo = "";
         using (var q = new System.Management.ManagementObjectSearcher(
                    "SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
             foreach (System.Management.ManagementObject o in q.Get())
@@ -468,15 +468,15 @@ public static class Descargas
         using (var q = new System.Management.ManagementObjectSearcher(
                    "SELECT Manufacturer, Product FROM Win32_BaseBoard"))
             foreach (System.Management.ManagementObject o in q.Get())
-            { plataMarca = o["Manufacturer"]?.ToString()?.Trim() ?? ""; plataModelo = o["Product"]?.ToString()?.Trim() ?? ""; }
+            { placaMarca = o["Manufacturer"]?.ToString()?.Trim() ?? ""; placaModelo = o["Product"]?.ToString()?.Trim() ?? ""; }
         // Generic OEM placeholders or an empty manufacturer mean a self-built PC. In that case the
         // board vendor is used instead of the system vendor.
-        bool fab2 = Regex.IsMatch(fabricante, "System manufacturer|To Be Filled|Default string|^$", RegexOptions.IgnoreCase);
-        var pagFab = PaginaFabricante(fab2 ? plataMarca : fabricante);
+        bool fabricanteGenerico = Regex.IsMatch(fabricante, "System manufacturer|To Be Filled|Default string|^$", RegexOptions.IgnoreCase);
+        var pagFab = PaginaFabricante(fabricanteGenerico ? placaMarca : fabricante);
         if (pagFab != null)
             lista.Add(new DriverEncontrado
             {
-                Componente = fab2 ? $"Placa madre {plataMarca} {plataModelo}" : $"{fabricante} {modelo}",
+                Componente = fabricanteGenerico ? $"Placa madre {placaMarca} {placaModelo}" : $"{fabricante} {modelo}",
                 Detalle = "Chipset, audio, red, WiFi, Bluetooth, touchpad y BIOS del modelo exacto. Busca tu modelo en la página del fabricante.",
                 Pagina = pagFab,
             });
@@ -532,7 +532,7 @@ public static class Descargas
              : m.Contains("TOSHIBA") || m.Contains("DYNABOOK") ? "https://support.dynabook.com/"
              : m.Contains("RAZER") ? "https://mysupport.razer.com/"
              : m.Contains("BIOSTAR") ? "https://www.biostar.com.tw/app/en/support/download.php"
-             : m.Length > 0 ? null : null;
+             : null;
     }
 
     /// <summary>Driver de la línea de la tarjeta NVIDIA consultándole a NVIDIA la última
@@ -554,12 +554,12 @@ public static class Descargas
                   + "&osID=57&languageCode=1033&isWHQL=1&dch=1&sort1=0&numberOfResults=1";
         using var doc = JsonDocument.Parse(await Texto(url));
         var info = doc.RootElement.GetProperty("IDS")[0].GetProperty("downloadInfo");
-        var desc = info.GetProperty("DownloadURL").GetString();
+        var enlace = info.GetProperty("DownloadURL").GetString();
         // The link is accepted only if it is HTTPS and its host ends with nvidia.com. Anything
         // else aborts before a download starts.
-        if (desc == null || !desc.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || !new Uri(desc).Host.EndsWith("nvidia.com"))
+        if (enlace == null || !enlace.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || !new Uri(enlace).Host.EndsWith("nvidia.com"))
             throw new InvalidOperationException("La respuesta de NVIDIA no trae un enlace oficial.");
-        d.Url = desc;
+        d.Url = enlace;
         d.Estado = $"Último: {info.GetProperty("Version").GetString()} del {Uri.UnescapeDataString(info.GetProperty("ReleaseDateTime").GetString() ?? "")} · {Uri.UnescapeDataString(info.GetProperty("DownloadURLFileSize").GetString() ?? "")}"
                    + (portatil ? " · versión para notebooks" : "");
     }

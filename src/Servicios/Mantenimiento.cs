@@ -38,9 +38,9 @@ public static class Mantenimiento
             // throw without permissions, which is treated as "no restart pending".
             using var actualizar = Registry.LocalMachine.OpenSubKey(
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");
-            using var lote = Registry.LocalMachine.OpenSubKey(
+            using var pendienteComponentes = Registry.LocalMachine.OpenSubKey(
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending");
-            if (actualizar is not null || lote is not null)
+            if (actualizar is not null || pendienteComponentes is not null)
                 return "Windows tiene cambios o actualizaciones pendientes de un reinicio.";
         }
         catch (Exception e) when (e is UnauthorizedAccessException or System.Security.SecurityException) { }
@@ -129,32 +129,32 @@ public static class Mantenimiento
 
     static IEnumerable<CategoriaLimpieza> CategoriasNavegador()
     {
-        var programArchivos = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        var programArchivosX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        var archivosPrograma = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        var archivosProgramaX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 
         var navegadores = new (string Id, string Nombre, IEnumerable<string> Raices, string[] Ejecutables)[]
         {
             ("chrome", "Google Chrome", CachesChromium(["Google", "Chrome"]),
-             [Path.Combine(programArchivos, "Google", "Chrome", "Application", "chrome.exe"),
-              Path.Combine(programArchivosX86, "Google", "Chrome", "Application", "chrome.exe")]),
+             [Path.Combine(archivosPrograma, "Google", "Chrome", "Application", "chrome.exe"),
+              Path.Combine(archivosProgramaX86, "Google", "Chrome", "Application", "chrome.exe")]),
             ("edge", "Microsoft Edge", CachesChromium(["Microsoft", "Edge"]),
-             [Path.Combine(programArchivosX86, "Microsoft", "Edge", "Application", "msedge.exe"),
-              Path.Combine(programArchivos, "Microsoft", "Edge", "Application", "msedge.exe")]),
+             [Path.Combine(archivosProgramaX86, "Microsoft", "Edge", "Application", "msedge.exe"),
+              Path.Combine(archivosPrograma, "Microsoft", "Edge", "Application", "msedge.exe")]),
             ("brave", "Brave", CachesChromium(["BraveSoftware", "Brave-Browser"]),
-             [Path.Combine(programArchivos, "BraveSoftware", "Brave-Browser", "Application", "brave.exe"),
+             [Path.Combine(archivosPrograma, "BraveSoftware", "Brave-Browser", "Application", "brave.exe"),
               Path.Combine(Local, "BraveSoftware", "Brave-Browser", "Application", "brave.exe")]),
             ("vivaldi", "Vivaldi", CachesChromium(["Vivaldi"]),
              [Path.Combine(Local, "Vivaldi", "Application", "vivaldi.exe"),
-              Path.Combine(programArchivos, "Vivaldi", "Application", "vivaldi.exe")]),
+              Path.Combine(archivosPrograma, "Vivaldi", "Application", "vivaldi.exe")]),
             ("opera", "Opera",
              Carpetas(Path.Combine(Local, "Opera Software")).Select(p => Path.Combine(p, "Cache")),
              [Path.Combine(Local, "Programs", "Opera", "launcher.exe"),
-              Path.Combine(programArchivos, "Opera", "launcher.exe")]),
+              Path.Combine(archivosPrograma, "Opera", "launcher.exe")]),
 
             ("firefox", "Mozilla Firefox",
              Carpetas(Path.Combine(Local, "Mozilla", "Firefox", "Profiles")).Select(p => Path.Combine(p, "cache2")),
-             [Path.Combine(programArchivos, "Mozilla Firefox", "firefox.exe"),
-              Path.Combine(programArchivosX86, "Mozilla Firefox", "firefox.exe")]),
+             [Path.Combine(archivosPrograma, "Mozilla Firefox", "firefox.exe"),
+              Path.Combine(archivosProgramaX86, "Mozilla Firefox", "firefox.exe")]),
         };
 
         foreach (var (id, nombre, lugares, ejecutables) in navegadores)
@@ -312,7 +312,7 @@ public static class Mantenimiento
                 : new ResultadoLimpieza(0, 0, items);   // ninguna salió bien pese a detectarla
         }
 
-        int s = 0, f2 = 0;
+        int borrados = 0, enUso = 0;
         long recuperado = 0;
 
         // Se materializa antes de borrar; si no, la enumeración pierde el cursor.
@@ -328,10 +328,10 @@ public static class Mantenimiento
                 if ((f.Attributes & FileAttributes.ReadOnly) != 0)
                     f.Attributes &= ~FileAttributes.ReadOnly;
                 f.Delete();
-                s++;
+                borrados++;
                 recuperado += tamano;
             }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { f2++; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { enUso++; }
         }
 
         // Runs after the files are deleted so that folders emptied by this pass can also be
@@ -340,7 +340,7 @@ public static class Mantenimiento
             foreach (var raiz in RaicesValidas(c))
                 BorrarVacias(raiz, esRaiz: true);
 
-        return new ResultadoLimpieza(s, recuperado, f2);
+        return new ResultadoLimpieza(borrados, recuperado, enUso);
     }
 
     /// <summary>

@@ -49,8 +49,8 @@ public static class Perifericos
                 nodos[id] = Inalambricos.Leer(id);
             // Un HardwareID Bluetooth con vendor Apple deja su PID como modelo del nodo.
             if (id.StartsWith("BTH", StringComparison.OrdinalIgnoreCase))
-                if (o["HardwareID"] is not string[] enlaces) { }
-                else if (enlaces.Select(h => Regex.Match(h, @"VID&(?:0001)?004C_PID&([0-9A-F]{4})(?:$|[_\\])", RegexOptions.IgnoreCase))
+                if (o["HardwareID"] is not string[] idsHardware) { }
+                else if (idsHardware.Select(h => Regex.Match(h, @"VID&(?:0001)?004C_PID&([0-9A-F]{4})(?:$|[_\\])", RegexOptions.IgnoreCase))
                          .FirstOrDefault(m => m.Success) is { } modelo) modelosApple[id] = Convert.ToUInt16(modelo.Groups[1].Value, 16);
             // Nodes with no name, ROOT\ and LGHUBDEVICE\ nodes, and the synthetic gamepad bus are
             // dropped after their wireless data has been recorded, so they can still supply
@@ -61,11 +61,11 @@ public static class Perifericos
             // Lazy .*? pairs the first VID_ with the nearest following PID_; on no match both
             // groups are empty strings.
             var vidPid = Regex.Match(id, @"VID_([0-9A-F]{4}).*?PID_([0-9A-F]{4})", RegexOptions.IgnoreCase);
-            var fabricante = vidPid.Groups[1].Value.ToUpperInvariant();
-            var producto = vidPid.Groups[2].Value.ToUpperInvariant();
+            var vid = vidPid.Groups[1].Value.ToUpperInvariant();
+            var pid = vidPid.Groups[2].Value.ToUpperInvariant();
             var errorConfiguracion = o["ConfigManagerErrorCode"] as uint?;
             // Los controles se identifican por VID/PID o por nombre, aunque Windows no los anuncie como tales.
-            var controlGeneral = IdentificarControl(nombre, fabricante, producto);
+            var nombreControl = IdentificarControl(nombre, vid, pid);
             // An empty type means the node is not a peripheral of interest and is skipped below.
             var tipo = clase switch
             {
@@ -75,30 +75,30 @@ public static class Perifericos
                 // De la clase Bluetooth solo cuenta el emparejamiento DEV_ del dispositivo físico.
                 "Bluetooth" when Regex.IsMatch(id, @"^BTH(?:ENUM|LE)\\DEV_[0-9a-f]{12}", RegexOptions.IgnoreCase) => "Bluetooth",
                 "XboxComposite" or "XnaComposite" or "XnaCompositeClass" => "Control",
-                _ => controlGeneral is not null && (clase is "HIDClass" or "Bluetooth" || clase.Contains("Xbox", StringComparison.OrdinalIgnoreCase)) ? "Control" :
+                _ => nombreControl is not null && (clase is "HIDClass" or "Bluetooth" || clase.Contains("Xbox", StringComparison.OrdinalIgnoreCase)) ? "Control" :
                       compatibles.Any(x => x.EndsWith("_U:0004", StringComparison.OrdinalIgnoreCase) || x.EndsWith("_U:0005", StringComparison.OrdinalIgnoreCase)) ? "Control" :
                       errorConfiguracion == 28 && vidPid.Success && id.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase) ? "USB sin controlador" : ""
             };
             if (tipo.Length == 0) continue;
             // Se omiten los nodos 046D:C231 y 046D:C232.
-            if (fabricante == "046D" && producto is "C231" or "C232") continue;
+            if (vid == "046D" && pid is "C231" or "C232") continue;
             // Los CONVERTEDDEVICE duplican el teclado real.
             if (tipo == "Teclado" && id.StartsWith(@"HID\CONVERTEDDEVICE", StringComparison.OrdinalIgnoreCase)) continue;
-            var fabricanteCampo = o["Manufacturer"] as string ?? "";
+            var fabricante = o["Manufacturer"] as string ?? "";
             // Only HID nodes with a VID/PID read their HID strings; the VID:PID key is passed
             // along with the PnP id.
             if (vidPid.Success && id.StartsWith(@"HID\", StringComparison.OrdinalIgnoreCase))
             {
                 // Si Windows da un nombre o fabricante genérico, se usan los textos HID del dispositivo y de la interfaz.
-                var (raiz, iface) = TextosHid.Leer(id, $"{fabricante}:{producto}");
-                if (iface.Length > 0 && EsGenerico(nombre))
-                    nombre = Regex.Replace(iface, @"\s+(Gaming\s+)?(Mouse|Keyboard|Teclado)$", "", RegexOptions.IgnoreCase) is { Length: > 0 } sinTipo ? sinTipo : iface;
-                if (fabricanteCampo is "Microsoft" or "" || fabricanteCampo.StartsWith('(')) fabricanteCampo = raiz;
+                var (marcaHid, productoHid) = TextosHid.Leer(id, $"{vid}:{pid}");
+                if (productoHid.Length > 0 && EsGenerico(nombre))
+                    nombre = Regex.Replace(productoHid, @"\s+(Gaming\s+)?(Mouse|Keyboard|Teclado)$", "", RegexOptions.IgnoreCase) is { Length: > 0 } sinTipo ? sinTipo : productoHid;
+                if (fabricante is "Microsoft" or "" || fabricante.StartsWith('(')) fabricante = marcaHid;
             }
-            // Applied after the HID step too, so a HID root string that is itself "Microsoft" or
+            // Applied after the HID step too, so a HID manufacturer string that is itself "Microsoft" or
             // parenthesised is also cleared.
-            if (fabricanteCampo is "Microsoft" || fabricanteCampo.StartsWith('(')) fabricanteCampo = "";
-            var marca = AjustesPerifericos.Marca(fabricante, nombre + " " + fabricanteCampo) ?? AjustesPerifericos.MarcaPorModelo(fabricante, nombre);
+            if (fabricante is "Microsoft" || fabricante.StartsWith('(')) fabricante = "";
+            var marca = AjustesPerifericos.Marca(vid, nombre + " " + fabricante) ?? AjustesPerifericos.MarcaPorModelo(vid, nombre);
             var marcaTexto = marca?.Marca ?? "";
             var estadoWindows = errorConfiguracion switch
             {
@@ -110,10 +110,10 @@ public static class Perifericos
             // Any node with a VID/PID that is not Bluetooth counts as USB/HID, including HID
             // children of USB devices. Bluetooth HID children write their ids as "_VID&".
             var conexion = id.StartsWith("BTH", StringComparison.OrdinalIgnoreCase) || id.Contains("_VID&", StringComparison.OrdinalIgnoreCase) ? "Bluetooth" : id.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase) || vidPid.Success ? "USB/HID" : "";
-            var detalle = string.Join(" · ", new[] { marcaTexto.Length == 0 ? fabricanteCampo : marcaTexto, conexion, vidPid.Success ? "VID " + fabricante + " · PID " + producto : "" }
+            var detalle = string.Join(" · ", new[] { marcaTexto.Length == 0 ? fabricante : marcaTexto, conexion, vidPid.Success ? "VID " + vid + " · PID " + pid : "" }
                 .Where(x => !string.IsNullOrWhiteSpace(x)));
             // Un control se muestra con el nombre identificado.
-            var nombreVisible = tipo == "Control" ? controlGeneral ?? nombre :
+            var nombreVisible = tipo == "Control" ? nombreControl ?? nombre :
                 marcaTexto.Length > 0 && !nombre.Contains(marcaTexto, StringComparison.OrdinalIgnoreCase) ? $"{nombre} ({marcaTexto})" : nombre;
             // Un mouse sin conexión USB ni Bluetooth es el panel táctil o el mouse integrado.
             if (tipo == "Mouse" && conexion.Length == 0) nombreVisible = "Panel táctil o mouse integrado";
@@ -123,7 +123,7 @@ public static class Perifericos
             // The key is VID:PID when it is known, otherwise the PnP id; grouping and
             // de-duplication below depend on this key.
             encontrados.Add(new Periferico(nombreVisible, tipo, detalle, marcaTexto, estadoWindows,
-                vidPid.Success ? $"{fabricante}:{producto}" : id, marca) { IdPnp = id });
+                vidPid.Success ? $"{vid}:{pid}" : id, marca) { IdPnp = id });
         }
         // De las interfaces de un mismo VID:PID queda la &MI_00; si no la hay, la que no es interfaz,
         // después el mouse y, en último caso, la primera.

@@ -33,10 +33,10 @@ public static class Puntaje
         // GetSystemTimes counts idle time inside kernel time, so busy time is kernel plus user
         // minus idle. For example, kernel 400, user 200 and idle 450 give (600 − 450) / 600 = 25
         // %.
-        double ocupado = (n1 - n0) + (u1 - u0), todo = r1 - r0;
+        double total = (n1 - n0) + (u1 - u0), reposo = r1 - r0;
         // A zero or negative total, such as a very short interval, yields 0 instead of dividing by
         // zero.
-        return ocupado <= 0 ? 0 : Math.Clamp((ocupado - todo) / ocupado * 100, 0, 100);
+        return total <= 0 ? 0 : Math.Clamp((total - reposo) / total * 100, 0, 100);
     }
 
     /// <summary>Puntos de una parte según en qué tramo cae el valor.</summary>
@@ -71,7 +71,7 @@ public static class Puntaje
 
         // 2) Memoria y procesador en reposo.
         progreso?.Report("Midiendo memoria y procesador en reposo…");
-        var memUso = Memoria.Estado().Item1;
+        var memUso = Memoria.Estado().Porcentaje;
         partes.Add(new ParteDePuntaje("Memoria en uso",
             Escala(memUso, (40, 20), (55, 16), (70, 11), (85, 5)), 20, $"{memUso:0} % de la RAM ocupada"));
 

@@ -87,12 +87,12 @@ public sealed class SesionJuego
             _juego.Add(p);                            // a partir de ahora cuenta como juego: no se le toca la planificación
             // A pid already slowed down that turns out to belong to the game gets its saved
             // priority back and leaves efficiency mode, and it stops counting as slowed down.
-            if (_frenados.Remove(p, out Frenado? opcion))
+            if (_frenados.Remove(p, out Frenado? frenado))
             {
                 try
                 {
                     using Process proceso = Process.GetProcessById(p);
-                    proceso.PriorityClass = opcion.Antes;
+                    proceso.PriorityClass = frenado.Antes;
                     ModoEficiencia(p, false);           // un proceso frenado puede resultar ser parte del juego
                 }
                 catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { }
@@ -353,9 +353,9 @@ public sealed class SesionJuego
         if (clases.Length > 1)
         {
             // Windows gives the highest efficiency class to the fastest cores.
-            NucleoLogico[] sobre = [.. todos.Where(n => n.Eficiencia == clases.Max())];
+            NucleoLogico[] deRendimiento = [.. todos.Where(n => n.Eficiencia == clases.Max())];
             // Por debajo de los ocho hilos no hay reparto que defender: tomar solo los de rendimiento deja un conjunto demasiado pequeño y la partida va peor que sin hacer nada.
-            return sobre.Length >= 8 ? ([.. sobre.Select(n => n.Id)], $"{sobre.Length} hilos de rendimiento") : null;
+            return deRendimiento.Length >= 8 ? ([.. deRendimiento.Select(n => n.Id)], $"{deRendimiento.Length} hilos de rendimiento") : null;
         }
 
         // Segundo criterio: la caché L3.
