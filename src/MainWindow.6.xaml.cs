@@ -34,7 +34,7 @@ namespace KitRendimiento
                 MejorasJuego.IsEnabled = RestaurarJuego.IsEnabled = false;
             try
             {
-                var app = await Task.Run(() => PruebaJuego.Proceso(juego));
+                var pid = await Task.Run(() => PruebaJuego.Proceso(juego));
                 if (!PruebaJuego.TieneMotor)
                 {
                     if (MessageBox.Show(this,
@@ -49,7 +49,7 @@ namespace KitRendimiento
                 // by whether a backup existed at measurement time.
                 var optimizado = OptimizarJuego.TieneRespaldo(juego);
                 EstadoFluidez.Text = "Vuelve al juego. La captura dura 30 s.";
-                var fluidez = await PruebaJuego.Medir(app);
+                var fluidez = await PruebaJuego.Medir(pid);
                 PruebaJuego.Guardar(juego, fluidez, optimizado);
                 EstadoFluidez.Text = "Medición guardada.";
             }
@@ -370,8 +370,8 @@ namespace KitRendimiento
             var total = elegidas.Sum(c => c.Bytes);
             // The Recycle Bin gets an explicit mention in the confirmation because emptying it is
             // permanent.
-            var avisoEcs = elegidas.Any(c => c.EsPapelera) ? " Incluye vaciar la Papelera." : "";
-            if (MessageBox.Show(this, $"¿Eliminar {Formato.Bytes(total)} de {elegidas.Length} grupos? Se borran de forma permanente.{avisoEcs}",
+            var avisoPapelera = elegidas.Any(c => c.EsPapelera) ? " Incluye vaciar la Papelera." : "";
+            if (MessageBox.Show(this, $"¿Eliminar {Formato.Bytes(total)} de {elegidas.Length} grupos? Se borran de forma permanente.{avisoPapelera}",
                 "Confirmar limpieza", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
 
             _limpiezaEnCurso = true;

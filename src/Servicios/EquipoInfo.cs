@@ -56,15 +56,15 @@ public static class EquipoInfo
             foreach (ManagementObject o in cs.Get())
             {
                 // If several rows come back, Modelo keeps the last one.
-                Modelo = (S(o, "Manufacturer") + " " + S(o, "Model")).Trim();
+                Modelo = (Texto(o, "Manufacturer") + " " + Texto(o, "Model")).Trim();
                 d.Add(new Dato("Modelo", Modelo));
             }
         using (var bb = new ManagementObjectSearcher("SELECT Manufacturer, Product FROM Win32_BaseBoard"))
             foreach (ManagementObject o in bb.Get())
-                d.Add(new Dato("Placa madre", (S(o, "Manufacturer") + " " + S(o, "Product")).Trim()));
+                d.Add(new Dato("Placa madre", (Texto(o, "Manufacturer") + " " + Texto(o, "Product")).Trim()));
         using (var bios = new ManagementObjectSearcher("SELECT SMBIOSBIOSVersion, ReleaseDate FROM Win32_BIOS"))
             foreach (ManagementObject o in bios.Get())
-                d.Add(new Dato("BIOS", S(o, "SMBIOSBIOSVersion") + " · " + Fecha(S(o, "ReleaseDate"))));
+                d.Add(new Dato("BIOS", Texto(o, "SMBIOSBIOSVersion") + " · " + Fecha(Texto(o, "ReleaseDate"))));
 
         using (var os = new ManagementObjectSearcher("SELECT Caption, BuildNumber, InstallDate FROM Win32_OperatingSystem"))
             foreach (ManagementObject o in os.Get())
@@ -72,15 +72,15 @@ public static class EquipoInfo
                 // DisplayVersion may be absent; the concatenation then treats null as empty and
                 // Trim removes the leading space.
                 var ver = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DisplayVersion", null) as string;
-                EdicionWindows = S(o, "Caption").Replace("Microsoft ", "");
-                VersionWindows = (ver + " (compilación " + S(o, "BuildNumber") + ")").Trim();
+                EdicionWindows = Texto(o, "Caption").Replace("Microsoft ", "");
+                VersionWindows = (ver + " (compilación " + Texto(o, "BuildNumber") + ")").Trim();
                 d.Add(new Dato("Windows", EdicionWindows + " " + VersionWindows));
-                d.Add(new Dato("Instalado el", Fecha(S(o, "InstallDate"))));
+                d.Add(new Dato("Instalado el", Fecha(Texto(o, "InstallDate"))));
             }
         // TickCount64 counts from boot, so uptime needs no WMI query; with fast startup it may
         // include time spent off.
-        TimeSpan subida = TimeSpan.FromMilliseconds(Environment.TickCount64);
-        d.Add(new Dato("Encendido hace", Formato.Duracion(subida)));
+        TimeSpan encendido = TimeSpan.FromMilliseconds(Environment.TickCount64);
+        d.Add(new Dato("Encendido hace", Formato.Duracion(encendido)));
         // Power plans live in a separate namespace that may be unavailable, so failure only leaves
         // this line out.
         try
@@ -88,7 +88,7 @@ public static class EquipoInfo
             using var pp = new ManagementObjectSearcher(@"root\cimv2\power",
                 "SELECT ElementName FROM Win32_PowerPlan WHERE IsActive = TRUE");
             foreach (ManagementObject o in pp.Get())
-                d.Add(new Dato("Plan de energía", S(o, "ElementName")));
+                d.Add(new Dato("Plan de energía", Texto(o, "ElementName")));
         }
         catch { /* opcional */ }
         return d;
@@ -101,12 +101,12 @@ public static class EquipoInfo
             "SELECT Name, NumberOfCores, NumberOfLogicalProcessors, MaxClockSpeed, L2CacheSize, L3CacheSize FROM Win32_Processor");
         foreach (ManagementObject o in s.Get())
         {
-            d.Add(new Dato("Modelo", S(o, "Name")));
-            d.Add(new Dato("Núcleos / hilos", S(o, "NumberOfCores") + " / " + S(o, "NumberOfLogicalProcessors")));
+            d.Add(new Dato("Modelo", Texto(o, "Name")));
+            d.Add(new Dato("Núcleos / hilos", Texto(o, "NumberOfCores") + " / " + Texto(o, "NumberOfLogicalProcessors")));
             // MaxClockSpeed is in MHz and cache sizes are in KB. Example: 3600 gives 3.6 GHz and
             // 12288 KB gives 12 MB.
-            d.Add(new Dato("Velocidad base", $"{N(o, "MaxClockSpeed") / 1000.0:0.0#} GHz"));
-            d.Add(new Dato("Caché L2 / L3", $"{N(o, "L2CacheSize") / 1024.0:0.#} MB / {N(o, "L3CacheSize") / 1024.0:0.#} MB"));
+            d.Add(new Dato("Velocidad base", $"{Numero(o, "MaxClockSpeed") / 1000.0:0.0#} GHz"));
+            d.Add(new Dato("Caché L2 / L3", $"{Numero(o, "L2CacheSize") / 1024.0:0.#} MB / {Numero(o, "L3CacheSize") / 1024.0:0.#} MB"));
         }
         return d;
     }
@@ -118,18 +118,18 @@ public static class EquipoInfo
             "SELECT Name, DriverVersion, DriverDate, AdapterRAM FROM Win32_VideoController");
         foreach (ManagementObject o in s.Get())
         {
-            string nombre = S(o, "Name");
+            string nombre = Texto(o, "Name");
             // Ojo: AdapterRAM de WMI satura en 4 GB. La clave del registro
             // HardwareInformation.qwMemorySize trae la memoria real.
-            double vram = VramGB(nombre) ?? (N(o, "AdapterRAM") / 1_073_741_824.0);
+            double vram = VramGB(nombre) ?? (Numero(o, "AdapterRAM") / 1_073_741_824.0);
             var partes = new List<string>();
             // Values at or below 0.2 GB are left out, since WMI can report tiny or zero sizes for
             // shared memory.
             if (vram > 0.2) partes.Add($"{vram:0.#} GB");
-            partes.Add("driver " + S(o, "DriverVersion") + " del " + Fecha(S(o, "DriverDate")));
+            partes.Add("driver " + Texto(o, "DriverVersion") + " del " + Fecha(Texto(o, "DriverDate")));
             d.Add(new Dato(nombre, string.Join(" · ", partes)));
 
-            var fecha = FechaDt(S(o, "DriverDate"));
+            var fecha = FechaDt(Texto(o, "DriverDate"));
             // The warning uses the date part only; a driver dated more than 365 days before today
             // raises it.
             if (fecha is { } f && (DateTime.Today - f).TotalDays > 365)
@@ -153,13 +153,13 @@ public static class EquipoInfo
                 long cap = Convert.ToInt64(o["Capacity"] ?? 0L);
                 total += cap;
                 n++;
-                double vel = N(o, "ConfiguredClockSpeed");
-                double soportada = N(o, "Speed");
-                string linea = $"{cap / 1_073_741_824.0:0} GB · {S(o, "Manufacturer")} {S(o, "PartNumber")} · funcionando a {vel:0} MT/s";
+                double vel = Numero(o, "ConfiguredClockSpeed");
+                double soportada = Numero(o, "Speed");
+                string linea = $"{cap / 1_073_741_824.0:0} GB · {Texto(o, "Manufacturer")} {Texto(o, "PartNumber")} · funcionando a {vel:0} MT/s";
                 // Speed is the module's rated rate and ConfiguredClockSpeed the rate in use; the
                 // note appears only when the module is running below its rating.
                 if (soportada > vel) linea += $" (el módulo soporta {soportada:0})";
-                modulos.Add(new Dato(S(o, "DeviceLocator") is { Length: > 0 } l ? l : $"Módulo {n}", linea));
+                modulos.Add(new Dato(Texto(o, "DeviceLocator") is { Length: > 0 } l ? l : $"Módulo {n}", linea));
             }
         // Channel mode is guessed only from the module count: one module means single channel, an
         // even count suggests dual, and odd counts above one show no label.
@@ -182,14 +182,14 @@ public static class EquipoInfo
                 "SELECT FriendlyName, MediaType, BusType, Size, HealthStatus FROM MSFT_PhysicalDisk");
             foreach (ManagementObject o in s.Get())
             {
-                string nombre = S(o, "FriendlyName");
+                string nombre = Texto(o, "FriendlyName");
                 // MediaType and BusType codes outside these cases fall back to "Disco" and an
                 // empty string; Replace then collapses the double space left by an empty bus.
-                string tipo = N(o, "MediaType") switch { 3 => "HDD", 4 => "SSD", 5 => "SCM", _ => "Disco" };
-                string bus = N(o, "BusType") switch { 17 => "NVMe", 11 => "SATA", 7 => "USB", 8 => "RAID", _ => "" };
-                int salud = (int)N(o, "HealthStatus");
+                string tipo = Numero(o, "MediaType") switch { 3 => "HDD", 4 => "SSD", 5 => "SCM", _ => "Disco" };
+                string bus = Numero(o, "BusType") switch { 17 => "NVMe", 11 => "SATA", 7 => "USB", 8 => "RAID", _ => "" };
+                int salud = (int)Numero(o, "HealthStatus");
                 string estado = salud switch { 0 => "sano", 1 => "con advertencias", 2 => "con fallas", _ => "estado desconocido" };
-                d.Add(new Dato(nombre, $"{tipo} {bus} · {N(o, "Size") / 1e9:0} GB · {estado}".Replace("  ", " ")));
+                d.Add(new Dato(nombre, $"{tipo} {bus} · {Numero(o, "Size") / 1e9:0} GB · {estado}".Replace("  ", " ")));
                 if (salud is 1 or 2)
                     Alertas.Add(new Aviso("Error", $"El disco {nombre} está {estado}. Respalda tus archivos.", "disco", "Ver salud del disco"));
                 if (tipo == "HDD")
@@ -203,11 +203,11 @@ public static class EquipoInfo
             "SELECT DeviceID, Size, FreeSpace FROM Win32_LogicalDisk WHERE DriveType = 3");
         foreach (ManagementObject o in l.Get())
         {
-            double total = N(o, "Size"), libre = N(o, "FreeSpace");
+            double total = Numero(o, "Size"), libre = Numero(o, "FreeSpace");
             // Drives reporting zero size are skipped to avoid dividing by zero in the percentage.
             if (total <= 0) continue;
             double pct = libre / total * 100.0;
-            string letra = S(o, "DeviceID");
+            string letra = Texto(o, "DeviceID");
             d.Add(new Dato($"Unidad {letra.TrimEnd(':')}",
                 $"{libre / 1e9:0} GB libres de {total / 1e9:0} GB ({pct:0} %)"));
         }
@@ -219,8 +219,8 @@ public static class EquipoInfo
         var d = new List<Dato>();
         using (var s = new ManagementObjectSearcher("SELECT EstimatedChargeRemaining, BatteryStatus FROM Win32_Battery"))
             foreach (ManagementObject o in s.Get())
-                d.Add(new Dato("Carga", S(o, "EstimatedChargeRemaining") + " %" +
-                                        (N(o, "BatteryStatus") == 2 ? " · enchufado" : " · con batería")));
+                d.Add(new Dato("Carga", Texto(o, "EstimatedChargeRemaining") + " %" +
+                                        (Numero(o, "BatteryStatus") == 2 ? " · enchufado" : " · con batería")));
         // Desktops report no Win32_Battery rows; the health query in root\wmi is skipped and the
         // section is dropped because Agregar ignores empty lists.
         if (d.Count == 0) return d; // PC de escritorio sin batería
@@ -229,18 +229,18 @@ public static class EquipoInfo
         {
             using var diseno = new ManagementObjectSearcher(@"root\wmi", "SELECT DesignedCapacity FROM BatteryStaticData");
             using var actual = new ManagementObjectSearcher(@"root\wmi", "SELECT FullChargedCapacity FROM BatteryFullChargedCapacity");
-            double diz = 0, act = 0;
+            double disenada = 0, completa = 0;
             // Capacities are summed across every battery, so a machine with two packs gets one
             // combined health figure.
-            foreach (ManagementObject o in diseno.Get()) diz += N(o, "DesignedCapacity");
-            foreach (ManagementObject o in actual.Get()) act += N(o, "FullChargedCapacity");
-            if (diz > 0 && act > 0)
+            foreach (ManagementObject o in diseno.Get()) disenada += Numero(o, "DesignedCapacity");
+            foreach (ManagementObject o in actual.Get()) completa += Numero(o, "FullChargedCapacity");
+            if (disenada > 0 && completa > 0)
             {
                 // Capped at 100 because a new pack can report a full charge above its design
                 // value. Example: 42000 of 60000 mWh gives 70 %, which sits right at the warning
                 // threshold and does not trigger it.
-                double salud = Math.Min(act / diz * 100.0, 100);
-                d.Add(new Dato("Salud", $"{salud:0} % de la capacidad original ({act / 1000.0:0.#} de {diz / 1000.0:0.#} Wh)"));
+                double salud = Math.Min(completa / disenada * 100.0, 100);
+                d.Add(new Dato("Salud", $"{salud:0} % de la capacidad original ({completa / 1000.0:0.#} de {disenada / 1000.0:0.#} Wh)"));
                 if (salud < 70)
                     Alertas.Add(new Aviso("Atención", $"La batería conserva solo {salud:0} % de su capacidad original."));
             }
@@ -258,23 +258,23 @@ public static class EquipoInfo
         {
             // Speed is in bits per second, so 1000000000 shows as 1000 Mbps; adapters reporting no
             // speed show only their name.
-            double speed = N(o, "Speed");
-            string nombre = S(o, "NetConnectionID");
+            double velocidad = Numero(o, "Speed");
+            string nombre = Texto(o, "NetConnectionID");
             d.Add(new Dato(nombre.Length > 0 ? nombre : "Adaptador",
-                S(o, "Name") + (speed > 0 ? $" · {speed / 1e6:0} Mbps" : "")));
+                Texto(o, "Name") + (velocidad > 0 ? $" · {velocidad / 1e6:0} Mbps" : "")));
         }
         return d;
     }
 
     // ---------- utilidades ----------
-    static IEnumerable<ManagementObject> Q(string wql, string ambito = @"root\cimv2")
+    static IEnumerable<ManagementObject> Consultar(string wql, string ambito = @"root\cimv2")
     {
         using var s = new ManagementObjectSearcher(ambito, wql);
         foreach (ManagementObject o in s.Get()) yield return o;
     }
 
-    static string S(ManagementObject o, string p) => o[p]?.ToString()?.Trim() ?? "";
-    static double N(ManagementObject o, string p)
+    static string Texto(ManagementObject o, string p) => o[p]?.ToString()?.Trim() ?? "";
+    static double Numero(ManagementObject o, string p)
     {
         // Any missing or non-numeric value becomes 0, so callers treat 0 as "unknown".
         try { return Convert.ToDouble(o[p] ?? 0, CultureInfo.InvariantCulture); } catch { return 0; }

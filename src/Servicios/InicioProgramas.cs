@@ -198,18 +198,18 @@ public static partial class Inicio
             // .exe, or the shortest unquoted prefix ending in .exe followed by whitespace or the
             // end. For example, "C:\A B\x.exe" -tray gives C:\A B\x.exe. With no match the target
             // is emptied, so no file lookup follows.
-            var objetivoExe = Regex.Match(objetivo,
+            var coincidencia = Regex.Match(objetivo,
                 @"^(?:""([^""]+\.exe)""|(.+?\.exe)(?=\s|$))",
                 RegexOptions.IgnoreCase);
-            objetivo = objetivoExe.Success
-                ? objetivoExe.Groups[1].Value + objetivoExe.Groups[2].Value
+            objetivo = coincidencia.Success
+                ? coincidencia.Groups[1].Value + coincidencia.Groups[2].Value
                 : "";
         }
 
-        var executable = Path.GetFileName(objetivo);
+        var ejecutable = Path.GetFileName(objetivo);
         // Known programs are matched by value name or executable name, in lowercase. The first
         // matching arm wins, so order matters.
-        var conocido = (nombre.ToLowerInvariant(), executable.ToLowerInvariant()) switch
+        var conocido = (nombre.ToLowerInvariant(), ejecutable.ToLowerInvariant()) switch
         {
             ("securityhealth", _) => ("Seguridad de Windows",
                 "Muestra el estado y las alertas de seguridad en la barra de tareas."),
@@ -229,7 +229,7 @@ public static partial class Inicio
             _ => ("", ""),
         };
 
-        if (conocido.Item1.Length > 0) return (conocido.Item1, conocido.Item2, executable);
+        if (conocido.Item1.Length > 0) return (conocido.Item1, conocido.Item2, ejecutable);
         try
         {
             // File metadata is read only for an absolute path on a fixed drive, so network and
@@ -246,13 +246,13 @@ public static partial class Inicio
                     ? "El archivo no informa su función." : info.FileDescription.Trim();
                 if (!string.IsNullOrWhiteSpace(info.CompanyName))
                     descripcion += " · Editor informado: " + info.CompanyName.Trim();
-                return (producto, descripcion, executable);
+                return (producto, descripcion, ejecutable);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or
             ArgumentException or Win32Exception) { }
         return (nombre,
             "Función sin identificar. Revisa el nombre y el archivo antes de desactivar este programa.",
-            executable);
+            ejecutable);
     }
 }

@@ -181,7 +181,7 @@ public static class Juegos
         {
             // Accepts both the "path" key and older numbered keys; VDF escapes backslashes, so
             // doubled ones are collapsed below.
-            foreach (Match m in Regex.Matches(LeerManifesto(Path.Combine(raiz, "steamapps", "libraryfolders.vdf")), @"(?m)^\s*""(?:path|\d+)""\s*""([^""]+)"""))
+            foreach (Match m in Regex.Matches(LeerManifiesto(Path.Combine(raiz, "steamapps", "libraryfolders.vdf")), @"(?m)^\s*""(?:path|\d+)""\s*""([^""]+)"""))
             {
                 string carpeta = m.Groups[1].Value.Replace(@"\\", @"\");
                 if (EsRutaLocal(carpeta) && Directory.Exists(carpeta)) raices.Add(carpeta);
@@ -191,7 +191,7 @@ public static class Juegos
         {
             foreach (string manifiesto in Archivos(Path.Combine(raiz, "steamapps"), "appmanifest_*.acf"))
             {
-                string datos = LeerManifesto(manifiesto);
+                string datos = LeerManifiesto(manifiesto);
                 // The field name is inserted into the pattern unescaped; it is only called with
                 // plain literal names.
                 string Campo(string nombre) => Regex.Match(datos, @"(?m)^\s*""" + nombre + @"""\s*""([^""]+)""").Groups[1].Value;
@@ -218,7 +218,7 @@ public static class Juegos
         {
             try
             {
-                using JsonDocument documento = JsonDocument.Parse(LeerManifesto(manifiesto));
+                using JsonDocument documento = JsonDocument.Parse(LeerManifiesto(manifiesto));
                 JsonElement datos = documento.RootElement;
                 // Installs marked incomplete are skipped.
                 if (datos.TryGetProperty("bIsIncompleteInstall", out JsonElement incompleto) && incompleto.ValueKind == JsonValueKind.True) continue;
@@ -288,7 +288,7 @@ public static class Juegos
         ruta.Length >= 3 && char.IsAsciiLetter(ruta[0]) && ruta[1] == ':' && ruta[2] is '/' or '\\'
         && Path.IsPathFullyQualified(ruta);
 
-    private static string LeerManifesto(string ruta)
+    private static string LeerManifiesto(string ruta)
     {
         try
         {

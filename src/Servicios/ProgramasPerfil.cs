@@ -76,7 +76,7 @@ public static class ProgramasPerfil
                 // Identificado como paquete MSIX de usuario (el nuevo Teams), presente en el
                 // inventario de aplicaciones o registrado en App Paths.
                 var instalado = (definicion.Nombre == "Teams" && teamsMsix)
-                    || instalados.Any(a => Regex.IsMatch(a.Nombre, definicion.Registro, RegexOptions.IgnoreCase))
+                    || instalados.Any(a => Regex.IsMatch(a.Nombre, definicion.Patron, RegexOptions.IgnoreCase))
                     || definicion.Procesos.Any(RegistradoEnAppPaths);
                 // The criterion key tells the caller which section a program relates to; anything
                 // but Teams and OBS falls back to "herramientas".
@@ -123,5 +123,5 @@ public static class ProgramasPerfil
         return false;
     }
 
-    private sealed record Definicion(string Nombre, string Registro, string[] Procesos, string Consejo);
+    private sealed record Definicion(string Nombre, string Patron, string[] Procesos, string Consejo);
 }

@@ -94,12 +94,12 @@ public static class PruebaDisco
         };
         // Thresholds use 4 KB single-thread reads: 4 KB at 1,000 IOps is about 4.1 MB/s, which
         // falls in the slow band.
-        var tiempoReal = r.R4Lec.MBs < 5
+        var notaArchivosPequenos = r.R4Lec.MBs < 5
             ? " Es lento con archivos pequeños: por eso Windows y los programas tardan en abrir. Un SSD lo cambia por completo."
             : r.R4Lec.MBs < 20
                 ? " Con archivos pequeños anda justo."
                 : " Con archivos pequeños anda bien.";
-        return tipo + tiempoReal;
+        return tipo + notaArchivosPequenos;
     }
 
     private static Medicion Fase(string archivo, int hilos, int bloque, bool escribir, bool aleatorio, CancellationToken ct)

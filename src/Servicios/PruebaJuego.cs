@@ -121,7 +121,7 @@ public static class PruebaJuego
                     string[] c = linea.Split(',');
                     // Solo cuentan las imágenes del proceso medido, con un intervalo positivo.
                     if (posPid >= 0 && c.Length > Math.Max(posMs, posPid)
-                        && int.TryParse(c[posPid], out int pintado) && pintado == pid
+                        && int.TryParse(c[posPid], out int pidFila) && pidFila == pid
                         && double.TryParse(c[posMs], NumberStyles.Float, CultureInfo.InvariantCulture, out double ms) && ms > 0)
                         tiempos.Add(ms);
                 }

@@ -46,7 +46,7 @@ public static class RevisionEspacio
       catch (Exception e) when (e is IOException or UnauthorizedAccessException) { incompleto = true; }
     }
     var grupos = new List<ArchivoDuplicado[]>();
-    long leido = 0;
+    long bytesLeidos = 0;
     // Only sizes shared by two or more files are hashed, because a file with a unique size can't
     // have a duplicate.
     foreach (var porTamaño in candidatos.GroupBy(f => f.Bytes).Where(g => g.Skip(1).Any()).OrderBy(g => g.Key))
@@ -58,14 +58,14 @@ public static class RevisionEspacio
         // Total hashing is capped at 20 GiB; the subtraction keeps the check from overflowing.
         // Once a file would pass the cap, the rest of this size group is skipped and the result is
         // marked incomplete.
-        if (f.Bytes > 20L * 1024 * 1024 * 1024 - leido) { incompleto = true; break; }
+        if (f.Bytes > 20L * 1024 * 1024 * 1024 - bytesLeidos) { incompleto = true; break; }
         try
         {
-          using var prueba = new FileStream(f.Ruta, FileMode.Open, FileAccess.Read, FileShare.Read);
+          using var flujo = new FileStream(f.Ruta, FileMode.Open, FileAccess.Read, FileShare.Read);
           // A file whose length changed since enumeration can't be compared fairly, so it is left
           // out instead of hashed.
-          if (prueba.Length != f.Bytes) { incompleto = true; continue; } leido += f.Bytes;
-          var hash = Convert.ToHexString(SHA256.HashDataAsync(prueba, cancelar).AsTask().GetAwaiter().GetResult());
+          if (flujo.Length != f.Bytes) { incompleto = true; continue; } bytesLeidos += f.Bytes;
+          var hash = Convert.ToHexString(SHA256.HashDataAsync(flujo, cancelar).AsTask().GetAwaiter().GetResult());
           if (!porHash.TryGetValue(hash, out var g)) porHash[hash] = g = [];
           g.Add(f);
         }

@@ -28,19 +28,19 @@ namespace KitRendimiento.Servicios
             var secciones = new List<Seccion>();
             try
             {
-                using var bus = new ManagementObjectSearcher("root\\Microsoft\\Windows\\Storage", "SELECT ObjectId, FriendlyName, MediaType, BusType, Size, HealthStatus FROM MSFT_PhysicalDisk");
-                foreach (ManagementObject d in bus.Get())
+                using var buscador = new ManagementObjectSearcher("root\\Microsoft\\Windows\\Storage", "SELECT ObjectId, FriendlyName, MediaType, BusType, Size, HealthStatus FROM MSFT_PhysicalDisk");
+                foreach (ManagementObject d in buscador.Get())
                 {
                     var datos = new List<Dato>();
-                    string tipo = (int)N(d, "MediaType") switch { 3 => "HDD (mecánico)", 4 => "SSD", 5 => "SCM", _ => "Disco" };
+                    string tipo = (int)Numero(d, "MediaType") switch { 3 => "HDD (mecánico)", 4 => "SSD", 5 => "SCM", _ => "Disco" };
                     // Bus codes 9 and 10, and any unknown code, give an empty string; Trim then
                     // removes the trailing space from the type.
-                    string bus2 = (int)N(d, "BusType") switch { 11 => "SATA", 17 => "NVMe", 7 => "USB", 8 => "RAID", 9 or 10 => "", _ => "" };
-                    datos.Add(new Dato("Tipo", (tipo + " " + bus2).Trim()));
+                    string tipoBus = (int)Numero(d, "BusType") switch { 11 => "SATA", 17 => "NVMe", 7 => "USB", 8 => "RAID", 9 or 10 => "", _ => "" };
+                    datos.Add(new Dato("Tipo", (tipo + " " + tipoBus).Trim()));
                     // Capacity uses decimal gigabytes, as disk makers do: 512110190592 bytes shows
                     // as "512 GB".
-                    datos.Add(new Dato("Capacidad", $"{N(d, "Size") / 1e9:0} GB"));
-                    datos.Add(new Dato("Estado", (int)N(d, "HealthStatus") switch { 0 => "Sano", 1 => "Con advertencias", 2 => "Con fallas", _ => "Desconocido" }));
+                    datos.Add(new Dato("Capacidad", $"{Numero(d, "Size") / 1e9:0} GB"));
+                    datos.Add(new Dato("Estado", (int)Numero(d, "HealthStatus") switch { 0 => "Sano", 1 => "Con advertencias", 2 => "Con fallas", _ => "Desconocido" }));
 
                     // El contador de fiabilidad aparece en colección vacía cuando
                     // Windows no lo entrega (discos USB sin soporte, máquinas virtuales),
@@ -56,24 +56,24 @@ namespace KitRendimiento.Servicios
                             hubo = true;
                             if (r["PowerOnHours"] != null)
                             {
-                                double horas = N(r, "PowerOnHours");
+                                double horas = Numero(r, "PowerOnHours");
                                 // Days are whole hours over 24: 8760 h shows as "365 días".
                                 datos.Add(new Dato("Horas encendido", $"{horas.ToString("N0", System.Globalization.CultureInfo.CurrentCulture)} h ({horas / 24:0} días)"));
                             }
                             if (r["Wear"] != null)
                             {
-                                double desgaste = N(r, "Wear");
+                                double desgaste = Numero(r, "Wear");
                                 // Remaining life is just 100 minus the wear, so a wear of 7 reads
                                 // "le queda cerca de 93 %".
                                 datos.Add(new Dato("Desgaste", $"{desgaste:0} % usado · le queda cerca de {100 - desgaste:0} % de vida útil"));
                             }
                             // A temperature of 0 is treated as not reported and is left out; the
                             // limit is only appended when it is also above zero.
-                            if (r["Temperature"] != null && N(r, "Temperature") > 0)
-                                datos.Add(new Dato("Temperatura", $"{N(r, "Temperature"):0} °C" + (r["TemperatureMax"] != null && N(r, "TemperatureMax") > 0 ? $" (límite {N(r, "TemperatureMax"):0} °C)" : "")));
+                            if (r["Temperature"] != null && Numero(r, "Temperature") > 0)
+                                datos.Add(new Dato("Temperatura", $"{Numero(r, "Temperature"):0} °C" + (r["TemperatureMax"] != null && Numero(r, "TemperatureMax") > 0 ? $" (límite {Numero(r, "TemperatureMax"):0} °C)" : "")));
 
-                            double erroresGraves = N(r, "ReadErrorsUncorrected") + N(r, "WriteErrorsUncorrected");
-                            double erroresTotales = N(r, "ReadErrorsTotal") + N(r, "WriteErrorsTotal");
+                            double erroresGraves = Numero(r, "ReadErrorsUncorrected") + Numero(r, "WriteErrorsUncorrected");
+                            double erroresTotales = Numero(r, "ReadErrorsTotal") + Numero(r, "WriteErrorsTotal");
                             // Both sums are computed even when the properties are null, since N
                             // turns missing values into 0; the row is only shown when a read
                             // counter exists, so absent counters never show "Ninguno".
@@ -87,7 +87,7 @@ namespace KitRendimiento.Servicios
                     if (!hubo)
                         datos.Add(new Dato("Detalle", App.EsAdmin ? "Este disco no entrega horas de uso ni desgaste a Windows." : "Abre el programa como administrador para ver horas de uso, desgaste y errores."));
 
-                    secciones.Add(new Seccion { Titulo = S(d, "FriendlyName"), Datos = datos });
+                    secciones.Add(new Seccion { Titulo = Texto(d, "FriendlyName"), Datos = datos });
                 }
             }
             catch (Exception x) { secciones.Add(new Seccion { Titulo = "Discos", Datos = { new Dato("No se pudo leer", x.Message) } }); }
@@ -107,12 +107,12 @@ namespace KitRendimiento.Servicios
                 .ToList();
         }
 
-        private static string S(ManagementObject o, string p) => o[p]?.ToString()?.Trim() ?? "";
+        private static string Texto(ManagementObject o, string p) => o[p]?.ToString()?.Trim() ?? "";
         /// <summary>
         /// Any missing or unconvertible property reads as 0, never an exception, so the callers'
         /// arithmetic and switch expressions always get a number.
         /// </summary>
-        private static double N(ManagementObject o, string p) { try { return Convert.ToDouble(o[p] ?? 0, System.Globalization.CultureInfo.InvariantCulture); } catch { return 0; } }
+        private static double Numero(ManagementObject o, string p) { try { return Convert.ToDouble(o[p] ?? 0, System.Globalization.CultureInfo.InvariantCulture); } catch { return 0; } }
     }
 
     /// <summary>Un equipo visto en la red local: IP, nombre, MAC, tipo y detalle.</summary>
