@@ -161,11 +161,11 @@ namespace KitRendimiento
         /// directly, e.g. "60" and "°C" give "60°C".
         /// </summary>
         internal static string ValorTile(Tile t) => t.Valor != "—" ? t.Valor + t.Unidad : "—";
-        internal static string DescribirPing(string nombre, (double? ActualMs, double VariacionMs, double PerdidaPorcentaje) m)
+        internal static string DescribirPing(string nombre, (double? PromedioMs, double VariacionMs, double PerdidaPorcentaje) m)
         {
-            // A null current time means no reply, so variation and loss are not shown in that
+            // A null average means no reply, so variation and loss are not shown in that
             // case.
-            if (m.ActualMs is not { } ms) return nombre + ": no responde";
+            if (m.PromedioMs is not { } ms) return nombre + ": no responde";
             // Values are rounded to whole numbers, e.g. 23.6 ms becomes "24 ms".
             return $"{nombre}: {ms:0} ms · variación {m.VariacionMs:0} ms · {m.PerdidaPorcentaje:0} % perdidos";
         }

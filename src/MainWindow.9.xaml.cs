@@ -28,7 +28,8 @@ public partial class MainWindow
     /// <summary>Muestra el accesorio elegido en la lista de Periféricos.</summary>
     private void MostrarPeriferico(KitRendimiento.Servicios.Periferico p)
     {
-        _periferico = p;        InsigniaPeriferico.Background = Pincel(p.ColorMarca);
+        _periferico = p;
+        InsigniaPeriferico.Background = Pincel(p.ColorMarca);
         IconoPeriferico.Data = p.Geometria;
         IconoPeriferico.Visibility = p.VerTrazo;
         IlustracionPeriferico.Source = p.Ilustracion;
@@ -108,9 +109,9 @@ public partial class MainWindow
         {
             // The button label depends on whether a Start menu shortcut is found, not on any
             // installation record.
-            var abreSocial = AccesoDirecto(soft.Programa);
+            var acceso = AccesoDirecto(soft.Programa);
             FuncionesMarca.Text = $"Con {soft.Programa}: {soft.Funciones}.";
-            BotonSoftwareMarca.Content = abreSocial != null ? "Abrir " + soft.Programa : "Instalar " + soft.Programa;
+            BotonSoftwareMarca.Content = acceso != null ? "Abrir " + soft.Programa : "Instalar " + soft.Programa;
             BotonSoftwareMarca.Visibility = BotonPaginaMarca.Visibility = Visibility.Visible;
             LucesMarca.Text = $"Si el {p.Tipo.ToLowerInvariant()} no aparece en Iluminación dinámica, sus luces se ajustan con {soft.Programa}.";
         }
@@ -224,10 +225,10 @@ public partial class MainWindow
     {
         if (_periferico?.Software is not { } soft)
             return;
-        var abierto = AccesoDirecto(soft.Programa);
-        if (abierto != null)
+        var acceso = AccesoDirecto(soft.Programa);
+        if (acceso != null)
         {
-            try { Process.Start(new ProcessStartInfo(abierto) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(acceso) { UseShellExecute = true }); }
             catch (Exception ex) { FuncionesMarca.Text = "No se pudo abrir " + soft.Programa + ". " + ex.Message; }
             return;
         }

@@ -240,7 +240,7 @@ public partial class MainWindow
         ProcessPriorityClass clase = c.Perfil == "stream" ? ProcessPriorityClass.AboveNormal : ProcessPriorityClass.High;
         (uint[] Cpus, string Etiqueta)? nucleos = c.NucleosRendimiento ? _nucleosPreferidos : null;
 
-        (List<string> Hecho, int[] Pids) = await Task.Run(() =>
+        (List<string> hechos, int[] pidsJuegos) = await Task.Run(() =>
         {
             List<string> hecho = [];
             int[] pids = PidsDe(nuevos);
@@ -299,15 +299,15 @@ public partial class MainWindow
 
         // The first game creates the session. Later games only add their processes to it.
         if (_sesionJuego is null)
-            _sesionJuego = new SesionJuego(Pids) { FrenarProgramas = c.FrenarFondo, FrenarWindows = c.PausarWindowsAlJugar && App.EsAdmin, PrioridadJuego = clase };
+            _sesionJuego = new SesionJuego(pidsJuegos) { FrenarProgramas = c.FrenarFondo, FrenarWindows = c.PausarWindowsAlJugar && App.EsAdmin, PrioridadJuego = clase };
         else
-            _sesionJuego.AgregarJuego(Pids);
-        if (c.FrenarFondo) Hecho.Add("programas de fondo vigilados");
-        if (_sesionJuego.FrenarWindows) Hecho.Add("indexación frenada");
+            _sesionJuego.AgregarJuego(pidsJuegos);
+        if (c.FrenarFondo) hechos.Add("programas de fondo vigilados");
+        if (_sesionJuego.FrenarWindows) hechos.Add("indexación frenada");
         // El contador arranca una sola vez aunque se añadan juegos.
         if (c.ContadorFps && _ventanaContador == null) IniciarContador();
         EstadoEquipoJuego.Text = "Modo juego activo en " + string.Join(", ", nuevos.Select(j => j.Nombre)) +
-            (Hecho.Count > 0 ? ": " + string.Join(", ", Hecho) + "." : ".");
+            (hechos.Count > 0 ? ": " + string.Join(", ", hechos) + "." : ".");
     }
 
     async Task VigilarSesionJuego()

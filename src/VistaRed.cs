@@ -120,20 +120,20 @@ public class VistaRed : Notif
                 if (a.Mbps is { } mbps)
                     if (a.Porcentaje < 70) Bajada = Mbps(mbps); else Subida = Mbps(mbps);
             });
-            var v = await Servicios.Red.MedirInternet(avance, CancellationToken.None);
-            Bajada = Mbps(v.BajadaMbps);
-            Subida = Mbps(v.SubidaMbps);
-            Latencia = v.LatenciaMs is { } ms ? $"{ms:0} ms" : "sin respuesta";
+            var velocidad = await Servicios.Red.MedirInternet(avance, CancellationToken.None);
+            Bajada = Mbps(velocidad.BajadaMbps);
+            Subida = Mbps(velocidad.SubidaMbps);
+            Latencia = velocidad.LatenciaMs is { } ms ? $"{ms:0} ms" : "sin respuesta";
             Internet =
             [
-                new("IP pública", v.Conexion.Ip),
-                new("Ubicación", v.Conexion.Ubicacion),
-                new("Proveedor", v.Conexion.Proveedor),
-                new("Centro de datos", v.Conexion.Centro),
+                new("IP pública", velocidad.Conexion.Ip),
+                new("Ubicación", velocidad.Conexion.Ubicacion),
+                new("Proveedor", velocidad.Conexion.Proveedor),
+                new("Centro de datos", velocidad.Conexion.Centro),
             ];
             PorcentajeVelocidad = 100;
             EtapaVelocidad = $"Medición terminada a las {DateTime.Now:t}.";
-            Config.Actual.UltimaSubidaMbps = v.SubidaMbps;
+            Config.Actual.UltimaSubidaMbps = velocidad.SubidaMbps;
             try { Config.Actual.Guardar(); } catch (Exception) { }
         }
         catch (OperationCanceledException) { EtapaVelocidad = "La medición tardó demasiado y se detuvo. Prueba de nuevo."; }

@@ -450,9 +450,9 @@ public static class BateriaBluetooth
 
             if (diagnostico is not null)
             {
-                foreach (var anterior in cercanas.Values.OrderByDescending(x => x.Potencia))
+                foreach (var candidata in cercanas.Values.OrderByDescending(x => x.Potencia))
                 {
-                    diagnostico($"Candidato {anterior.Lectura.Modelo:X4} · {anterior.Potencia} dBm · I {anterior.Lectura.Izquierdo?.ToString() ?? "-"}, D {anterior.Lectura.Derecho?.ToString() ?? "-"}, E {anterior.Lectura.Estuche?.ToString() ?? "-"}.");
+                    diagnostico($"Candidato {candidata.Lectura.Modelo:X4} · {candidata.Potencia} dBm · I {candidata.Lectura.Izquierdo?.ToString() ?? "-"}, D {candidata.Lectura.Derecho?.ToString() ?? "-"}, E {candidata.Lectura.Estuche?.ToString() ?? "-"}.");
                 }
             }
 
