@@ -130,11 +130,10 @@ public partial class MainWindow : Window
         for (var i = 0; i < 40; i++)
         {
             var referencia = Config.Actual.Mediciones[^1].Fecha;
-            var leido = await Task.Run(ArranqueWindows.Leer);
-            var ultimo = leido;
+            var analisis = await Task.Run(ArranqueWindows.Leer);
             // The newest recorded boot started at its end time minus its duration; only a boot
             // that began after the last measurement counts as a restart worth re-measuring.
-            if (ultimo != null && ultimo.Ultimo.Fecha - TimeSpan.FromSeconds(ultimo.Ultimo.Total) > referencia)
+            if (analisis != null && analisis.Ultimo.Fecha - TimeSpan.FromSeconds(analisis.Ultimo.Total) > referencia)
             {
                 await MedirPuntaje("Después de reiniciar");
                 return;
@@ -310,7 +309,7 @@ public partial class MainWindow : Window
     readonly Dictionary<string, DestinoPing> _medicionesJuego = new();
     Juego[] _juegosActivos = [];
     Juego[] _juegosInstalados = [];
-    string _listaRed = "";
+    string _firmaListaRed = "";
     readonly HashSet<string> _juegosConModo = [];
     Aviso[] _avisosDispositivos = [];
     List<CategoriaLimpieza> _limpieza = new();

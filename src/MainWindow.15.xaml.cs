@@ -36,9 +36,9 @@ public partial class MainWindow : Window
 
         try
         {
-            // Switches on the same Tag that was checked above, so every case sees a non-null
+            // Switches on the Tag read above, so every case sees a non-null
             // string.
-            switch ((sender as Button)?.Tag as string)
+            switch (clave)
             {
                 case "sysmain":
                     if (!Confirmar("¿Activar SysMain? Precarga tus programas en un SSD para que abran más rápido."))
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
 
                 default:
                     // Any other tag is treated as the name of a view to open.
-                    AbrirVista((sender as Button)!.Tag as string);
+                    AbrirVista(clave);
                     return;
             }
         }

@@ -331,8 +331,8 @@ public partial class MainWindow : Window
     private async Task SondearJuegos()
     {
         // Throttles polling to once every 5 seconds, whatever the caller's rate.
-        if (DateTime.UtcNow < _proximosJuegos) return;
-        _proximosJuegos = DateTime.UtcNow.AddSeconds(5);
+        if (DateTime.UtcNow < _proximoSondeoJuegos) return;
+        _proximoSondeoJuegos = DateTime.UtcNow.AddSeconds(5);
         var previos = string.Join(",", _juegosActivos.Select(j => j.Id).Order());
         var instalados = _juegosInstalados;
         // The installed list is copied to a local first, so the background task reads a fixed
@@ -365,8 +365,8 @@ public partial class MainWindow : Window
         // The signature covers label and icon file, so the ComboBox is rebuilt only when something
         // visible changed; this keeps the selection steady across the 5-second polls.
         var firma = string.Join("|", lista.Select(j => j.Etiqueta + ":" + j.ArchivoIcono));
-        if (firma == _listaRed) return;
-        _listaRed = firma;
+        if (firma == _firmaListaRed) return;
+        _firmaListaRed = firma;
         var previo = (SeleccionarJuego.SelectedItem as Juego)?.Id;
         SeleccionarJuego.ItemsSource = lista;
         // Until the user picks a game, a running game (first in the list) wins; after that the

@@ -27,27 +27,27 @@ public partial class MainWindow : Window
             : string.Join(", ", _juegosActivos.Select(x => x.Nombre)) +
               " en ejecución. Revisa Modo de juego, la grabación en segundo plano y el ahorro del adaptador desde el perfil Gamer.";
         var configurados = Config.Actual.DestinosJuego;
-        var wanted = _juegosActivos.Where(j => configurados.ContainsKey(j.Id))
+        var conDestino = _juegosActivos.Where(j => configurados.ContainsKey(j.Id))
             .ToDictionary(j => j.Id);
 
         // Iterates over a copy because entries are removed from the dictionary inside the loop. A
         // measurement is dropped when its game is no longer running or configured, or when the
         // configured host changed. In the host-changed case the next loop creates it again with
-        // the new host. configurados[id] is only read once wanted contains id, so the key is
+        // the new host. configurados[id] is only read once conDestino contains id, so the key is
         // always there.
         foreach (var (id, medicion) in _medicionesJuego.ToArray())
-            if (!wanted.ContainsKey(id) || !string.Equals(medicion.Host, configurados[id], StringComparison.OrdinalIgnoreCase))
-            { _vm!.Red.DestinosJuegoActivos.Remove(medicion); _medicionesJuego.Remove(id); }
+            if (!conDestino.ContainsKey(id) || !string.Equals(medicion.Host, configurados[id], StringComparison.OrdinalIgnoreCase))
+            { _vm.Red.DestinosJuegoActivos.Remove(medicion); _medicionesJuego.Remove(id); }
 
         // Only games with no measurement get one, so existing DestinoPing objects and their
         // samples survive repeated refreshes.
-        foreach (var (id, juego) in wanted)
+        foreach (var (id, juego) in conDestino)
             if (!_medicionesJuego.ContainsKey(id))
-            { var m = new DestinoPing(juego.Nombre, configurados[id], false); _medicionesJuego[id] = m; _vm!.Red.DestinosJuegoActivos.Add(m); }
+            { var m = new DestinoPing(juego.Nombre, configurados[id], false); _medicionesJuego[id] = m; _vm.Red.DestinosJuegoActivos.Add(m); }
     }
 
     private IEnumerable<Aviso> AvisosJuegos() =>
-        _vm!.Red.DestinosJuegoActivos
+        _vm.Red.DestinosJuegoActivos
             .Where(d => d.CantidadMuestras >= 10 && (d.Perdida >= 10 || d.Promedio >= 120))
             .Select(d => new Aviso("Atención", d.Nombre + ": latencia alta o respuestas perdidas hacia " + d.Host + ". Revisa Red → Juegos."));
 
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
     private void VerTodasLecturas_Click(object sender, RoutedEventArgs e)
     {
         SensorFila.VerTodas = VerTodasLecturas.IsChecked == true;
-        foreach (var g in _vm!.Grupos)
+        foreach (var g in _vm.Grupos)
             foreach (var f in g.Filas)
                 f.RefrescarVisible();
     }
@@ -90,37 +90,37 @@ public partial class MainWindow : Window
     private async Task AnalizarEquipoJuego()
     {
         NivelEquipoJuego.Text = "Analizando…";
-        EquipoJuego e;
+        EquipoJuego equipo;
         // The field is only set on success, so a failed analysis keeps any earlier result.
-        try { e = _equipoJuego = await Task.Run(EquipoJuego.Leer); }
+        try { equipo = _equipoJuego = await Task.Run(EquipoJuego.Leer); }
         catch (Exception err)
         {
             NivelEquipoJuego.Text = "Sin datos";
             EstadoEquipoJuego.Text = "No se pudo analizar el equipo. " + err.Message;
             return;
         }
-        var plan = e.PlanPara(null, Config.Actual.Perfil);
-        NivelEquipoJuego.Text = "Nivel " + e.NombreNivel;
-        ResumenEquipoJuego.Text = e.Resumen;
+        var plan = equipo.PlanPara(null, Config.Actual.Perfil);
+        NivelEquipoJuego.Text = "Nivel " + equipo.NombreNivel;
+        ResumenEquipoJuego.Text = equipo.Resumen;
         // Render scale is mentioned only below 100, for example "…calidad media y resolución de
         // render al 75 %."
         ObjetivoJuego.Text = $"Punto de partida: {plan.Fps} FPS con calidad {plan.CalidadTexto.ToLowerInvariant()}" +
             (plan.Resolucion < 100 ? $" y resolución de render al {plan.Resolucion} %." : ".");
-        HallazgosJuego.ItemsSource = Hallazgos(e);
+        HallazgosJuego.ItemsSource = Hallazgos(equipo);
         MostrarConsejoJuego();
     }
 
-    private List<Hallazgo> Hallazgos(EquipoJuego e)
+    private List<Hallazgo> Hallazgos(EquipoJuego equipo)
     {
         var lista = new List<Hallazgo>();
 
-        var modo = e.Pantalla;
+        var modo = equipo.Pantalla;
         if (modo is not null && modo.Hz < modo.HzMaximo)
             lista.Add(new Hallazgo(
                 $"Tu pantalla está a {modo.Hz} Hz y puede llegar a {modo.HzMaximo} Hz. Con más Hz el juego se ve más fluido.",
                 "hz", "Subir a " + modo.HzMaximo + " Hz"));
 
-        if (e.EnBateria)
+        if (equipo.EnBateria)
             lista.Add(new Hallazgo("Estás usando la batería: Windows limita el procesador y la tarjeta de video. Enchufa el cargador para jugar."));
 
         // Only the first value, the RAM usage percentage, is used. At 75 or more a free-memory
@@ -130,13 +130,13 @@ public partial class MainWindow : Window
             lista.Add(new Hallazgo($"La RAM está al {memoria:0} %. Con poca memoria libre aparecen tirones.", "liberar-memoria", "Liberar memoria"));
 
         // Only one module of 4 GB or more triggers this advice.
-        if (e.Modulos == 1 && e.RamGb >= 4)
+        if (equipo.Modulos == 1 && equipo.RamGb >= 4)
             lista.Add(new Hallazgo("La RAM está en un solo módulo. Agregar otro igual activa el doble canal y sube los FPS mínimos."));
 
-        if (e.RamGb < 12)
-            lista.Add(new Hallazgo($"Tienes {e.RamGb:0} GB de RAM. Cierra el navegador y otros programas antes de jugar."));
+        if (equipo.RamGb < 12)
+            lista.Add(new Hallazgo($"Tienes {equipo.RamGb:0} GB de RAM. Cierra el navegador y otros programas antes de jugar."));
 
-        if (!e.GpuDedicada)
+        if (!equipo.GpuDedicada)
             lista.Add(new Hallazgo("La tarjeta de video es integrada: comparte la RAM. Usa resolución de render baja y límite de FPS."));
 
         if (ListaAjustes.ItemsSource is IEnumerable<FilaAjuste> ajustes)

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     bool _descargasCargadas;
     bool _diagnosticando;
     bool _midiendoDns;
-    DateTime _proximosJuegos;
+    DateTime _proximoSondeoJuegos;
     bool _eligioJuegoRed;
     EquipoJuego _equipoJuego;
     bool _midiendoFluidez;

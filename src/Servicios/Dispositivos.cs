@@ -48,8 +48,7 @@ public static class Dispositivos
         // The prefix is raised to at least 24, which caps the sweep at 256 addresses; a /16
         // network would otherwise mean 65,536 pings. Only the /24 around this PC is scanned then.
         var prefijo = Math.Max(propia.PrefixLength, 24);
-        var c = Numero(propia.Address);
-        var inicio = c & Mascara(prefijo);
+        var inicio = Numero(propia.Address) & Mascara(prefijo);
         var total = 1 << (32 - prefijo);
         var direcciones = Enumerable.Range(0, total)
             .Where(i => prefijo >= 31 || (i > 0 && i < total - 1))
@@ -230,7 +229,7 @@ public static class Dispositivos
         }
     }
 
-    private static async Task<Dictionary<IPAddress, Anuncio>> DescubrirAnuncios(IPAddress interfaz)
+    private static async Task<Dictionary<IPAddress, Anuncio>> DescubrirAnuncios(IPAddress direccionLocal)
     {
         var anuncios = new Dictionary<IPAddress, Anuncio>();
         using var tiempo = new CancellationTokenSource(TimeSpan.FromSeconds(3));
@@ -238,7 +237,7 @@ public static class Dispositivos
         {
             // Bound to the scanning address with TTL 1 so the multicast search leaves only through
             // that adapter and does not cross routers.
-            using var cliente = new UdpClient(new IPEndPoint(interfaz, 0)) { Ttl = 1 };
+            using var cliente = new UdpClient(new IPEndPoint(direccionLocal, 0)) { Ttl = 1 };
             var mensaje = Encoding.ASCII.GetBytes("M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nMAN: \"ssdp:discover\"\r\nMX: 2\r\nST: ssdp:all\r\n\r\n");
             await cliente.SendAsync(mensaje, new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900), tiempo.Token);
             while (!tiempo.IsCancellationRequested)

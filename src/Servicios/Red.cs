@@ -165,9 +165,9 @@ public static class Red
         var rssi = Dato("Rssi");
         if (senal != null) datos.Add(new("Señal", senal + (rssi != null ? $" ({rssi} dBm)" : "") + CalidadSenal(senal)));
 
-        var tasaR = Buscar(@"(recepci|Receive rate)");
-        var tasaT = Buscar(@"(transmisi|Transmit rate)");
-        if (tasaR != null) datos.Add(new("Velocidad del enlace", $"{tasaR} Mbps bajada · {tasaT} Mbps subida"));
+        var tasaBajada = Buscar(@"(recepci|Receive rate)");
+        var tasaSubida = Buscar(@"(transmisi|Transmit rate)");
+        if (tasaBajada != null) datos.Add(new("Velocidad del enlace", $"{tasaBajada} Mbps bajada · {tasaSubida} Mbps subida"));
 
         var radio = Buscar(@"^(Tipo de radio|Radio type)$");
         // "ax" is tested before "ac".
@@ -236,10 +236,10 @@ public static class Red
                 // The power option is shown as disabled when bit 0x10 or 0x08 is set. A missing
                 // PnPCapabilities value counts as 0, so the card is reported as one Windows may
                 // power off.
-                var apagable = (capacidades & 0x10) != 0 || (capacidades & 0x08) != 0;
+                var sinAhorro = (capacidades & Optimizacion.SinAhorro) != 0;
                 // Inserted first so the power setting heads the list ahead of the driver
                 // properties.
-                datos.Insert(0, new("Ahorro de energía", apagable
+                datos.Insert(0, new("Ahorro de energía", sinAhorro
                     ? "Windows no apaga la tarjeta · bien"
                     : "Windows puede apagar la tarjeta para ahorrar: causa cortes"));
                 break;
@@ -444,7 +444,7 @@ public static class Red
         async Task SubirUna(int a)
         {
             using var contenido = new SubidaMedida(datos,
-                n => Actualizar("Midiendo subida…", Interlocked.Add(ref enviados, (long)n), 32_000_000, 70, 98));
+                n => Actualizar("Midiendo subida…", Interlocked.Add(ref enviados, n), 32_000_000, 70, 98));
             using var r = await http.PostAsync($"{servidor}/__up", contenido, ct);
             r.EnsureSuccessStatusCode();
         }
@@ -456,7 +456,7 @@ public static class Red
         avance.Report(new("Recopilando el resultado…", 99));
         // Median of the sorted samples. With 6 samples it averages indexes 2 and 3. With 5, both
         // indexes are 2. With no successful ping the latency stays null rather than 0.
-        double? medianaMs = lat.Count > 0 ? (lat[(lat.Count - 1) / 2] + lat[lat.Count / 2]) / 2.0 : (double?)null;
+        double? medianaMs = lat.Count > 0 ? (lat[(lat.Count - 1) / 2] + lat[lat.Count / 2]) / 2.0 : null;
         return new(bajadaMbps, subidaMbps, medianaMs, await consultaConexion);
     }
 

@@ -45,7 +45,7 @@ public sealed class Sensores : IDisposable
     /// Por pista y no de carrerilla: SetSoftware reportaría éxito contra un Control
     /// paralelo sin cancelar la consigna anterior, dejando el ventilador atascado en la
     /// última intensidad pedida aunque en pantalla todo pareciera restaurado.</summary>
-    private readonly Dictionary<string, (IHardware Hw, ISensor S)> _controles = new();
+    private readonly Dictionary<string, (IHardware Hw, ISensor Sensor)> _controles = new();
 
     /// <summary>
     /// Leer returns an empty list until this has run, so the scan never touches a closed Computer.
@@ -65,7 +65,7 @@ public sealed class Sensores : IDisposable
         {
             lock (_acceso)
                 return _controles.Select(x => new ControlVentilador(
-                    x.Key, x.Value.Hw.Name, x.Value.S.Name, x.Key == _idRefuerzo)).ToArray();
+                    x.Key, x.Value.Hw.Name, x.Value.Sensor.Name, x.Key == _idRefuerzo)).ToArray();
         }
     }
 
@@ -121,7 +121,7 @@ public sealed class Sensores : IDisposable
         lock (_acceso)
         {
             if (!_controles.TryGetValue(id, out var ventilador)
-                || ventilador.S.Control is not IControl control)
+                || ventilador.Sensor.Control is not IControl control)
                 throw new InvalidOperationException(
                     "El controlador ya no informa que admite el ajuste.");
 
@@ -159,13 +159,13 @@ public sealed class Sensores : IDisposable
     private string? _idRefuerzo;
     private DateTime _finRefuerzo;
 
-    private static void Recorrer(IHardware raiz, IHardware h, List<Lectura> r)
+    private static void Recorrer(IHardware raiz, IHardware h, List<Lectura> lecturas)
     {
         // Cada pieza se actualiza y luego se recorren sus subunidades, de modo que los
         // chips Super I/O y cualquier controlador colgado de otro hardware también se lean.
         try { h.Update(); } catch { /* hardware atascado: sus lecturas quedan vacías en lugar de un error */ }
         foreach (var s in h.Sensors)
-            r.Add(new Lectura(
+            lecturas.Add(new Lectura(
                 s.Identifier.ToString(),
                 raiz.Name,
                 raiz.HardwareType.ToString(),
@@ -174,7 +174,7 @@ public sealed class Sensores : IDisposable
                 s.Value,
                 s.Min,
                 s.Max));
-        foreach (var sub in h.SubHardware) Recorrer(raiz, sub, r);
+        foreach (var sub in h.SubHardware) Recorrer(raiz, sub, lecturas);
     }
 
     public void Dispose()
