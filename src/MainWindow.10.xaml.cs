@@ -329,8 +329,8 @@ public partial class MainWindow : Window
         MostrarIntervencionInicio(Config.Actual.UltimaAccionInicio);
         SeleccionarJuego.ItemsSource = Juegos.Catalogo;
         SeleccionarJuego.SelectedIndex = 0;
-        SeleccionarRegionLol.ItemsSource = Juegos.RegionesLol;
-        SeleccionarRegionLol.SelectedIndex = 0;
+        SeleccionarRegionJuego.ItemsSource = Juegos.RegionesLol;
+        SeleccionarRegionJuego.SelectedIndex = 0;
         ModoLigero.IsChecked = Config.Actual.ModoLigero;
         EnviarDiagnostico.IsChecked = Config.Actual.EnviarDiagnostico;
         ModoJuegoAuto.IsChecked = Config.Actual.ModoJuegoAuto;

@@ -133,8 +133,8 @@ public partial class MainWindow : Window
     internal ItemsControl ListaDispositivos = new();
     internal TextBlock JuegosEnEjecucion = new();
     internal ComboBox SeleccionarJuego = new();
-    internal StackPanel RegionesLol = new();
-    internal ComboBox SeleccionarRegionLol = new();
+    internal StackPanel PanelRegionJuego = new();
+    internal ComboBox SeleccionarRegionJuego = new();
     private readonly Button BotonAbrirEstadoRegion = new();
     private readonly Button BotonCompararRutaJuego = new();
     internal TextBlock EstadoServicioJuego = new();

@@ -132,20 +132,20 @@ public partial class MainWindow : Window
         if (SeleccionarJuego.SelectedItem is not Juego juego) return;
 
         DestinoServidorJuego.Text = Config.Actual.DestinosJuego.GetValueOrDefault(juego.Id) ?? "";
-        if (RegionesLol is null) return;
+        if (PanelRegionJuego is null) return;
         var regiones = juego.Id switch
         {
             "lol" => Juegos.RegionesLol,
             "valorant" => Juegos.RegionesValorant,
             _ => null
         };
-        RegionesLol.Visibility = regiones is null ? Visibility.Collapsed : Visibility.Visible;
+        PanelRegionJuego.Visibility = regiones is null ? Visibility.Collapsed : Visibility.Visible;
         // Reassigning the same list would reset the chosen region on every selection change, so
         // the source is replaced only when the game's region list actually changes.
-        if (!ReferenceEquals(SeleccionarRegionLol.ItemsSource, regiones))
+        if (!ReferenceEquals(SeleccionarRegionJuego.ItemsSource, regiones))
         {
-            SeleccionarRegionLol.ItemsSource = regiones;
-            SeleccionarRegionLol.SelectedIndex = regiones is null ? -1 : 0;
+            SeleccionarRegionJuego.ItemsSource = regiones;
+            SeleccionarRegionJuego.SelectedIndex = regiones is null ? -1 : 0;
         }
         EstadoServicioJuego.Text = "";
         EstadoRutaJuego.Text = "";
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
     private async void AbrirEstadoRegion_Click(object sender, RoutedEventArgs e)
     {
         if (SeleccionarJuego.SelectedItem is not Juego juego || sender is not Button boton) return;
-        var region = SeleccionarRegionLol.SelectedItem as RegionJuego;
+        var region = SeleccionarRegionJuego.SelectedItem as RegionJuego;
         boton.IsEnabled = false;
         EstadoServicioJuego.Text = $"Consultando {juego.Nombre}…";
         try
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
             // The game or region may have changed while the query was running; a late answer is
             // dropped so it doesn't overwrite the status of the new selection.
             if ((SeleccionarJuego.SelectedItem as Juego)?.Id == juego.Id &&
-                Equals(SeleccionarRegionLol.SelectedItem, region))
+                Equals(SeleccionarRegionJuego.SelectedItem, region))
                 EstadoServicioJuego.Text = resultado;
         }
         catch (Exception x)
@@ -352,10 +352,10 @@ public partial class MainWindow : Window
     private void ActualizarListaRed()
     {
         // Lo abierto primero, después lo instalado y al final el catálogo (sin repetir).
-        var activos = _juegosActivos.Select(j => j with { Marca = "abierto ahora" });
+        var activos = _juegosActivos.Select(j => j with { Situacion = "abierto ahora" });
         var instalados = _juegosInstalados.Select(j => j with
-        { Marca = string.IsNullOrEmpty(j.Origen) ? "instalado" : "instalado en " + j.Origen });
-        var catalogo = Juegos.Catalogo.Select(j => j with { Marca = "sin instalar" });
+        { Situacion = string.IsNullOrEmpty(j.Origen) ? "instalado" : "instalado en " + j.Origen });
+        var catalogo = Juegos.Catalogo.Select(j => j with { Situacion = "sin instalar" });
         // DistinctBy keeps the first occurrence, so a running game hides its installed entry and
         // an installed game hides its catalogue entry; matching is by name, ignoring case.
         var lista = activos.Concat(instalados.OrderBy(j => j.Nombre, StringComparer.CurrentCultureIgnoreCase))

@@ -404,12 +404,12 @@ public partial class MainWindow
         SeleccionarJuego.ItemTemplate = Plantilla(PiezaPila(Orientation.Horizontal, iconoJuego, PiezaTexto("Etiqueta")));
         SeleccionarJuego.Width = 340;
         SeleccionarJuego.HorizontalAlignment = HorizontalAlignment.Left;
-        SeleccionarRegionLol.DisplayMemberPath = "Nombre";
-        SeleccionarRegionLol.Width = 200;
-        SeleccionarRegionLol.Margin = new Thickness(0, 4, 8, 4);
-        RegionesLol.Orientation = Orientation.Horizontal;
-        RegionesLol.Children.Add(Moldes.Suave(new TextBlock { Text = "Región:", VerticalAlignment = VerticalAlignment.Center }, 0, 8));
-        RegionesLol.Children.Add(SeleccionarRegionLol);
+        SeleccionarRegionJuego.DisplayMemberPath = "Nombre";
+        SeleccionarRegionJuego.Width = 200;
+        SeleccionarRegionJuego.Margin = new Thickness(0, 4, 8, 4);
+        PanelRegionJuego.Orientation = Orientation.Horizontal;
+        PanelRegionJuego.Children.Add(Moldes.Suave(new TextBlock { Text = "Región:", VerticalAlignment = VerticalAlignment.Center }, 0, 8));
+        PanelRegionJuego.Children.Add(SeleccionarRegionJuego);
         Rotular(BotonAbrirEstadoRegion, "Ver estado del servicio");
         Rotular(BotonCompararRutaJuego, "Comparar router y servidor");
         Moldes.Texto(EstadoServicioJuego);
@@ -421,7 +421,7 @@ public partial class MainWindow
         Moldes.Texto(EstadoServidorJuego, "Suave");
         Rotular(BotonAbrirVistaRed, "Optimizar Windows para este juego").Tag = "optimizar-juegos";
         var juegos = Pila(
-            JuegosEnEjecucion, SeleccionarJuego, RegionesLol,
+            JuegosEnEjecucion, SeleccionarJuego, PanelRegionJuego,
             Pila(Orientation.Horizontal, BotonAbrirEstadoRegion, BotonCompararRutaJuego), EstadoServicioJuego, EstadoRutaJuego,
             Rotulo("Servidor que se vigila mientras juegas (IP o dominio)"),
             Pila(Orientation.Horizontal, DestinoServidorJuego, BotonGuardarServidorJuego), EstadoServidorJuego,

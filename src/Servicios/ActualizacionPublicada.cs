@@ -60,12 +60,12 @@ public static class Actualizaciones
             || !string.Equals(pagina.IdnHost, canal.IdnHost, StringComparison.OrdinalIgnoreCase)
             || pagina.Port != canal.Port)
             throw new InvalidDataException("La información de la versión no coincide con el canal configurado.");
-        var actual = new Version(
+        var publicada = new Version(
             disponible.Major,
             disponible.Minor,
             disponible.Build,
             Math.Max(disponible.Revision, 0));
-        return actual > instalada ? new(disponible, pagina) : null;
+        return publicada > instalada ? new(disponible, pagina) : null;
     }
 
     /// <summary>

@@ -8,11 +8,11 @@ public record Juego(string Id, string Nombre, string[] Procesos,
     /// </summary>
     public string OrigenVisible => string.IsNullOrWhiteSpace(Origen) ? "En ejecución" : Origen;
     public string? ArchivoIcono { get; init; }
-    public string Marca { get; init; } = "";
+    public string Situacion { get; init; } = "";
     /// <summary>
-    /// Marca is appended after a separator only when it isn't empty.
+    /// Situacion is appended after a separator only when it isn't empty.
     /// </summary>
-    public string Etiqueta => Marca.Length == 0 ? Nombre : Nombre + " · " + Marca;
+    public string Etiqueta => Situacion.Length == 0 ? Nombre : Nombre + " · " + Situacion;
 }
 
 public record RegionJuego(string Id, string Nombre);

@@ -244,7 +244,7 @@ public sealed class LogitechHidpp : IDisposable
                 int hasta = (r[i + 2] << 8) | r[i + 3];
                 // Example: 400 then step 0xE064 and limit 800 add 500, 600, 700 and 800. A zero
                 // step adds nothing, which avoids an endless loop.
-                for (int d2 = lista[^1] + paso; d2 <= hasta && paso > 0; d2 += paso) lista.Add(d2);
+                for (int intermedio = lista[^1] + paso; intermedio <= hasta && paso > 0; intermedio += paso) lista.Add(intermedio);
                 // Skips the limit pair, which has already been used.
                 i += 2;
             }
