@@ -97,7 +97,7 @@ public partial class MainWindow
         // setting says.
         OpcionNucleos.IsChecked = c.NucleosRendimiento && _nucleosPreferidos is not null;
         OpcionNucleos.IsEnabled = _nucleosPreferidos is not null;
-        TextoOpcionNucleos.Text = _nucleosPreferidos is { } n ? $"Juego en los núcleos más rápidos ({n.Item2})" : "Núcleos más rápidos: tu procesador no lo necesita";
+        TextoOpcionNucleos.Text = _nucleosPreferidos is { } n ? $"Juego en los núcleos más rápidos ({n.Etiqueta})" : "Núcleos más rápidos: tu procesador no lo necesita";
         TextoOpcionPausar.Text = App.EsAdmin ? "Pausar Windows Update y frenar la indexación" :
             "Pausar Windows Update e indexación (abre como administrador)";
         OpcionPausarWindows.IsEnabled = App.EsAdmin;

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
     ContadorFotogramas? _contador;
     VentanaContador? _ventanaContador;
     LecturaFps _ultimaFps;
-    (uint[], string)? _nucleosPreferidos;
+    (uint[] Cpus, string Etiqueta)? _nucleosPreferidos;
     bool _opcionesModoJuegoListas;
     SesionJuego? _sesionPerfil;
     string? _motivoPerfil;
